@@ -67,6 +67,10 @@ namespace ImmaculateCovenant
             // Faction
             Create(FactionImmaculate, "IC_FactionCommitment", "Faction_Immaculate", "Player chose the Immaculate Covenant");
 
+            // The camp Immaculate's gifts
+            Create("altalix.immcov.fi.gift", "IC_General", "FI_Gift", "The Immaculate's gift was given");
+            Create("altalix.immcov.fi.refused", "IC_General", "FI_Gift_Refused", "The Immaculate's gift was refused");
+
             // Quest Day 0
             Create(Q0Stage, "IC_Q0_Recruitment", "Q0_Stage", "1 offered, 2 task done, 3 sworn", stackable: true);
             Create(Q0TaskCartilage, "IC_Q0_Recruitment", "Q0_Task_Cartilage", "Gave 3 Thorny Cartilage");

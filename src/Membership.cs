@@ -20,6 +20,7 @@ namespace ImmaculateCovenant
         public const int LookingToTheFuture = 7011002;
 
         public static bool IsMember => CovenantEvents.Has(CovenantEvents.FactionImmaculate);
+        public static bool GiftsOpen => !CovenantEvents.Has("altalix.immcov.fi.gift") && !CovenantEvents.Has("altalix.immcov.fi.refused");
 
         // Completes Looking to the Future on every load of a solo session.
         public static void Init()

@@ -15,22 +15,9 @@ namespace ImmaculateCovenant.Camp
     /// "Destroy the nets!" - a squad of hunters waits by the errand's dungeon door.
     /// Kill them all and the errand is cleared.
     /// </summary>
-    internal static class CampNets
+    internal static partial class CampNets
     {
         public const float AppearRange = 80f;
-
-        public static string ClearedEvent(RallyCandidate c) => "altalix.immcov.camp." + c.Id + ".nets.cleared";
-        public static bool Cleared(RallyCandidate c) => CovenantEvents.Has(ClearedEvent(c));
-
-        /// <summary>The quest giver's camp picks the crew, so two Nets camps can differ.</summary>
-        private static int Tier(string camp) => camp switch
-        {
-            "Chersonese" => 1,
-            "Enmerkar" => 1,
-            "Abrassar" => 2,
-            "HallowedMarsh" => 2,
-            _ => 3,
-        };
 
         /// <summary>Best tables for the camp first.</summary>
         private static string[] LootTables(string camp) => camp switch
@@ -74,9 +61,6 @@ namespace ImmaculateCovenant.Camp
         }
 
         private static void Log(string s) => Plugin.Log.LogMessage("[Nets] " + s);
-        private static readonly int[] Weapons = { 2000010, 2130110, 2020010 };
-        private static readonly Dictionary<(int tier, int n), SL_Character> templates = new();
-        internal static readonly List<Character> Out = new();
 
         public static void Register()
         {
@@ -117,19 +101,6 @@ namespace ImmaculateCovenant.Camp
                 }
             }
             Plugin.OnWorldLoaded("camp nets", OnLoaded);
-        }
-
-        private static void OnLoaded()
-        {
-            string scene = SceneManagerHelper.ActiveSceneName;
-            foreach (var c in RallyRegistry.All.Where(c => CampQuests.Gives(c) && CampQuests.Active(c).Kind == ErrandKind.Nets && !Cleared(c)))
-            {
-                var place = CampQuests.DungeonOf(c, CampQuests.Active(c));
-                var door = place == null ? null : Resources.FindObjectsOfTypeAll<InteractionSwitchArea>()
-                    .FirstOrDefault(d => d.gameObject.scene.name == scene && place.Matches((int)d.Area, d.SpawnPoint));
-                // With no matching door in this scene, no squad is made.
-                if (door != null) new GameObject("ImmCov_Nets_" + c.Id).AddComponent<Squad>().Init(c, door.transform.position);
-            }
         }
 
         /// <summary>A spot around the door for hunter <paramref name="i"/>, snapped to the navmesh and the ground.</summary>
@@ -226,56 +197,5 @@ namespace ImmaculateCovenant.Camp
                 foreach (var h in hunters) if (h != null && !h.IsDead) Destroy(h.gameObject);
             }
         }
-    }
-
-    /// <summary>A camp errand and its tiny numeric payload.</summary>
-    internal readonly struct Errand
-    {
-        public readonly ErrandKind Kind;
-        public readonly int Param;
-        public Errand(ErrandKind kind, int param) { Kind = kind; Param = param; }
-
-        /// <summary>
-        /// Param must stay within 0 to 999 or it spills into Kind. For example, kind 2 with param 5
-        /// encodes as 2005, and From(2005) gives kind 2 and param 5. Any code of zero or below
-        /// decodes to default.
-        /// </summary>
-        public int Code => (int)Kind * 1000 + Param;
-        public static Errand From(int code) => code > 0 ? new Errand((ErrandKind)(code / 1000), code % 1000) : default;
-        public bool IsNone => Kind == ErrandKind.None;
-    }
-
-    /// <summary>
-    /// The actual place an errand sent you. LocKey, when set, names the place by its localisation key instead.
-    /// </summary>
-    internal sealed class Dungeon
-    {
-        public readonly int Area;
-        public readonly int[] Spawns;
-        public readonly string LocKey;
-        public Dungeon(int area, params int[] spawns) : this(null, area, spawns) { }
-        /// <summary>
-        /// An empty spawn list is stored as null, which means any spawn point matches.
-        /// </summary>
-        public Dungeon(string locKey, int area, params int[] spawns) { LocKey = locKey; Area = area; Spawns = spawns.Length > 0 ? spawns : null; }
-        /// <summary>
-        /// When there are several spawns, the first one names the place, and zero is used when none
-        /// are set.
-        /// </summary>
-        public string Name => LocKey != null ? LocalizationManager.Instance.GetLoc(LocKey) : AreaManager.Instance.GetAreaName((AreaManager.AreaEnum)Area, Spawns?[0] ?? 0);
-        public bool Matches(int area, int spawn) => area == Area && (Spawns == null || Spawns.Contains(spawn));
-        public override string ToString() => Spawns != null ? $"area {Area} spawn {string.Join("/", Spawns)}" : $"area {Area}";
-    }
-
-    internal sealed class Wanted
-    {
-        public readonly int ItemID;
-        public readonly int Quantity;
-        public Wanted(int itemID, int quantity) { ItemID = itemID; Quantity = quantity; }
-        public string Name => ResourcesPrefabManager.Instance.GetItemPrefab(ItemID)?.Name ?? $"item {ItemID}";
-        /// <summary>
-        /// A quantity of one shows the name alone.
-        /// </summary>
-        public string Text => Quantity == 1 ? Name : $"{Quantity} {Name}";
     }
 }

@@ -25,7 +25,7 @@ namespace ImmaculateCovenant.Companion
         private const float RescueRange = 2.5f;
         private const float RescueSeconds = 3f;
         private const float ReviveHealth = 0.5f;
-        internal static float RescueWindow;
+        internal static float RescueWindow = 60f;
         internal static readonly int[] RescueItems = { 1000000, 5510125 }; // Bandages, Life Potion
         private Transform anchor;
         private Vector3 lastOwnerPosition;

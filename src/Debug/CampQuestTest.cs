@@ -16,7 +16,7 @@ namespace ImmaculateCovenant.Debug;
 // Tries the temple door, puts the Chersonese camp through an errand, a stall
 // and a walk, refuses the doors he did not ask for, sends the marsh camps on a
 // walk and after hunters, reports their defeat, and checks co-op.
-internal static class CampQuestTest
+internal static partial class CampQuestTest
 {
     /// <summary>
     /// Results go through SelfTest, so this run shares its log prefix and pass or fail reporting.
@@ -39,26 +39,11 @@ internal static class CampQuestTest
         ("HallowedDungeonsSmall",   9),
         ("HallowedDungeonsSmall",   9),
     };
-    /// <summary>
-    /// Starts at -1 because Next increments before reading, so the first travel uses entry 0.
-    /// </summary>
-    private static int step = -1;
     private static readonly string[] Rallied =
         { "wild.chersonese", "jager.marsh", "jager.deadroots", "runed" };
 
-    public static void Init()
-    {
-        if (!System.Environment.GetCommandLineArgs().Contains("--immcov-campquesttest"))
-            return;
-        SelfTest.Prefix = "immcov-campquesttest: ";
-        SL.OnGameplayResumedAfterLoading += OnLoaded;
-    }
-
     private static Character Player => CharacterManager.Instance.GetFirstLocalCharacter();
     private static RallyCandidate C(string id) => RallyRegistry.Get(id);
-
-    private static bool started;
-    private static int soldId, soldLeft;
 
     /// <summary>
     /// Events cleared at setup so that no earlier recruitment carries over.
@@ -109,54 +94,6 @@ internal static class CampQuestTest
             Log($"dungeons of {d.Key}: " + string.Join(", ", d.Value.Select(x => $"{x} = {x.Name}")));
     }
 
-    private static void Next()
-    {
-        step++;
-        if (step >= Steps.Length) { Log("done"); return; }
-        Plugin.Instance.StartCoroutine(Go(Steps[step].scene, Steps[step].spawn));
-    }
-
-    private static IEnumerator Go(string scene, int spawn)
-    {
-        // Gives the previous scene a moment to settle before the next load begins.
-        yield return new WaitForSecondsRealtime(4f);
-        Log($"travel to {scene} spawn {spawn}");
-        NetworkLevelLoader.Instance.LoadLevel(scene, spawn, 1.5f, false);
-    }
-
-    private static IEnumerator Run()
-    {
-        yield return new WaitForSecondsRealtime(4f);   // let the area script start first
-        IEnumerator body = null;
-        try
-        {
-            Player.Invincible = true;
-            Log($"step {step} in {SceneManagerHelper.ActiveSceneName}");
-            body = step switch {
-                0 => Temple(),
-                1 => ChersoneseCamp(),
-                2 => ChersoneseOutside(),
-                3 => Arrival(),
-                4 => MarshCamp(),
-                5 => MarshOutside(),
-                6 => NetsReport(),
-                _ => Coop(),
-            };
-        }
-        catch (System.Exception e) { Fail(e); yield break; }
-        // C# does not allow yield return inside a try block that has a catch. Stepping the body by
-        // hand lets an exception from any part of a step stop the whole run through Fail, instead
-        // of killing the coroutine silently.
-        while (body != null)
-        {
-            bool more;
-            try { more = body.MoveNext(); }
-            catch (System.Exception e) { Fail(e); yield break; }
-            if (!more) break;
-            yield return body.Current;
-        }
-    }
-
     /// <summary>
     /// Nothing calls Next after this, so no further travel happens. With step set past the table, a
     /// later Next would only log "done".
@@ -184,26 +121,6 @@ internal static class CampQuestTest
         Log("journal: " + string.Join(" | ", journal?.Select(l => l.Text + (l.IsCompleted ? " [x]" : "")) ?? new string[0]));
         Expect(journal != null && journal.Any(l => l.Text == line && l.IsCompleted == ticked),
             $"journal: '{line}'" + (ticked ? " ticked" : ""));
-    }
-
-    // ---- Elatt's errand: a temple door while in Monsoon
-
-    private static IEnumerator Temple()
-    {
-        var door = Resources.FindObjectsOfTypeAll<InteractionWarp>()
-            .FirstOrDefault(w => w.WarpName == "Warp_Monsoon_Temple" && w.gameObject.scene.name == "Monsoon");
-        Expect(door != null, "Elatt's temple door is found");
-        int before = MonsoonTemple.Refused;
-        var pos = Player.transform.position;
-        // Called through reflection, as if the player had used the door.
-        Traverse.Create(door).Method("OnActivate").GetValue();
-        yield return new WaitForSecondsRealtime(2);
-        // A refusal must leave the player in place: within 1 m of the start and not below -100 on
-        // the y axis.
-        Expect(MonsoonTemple.Refused == before + 1
-            && Vector3.Distance(Player.transform.position, pos) < 1f
-            && Player.transform.position.y > -100, "a member is refused at the temple door");
-        Next();
     }
 
     // ---- the Chersonese camp
@@ -536,19 +453,6 @@ internal static class CampQuestTest
         Expect(RallyCamp.Find(C("jager.marsh")) != null, "the Immaculate of the Marsh Pack is back in his place");
         // Set before the reload, so that the camp for the last step is built in co-op.
         Plugin.ForceCoop = true;
-        Next();
-    }
-
-    // ---- co-op: the camp stays empty
-
-    private static IEnumerator Coop()
-    {
-        yield return new WaitForSecondsRealtime(3);
-        Expect(Plugin.ForceCoop && RallyCamp.Find(C("jager.marsh")) == null && RallyCamp.Find(C("jager.deadroots")) == null,
-            "co-op: no Covenant character in the camp");
-        Expect(QuietingRune.Cast(Player, null) == "The rune stays silent: the Covenant walks alone (solo mod).", "co-op: the rune stays silent");
-        // Reset once co-op is checked. Next then passes the end of the table and logs "done".
-        Plugin.ForceCoop = false;
         Next();
     }
 }

@@ -72,7 +72,7 @@ namespace ImmaculateCovenant.Debug
                 {
                     // The state machines of the coroutines are MoveNext, so the coroutines
                     // are measured where they run, next to the per-frame and load hooks.
-                    if (m.Name != nameof(MonoBehaviour.Update) && m.Name != "LateUpdate"
+                    if (m.Name != "Update" && m.Name != "LateUpdate"
                         && m.Name != "OnLoaded" && m.Name != nameof(IEnumerator.MoveNext))
                     {
                         continue;

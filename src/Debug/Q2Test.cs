@@ -16,20 +16,12 @@ namespace ImmaculateCovenant.Debug
     // Q2 end to end (--immcov-q2test): the offer after Q1, the hidden camp in Dead Roots,
     // Kevin outside with "What's in the jar?", the report at Enmerkar, both skills with
     // their own icons (SideLoader pack) and their corruption.
-    internal static class Q2Test
+    internal static partial class Q2Test
     {
         const string Marsh = "HallowedMarshNewTerrain";
         static bool started;
         static int step;
         static float silver;
-
-        public static void Init()
-        {
-            if (!Environment.GetCommandLineArgs().Contains("--immcov-q2test")) return;
-
-            SelfTest.Prefix = "immcov-q2test: ";
-            SL.OnGameplayResumedAfterLoading += OnLoaded;
-        }
 
         static void Log(string s) => SelfTest.Log(s);
         static void Expect(bool ok, string what) => SelfTest.Expect(ok, what);
@@ -42,14 +34,6 @@ namespace ImmaculateCovenant.Debug
             // again.
             if (!started) { started = true; Plugin.Instance.StartCoroutine(Go(Camps.SceneOf("Enmerkar"), 7)); return; }
             Plugin.Instance.StartCoroutine(Run(SceneManagerHelper.ActiveSceneName));
-        }
-
-        static IEnumerator Go(string scene, int spawn)
-        {
-            // Realtime waits keep running whatever Time.timeScale is.
-            yield return new WaitForSecondsRealtime(5f);
-            Log($"travel to {scene} spawn {spawn}");
-            NetworkLevelLoader.Instance.LoadLevel(scene, spawn, 1.5f, false);
         }
 
         static IEnumerator Run(string scene)
@@ -176,67 +160,6 @@ namespace ImmaculateCovenant.Debug
             Expect(Quests.AnotherLeashWorld.KevinEncounter.Kevin == null, "Kevin is gone once the player walks away");
 
             Plugin.Instance.StartCoroutine(Go(Camps.SceneOf("Enmerkar"), 7));
-        }
-
-        static IEnumerator Offer()
-        {
-            QuestEventManager events = QuestEventManager.Instance;
-            // All Q2 state and every Membership.Locked flag are cleared, so each run starts the
-            // same whatever the save held.
-            foreach (string id in new[] { "altalix.immcov.q2.stage", "altalix.immcov.q2.tracked", "altalix.immcov.q2.kevin",
-                         "altalix.immcov.q2.fact.blood", "altalix.immcov.q2.fact.levant", "altalix.immcov.q2.failed",
-                         "Wl08NWMJokemPVfTEyT3UA", "altalix.immcov.lexicon.corrupted", "q--_LPc6JEeCyRUjVQSgAA",
-                         "ATdhTrxJJkO4rkPYdG4vYA", "n_qdf8jRWkKYY83X4u3ltQ", "tt1zE5uBKkKqGuX3dq3Y-A", "yZZp_nY_sEyfR6BDPFuiDA",
-                         "nllwi4FnR0qN7968EsJ07A", "SV3XUncnQU60ozhj9xTRpg", "1tkTEWMPbEGKmWItwxy4kQ", "TSqqSaAA-kekbG6ml8yQ6Q" }
-                         .Concat(Membership.Locked))
-                events.RemoveEvent(id, true);
-            // Q2's preconditions, set where missing.
-            foreach (string id in new[] { "ZYzrMi1skUiJ4BgXXQ3sfw", "P2rqNERqN0O1RhkD1ff7_w", "bjVloYMQxk6KXx0gph2A1Q",
-                         "altalix.immcov.faction", "altalix.immcov.lexicon.lightmender" })
-                if (!CovenantEvents.Has(id)) CovenantEvents.Add(id, 1);
-            CovenantEvents.RaiseTo("altalix.immcov.q0.stage", 3);
-            CovenantEvents.RaiseTo("altalix.immcov.q1.stage", 4);
-            CharacterQuestKnowledge knowledge = Player.Inventory.QuestKnowledge;
-            // Report completes this quest's progress to solve the Purifier, so it is removed here
-            // and the Purifier starts unsolved.
-            if (knowledge.IsItemLearned(7011003))
-                knowledge.RemoveItem(knowledge.GetItemFromItemID(7011003));
-            // Both skills must exist as prefabs and start unlearned, so Report can tell that the
-            // quest taught them.
-            foreach (int skill in new[] { -71110, -71112 })
-            {
-                Expect(ResourcesPrefabManager.Instance.GetItemPrefab(skill) is Skill, $"skill {skill} built");
-                if (Player.Inventory.SkillKnowledge.IsItemLearned(skill))
-                    Player.Inventory.SkillKnowledge.RemoveItem(Player.Inventory.SkillKnowledge.GetItemFromItemID(skill));
-            }
-            var imbue = ResourcesPrefabManager.Instance.GetEffectPreset(-71111) as ImbueEffectPreset;
-            WeaponDamage dmg = imbue == null ? null : imbue.GetComponentsInChildren<WeaponDamage>(true).FirstOrDefault();
-            // The imbue should look like Greater Decay.
-            Log($"Decay imbue look: status icon '{imbue?.ImbueStatusIcon?.name}', FX '{imbue?.ImbueFX?.name}'");
-            Expect(imbue?.ImbueStatusIcon?.name == "tex_men_imbueWeaponDecay", "the imbue looks like Greater Decay Imbue");
-            bool imbueOk = dmg != null && dmg.OverrideDType == DamageType.Types.Decay && dmg.WeaponDamageMult == 1.25f;
-            Expect(imbueOk, "Decay imbue built: " + (dmg == null ? "no WeaponDamage"
-                : $"{dmg.OverrideDType} x{dmg.WeaponDamageMult}, +{dmg.Damages?.FirstOrDefault()?.Damage} {dmg.Damages?.FirstOrDefault()?.Type}"));
-
-            // Remove then Add sets the flag to exactly 1, not 1 more than before.
-            CovenantEvents.Remove("HbTd6ustoU-VhQeidJcAEw");
-            CovenantEvents.Add("HbTd6ustoU-VhQeidJcAEw", 1);
-            MultipleChoiceNodeExt enmerkarMenu = SelfTest.CampMenu("Enmerkar");
-            Expect(!Quests.AnotherLeashQuest.CanOffer, "not offered right after Q1 (72 h)");
-            // With the delay in force, the menu shows no Q2 option. Ignoring the delay then makes
-            // "Q2 can be offered" appear.
-            SelfTest.ExpectVisible(enmerkarMenu);
-            Quests.AnotherLeashQuest.IgnoreDelay = true;
-            SelfTest.ExpectVisible(enmerkarMenu, "Q2 can be offered");
-            SelfTest.Walk(enmerkarMenu, "Q2 can be offered", 0);
-            Expect(Quests.AnotherLeashQuest.Active && Quests.AnotherLeashQuest.Tracked
-                && Quests.AnotherLeashQuest.Journal.IsKnown, "Q2 offered, tracking, in the journal");
-            SelfTest.ExpectVisible(enmerkarMenu, "Q2 reminder");
-
-            // Silver is recorded here so Report can require at least 50 more after the reward.
-            silver = Player.Inventory.ContainedSilver;
-            Plugin.Instance.StartCoroutine(Go(Marsh, 0));
-            yield break;
         }
 
         static IEnumerator Report()

@@ -323,7 +323,7 @@ internal static class RallyTest
     }
 
     static string Text(RallyArgument arg) =>
-        RallyDialogue.Arguments.First(a => a.Arg == arg).Text;
+        RallyDialogue.Arguments.First(a => a.Id == arg).Text;
 
     /// <summary>
     /// The whole of the rally conversation, played start to finish: condition nodes walked

@@ -197,7 +197,7 @@ namespace ImmaculateCovenant.Debug
 
             var winner = RallyDialogue.Winner(c);
             var lines = Rally5Test.Talk(TreeOf(npc), "Some of your kind are gathering. Immaculates who want to be free of the leash — together.",
-                                       RallyDialogue.Arguments.First(a => a.Argument == winner).StartLine);
+                                       RallyDialogue.Arguments.First(a => a.Id == winner).Text);
             // Both the reply line and the Rallied flag must hold, so a reply without the state
             // change still fails.
             Expect(lines.First() == "...It is quiet. Why is it quiet?" && c.Rallied, $"{c.Id}: {winner} wins him over");

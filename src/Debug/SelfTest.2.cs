@@ -20,22 +20,9 @@ namespace ImmaculateCovenant.Debug
     //  Steps. In each one it walks the camp menu's replies and checks
     //  the quests' stages and the events they set.
     // ------------------------------------------------------------------
-    internal static class SelfTest
+    internal static partial class SelfTest
     {
-        internal static string Prefix = "immcov-test: ";
-
-        private static bool started;
-
-        // (scene, steps of that scene, scene to travel to afterwards)
-        private static readonly (string, Action[], string)[] Steps =
-        {
-            ("EmercarDungeonsSmall", new Action[] { Recruitment, BookAndOath }, null),
-            ("ChersoneseNewTerrain", new Action[] { Companionship }, "Berg"),
-            ("Berg", new Action[] { SceneBehaviours }, "EmercarDungeonsSmall"),
-            ("EmercarDungeonsSmall", new Action[] { Return }, null),
-        };
         private static int next = -1;
-        private static double timeBeforeTrip;
 
         public static void Init()
         {
@@ -46,119 +33,6 @@ namespace ImmaculateCovenant.Debug
                 next = 0;
                 SL.OnGameplayResumedAfterLoading += OnLoaded;
             }
-        }
-
-        private static void OnLoaded()
-        {
-            // A negative index means the test is off or has failed, and an index past the end
-            // means it is finished. In both cases later loads are ignored.
-            if (next < 0 || next >= Steps.Length)
-                return;
-            // The first load only travels to the first scene.
-            if (!started)
-            {
-                started = true;
-                Plugin.Instance.StartCoroutine(TravelLater(Steps[0].Item1));
-                return;
-            }
-            if (SceneManagerHelper.ActiveSceneName != Steps[next].Item1)
-                return;
-            // Each matching scene load starts one step group and moves the cursor on. Loading a
-            // scene that is not the expected one does nothing, which lets the intermediate load
-            // screens pass.
-            Plugin.Instance.StartCoroutine(RunLater(next));
-            next++;
-        }
-
-        private static IEnumerator TravelLater(string scene)
-        {
-            yield return new WaitForSecondsRealtime(6f);
-            Log("travel to " + scene);
-            NetworkLevelLoader.Instance.LoadLevel(scene, 0, 1.5f, false);
-        }
-
-        private static IEnumerator RunLater(int i)
-        {
-            // Past the fade and the load screen.
-            yield return new WaitForSecondsRealtime(4f);
-            var (scene, steps, then) = Steps[i];
-            foreach (var step in steps)
-            {
-                try
-                {
-                    Log($"step {i + 1}/{Steps.Length} {step.Method.Name} in {scene}");
-                    step();
-                }
-                // Fail only the test phase, never the game.
-                catch (Exception e) { next = -1; Plugin.Log.LogError("immcov-test: FAILED " + e.Message + Environment.NewLine + e.StackTrace); yield break; }
-                // Give the game time to settle before the next step.
-                yield return new WaitForSecondsRealtime(2f);
-            }
-            // The last group logs completion instead of travelling. A group whose next scene is
-            // null, such as the first one, makes no trip, so BookAndOath's dialogue must bring the
-            // load of the Chersonese scene itself.
-            if (i == Steps.Length - 1)
-                Log("done");
-            else if (then != null)
-                Plugin.Instance.StartCoroutine(TravelLater(then));
-        }
-
-        private static Character Player => CharacterManager.Instance.GetFirstLocalCharacter();
-
-        // ---------------- the individual checks ----------------
-
-        private static void Recruitment()
-        {
-            Expect(RecruitmentQuest.Journal.Built && TwoHeartsQuest.Journal.Built, "quest templates built");
-            Expect(ResourcesPrefabManager.Instance.GetItemPrefab(-71100) is Quest, $"quest prefab {-71100}");
-
-            var events = QuestEventManager.Instance;
-            // Clears every quest event this test checks, so each run starts as a non-member with
-            // no quest, whatever save it was started from.
-            foreach (var e in new[] { "bjVloYMQxk6KXx0gph2A1Q", "nllwi4FnR0qN7968EsJ07A", "SV3XUncnQU60ozhj9xTRpg",
-                                     "1tkTEWMPbEGKmWItwxy4kQ", "TSqqSaAA-kekbG6ml8yQ6Q",
-                                     "altalix.immcov.faction", "altalix.immcov.q0.stage", "altalix.immcov.q0.task.book",
-                                     "altalix.immcov.lexicon.lightmender", "altalix.immcov.lexicon.forbidden",
-                                     "altalix.immcov.q1.stage", "altalix.immcov.q1.companion", "altalix.immcov.q1.failed",
-                                     "P2rqNERqN0O1RhkD1ff7_w", "HbTd6ustoU-VhQeidJcAEw", "MTRMDD0o0UGhfrQ4-pRNYw" }
-                                     .Concat(Membership.Locked))
-                events.RemoveEvent(e, true);
-            // Sets this event only when it is missing, so a save that already has a count keeps
-            // it.
-            if (!CovenantEvents.Has("ZYzrMi1skUiJ4BgXXQ3sfw"))
-                CovenantEvents.Add("ZYzrMi1skUiJ4BgXXQ3sfw", 1);
-            foreach (var l in Lexicons.Carried(Player).Where(Lexicons.IsLexicon).ToList())
-                ItemManager.Instance.DestroyItem(l.UID);
-
-            var camp = CampMenu("Enmerkar");
-            Log("menu = " + string.Join(" | ", camp.availableChoices.Select(c => c.statement.text)));
-            // Choices and out-connections are matched by index. If the injection added one without
-            // the other, every Target lookup below would go to the wrong branch.
-            Expect(camp.availableChoices.Count == camp.outConnections.Count, "menu choices match connections");
-            var wrapped = camp.availableChoices.FirstOrDefault(c => c.condition is ConditionList);
-            Expect(wrapped != null, "gift choice wrapped with the membership lock");
-
-            Expect(CheckAny(wrapped), "gifts offered before the oath");
-            ExpectVisible(camp);
-            Expect(camp.availableChoices.Count(c => c.condition is DelegateCondition d
-                && d.Label == "vanilla: not a member" && Check(c)) == 2, "'You're a monster...' and 'Who are you?' offered before the oath");
-
-            // Receiving the quest through 'Who are you?'.
-            int who = camp.availableChoices.FindIndex(c => c.statement.text == "Who are you?");
-            // Picks 1 and then 0 answer the two menus met while going through 'Who are you?'.
-            Walk((DialogueTree)camp.graph, camp.outConnections[who].targetNode, camp, 1, 0);
-            Expect(RecruitmentQuest.Stage == 1 && RecruitmentQuest.Journal.IsKnown, "Q0 offered and received");
-
-            ExpectVisible(camp, "Covenant proof available");
-            var covenant = (MultipleChoiceNodeExt)Target(camp, "Covenant proof available");
-            // Index 2 is the plain-book proof, 3 the Forbidden Knowledge one and 4 the Light
-            // Mender one, as BookAndOath's expectations show.
-            Expect(!Check(covenant.availableChoices[2]) && !Check(covenant.availableChoices[4]),
-                   "no book proof without a lexicon");
-            // Gives the player two lexicons for the next step, which expects the plain and Light
-            // Mender proofs to become available from them.
-            Player.Inventory.ReceiveItemReward(5100500, 1, false);
-            Player.Inventory.ReceiveItemReward(5100510, 1, false);
         }
 
         private static void BookAndOath()
@@ -207,102 +81,12 @@ namespace ImmaculateCovenant.Debug
             Expect(TwoHeartsQuest.Stage == 2 && CovenantEvents.Has("altalix.immcov.q1.companion"), "Q1 stage 2, companionship on");
         }
 
-        private static void Companionship()
-        {
-            var hours = EnvironmentConditions.GameTime - timeBeforeTrip;
-            Expect(hours >= 47, $"the trip from Enmerkar took {hours:0} h");
-            Expect(FiCompanion.Current != null, "the Immaculate walks beside the player");
-
-            TwoHeartsQuest.Sail();
-            Expect(TwoHeartsQuest.Stage == 3 && !CovenantEvents.Has("altalix.immcov.q1.companion"), "he took the boat: stage 3, companionship over");
-        }
-
-        private static void SceneBehaviours()
-        {
-            // DialogueTree patches are left out of the check, so only patches to the scene's other
-            // graphs count. The log line still lists every patch.
-            var patches = GraphPatcher.InferenceLog.Where(l => !l.Contains("DialogueTree")).ToList();
-            Log("inference patches so far: " + string.Join("; ", GraphPatcher.InferenceLog));
-            Expect(patches.Any(l => l.Contains("Tree Behavior UNPC")),
-                   "Berg's UNPC behaviour tree no longer takes the Covenant for Sorobor");
-        }
-
-        private static void Return()
-        {
-            var camp = CampMenu("Enmerkar");
-            ExpectVisible(camp, "Q1 can finish");
-            Walk(camp, "Q1 can finish");
-            Expect(CovenantEvents.Has("HbTd6ustoU-VhQeidJcAEw") && TwoHeartsQuest.Stage == 4, "DoneQuest1 set, Q1 stage 4");
-            Expect(TwoHeartsQuest.Journal.IsCompleted, $"Q1 completed ({TwoHeartsQuest.Journal.LogEntries.Count} journal entries)");
-            ExpectVisible(camp);
-        }
-
         /// <summary>
         /// Unlike Check, this evaluates any condition type, including the ConditionList that wraps
         /// the gift choice, against the player.
         /// </summary>
         internal static bool CheckAny(MultipleChoiceNodeExt.Choice c) =>
             c.condition == null || c.condition.CheckCondition(Player.transform, null);
-
-        // ---------------- harness ----------------
-
-        internal static void Log(string s) => Plugin.Log.LogMessage(Prefix + s);
-
-        internal static void Expect(bool ok, string what)
-        {
-            if (!ok) throw new Exception(what);
-            Log("ok - " + what);
-        }
-
-        internal static bool Check(MultipleChoiceNodeExt.Choice c)
-            => c.condition == null || ((DelegateCondition)c.condition).OnCheck();
-
-        internal static void ExpectVisible(MultipleChoiceNodeExt menu, params string[] labels)
-        {
-            // Only injected entries are compared, and those labelled "vanilla:" are left out. The
-            // comparison ignores order, so the listed labels must be exactly the visible set: no
-            // extra entries and none missing.
-            var visible = menu.availableChoices
-                .Where(c => c.condition is DelegateCondition d && !d.Label.StartsWith("vanilla:") && d.OnCheck())
-                .Select(c => ((DelegateCondition)c.condition).Label).ToList();
-            Expect(visible.OrderBy(x => x).SequenceEqual(labels.OrderBy(x => x)),
-                   "visible Covenant entries [" + string.Join(", ", visible) + "]");
-        }
-
-        internal static DialogueTree Instance(string graphName)
-        {
-            var controller = UnityEngine.Object.FindObjectsOfType<DialogueTreeController>()
-                .FirstOrDefault(c => Traverse.Create(c).Field<DialogueTreeExt>("_graph").Value?.name == graphName
-                                  || c.graph?.name?.StartsWith(graphName) == true);
-            Expect(controller != null, "dialogue controller of " + graphName + " found");
-            var graph = Traverse.Create(controller).Field<DialogueTreeExt>("_graph").Value ?? controller.graph as DialogueTreeExt;
-            // Uses the controller's own runtime instance of the graph rather than the asset, so
-            // that conditions and actions are evaluated on the live copy.
-            return Traverse.Create(controller).Method("GetInstance", new[] { typeof(Graph) }, new object[] { graph })
-                .GetValue<Graph>() as DialogueTree;
-        }
-
-        internal static MultipleChoiceNodeExt CampMenu(string camp)
-        {
-            // The camp menu is recognised as the first multiple-choice node that carries an
-            // injected DelegateCondition.
-            var menu = Instance(Camps.GraphOf(camp)).allNodes.OfType<MultipleChoiceNodeExt>()
-                .FirstOrDefault(n => n.availableChoices.Any(c => c.condition is DelegateCondition));
-            Expect(menu != null, "Covenant entries injected in " + camp + "'s menu");
-            return menu;
-        }
-
-        internal static Node Target(MultipleChoiceNodeExt menu, string label)
-        {
-            int index = menu.availableChoices.FindIndex(c => (c.condition as DelegateCondition)?.Label == label);
-            // An index beyond the connections would mean a choice with no branch, so it is treated
-            // as not connected.
-            Expect(index >= 0 && index < menu.outConnections.Count, $"entry '{label}' connected");
-            return menu.outConnections[index].targetNode;
-        }
-
-        internal static void Walk(MultipleChoiceNodeExt menu, string label, params int[] picks)
-            => Walk((DialogueTree)menu.graph, Target(menu, label), menu, picks);
 
         // Runs from a node until back at the stop node: actions run,
         // conditions are evaluated, statements are said, and at every

@@ -18,7 +18,7 @@ namespace ImmaculateCovenant.Debug
     /// the scenes of the arc, walks the mod's own menu entries with scripted picks - the way a
     /// player picks them - and asserts after every step.  Failures and results go to the log.
     /// </summary>
-    static class SelfTest
+    static partial class SelfTest
     {
         internal static string Prefix = "immcov-test: ";
 
@@ -31,18 +31,8 @@ namespace ImmaculateCovenant.Debug
             ("EmercarDungeonsSmall", new Action[] { Return }, null),
         };
 
-        static int next = -1;
         static bool started;
         static double timeBeforeTrip;
-
-        public static void Init()
-        {
-            if (Environment.GetCommandLineArgs().Contains("--immcov-test"))
-            {
-                next = 0;
-                SL.OnGameplayResumedAfterLoading += OnLoaded;
-            }
-        }
 
         static void OnLoaded()
         {
@@ -212,59 +202,6 @@ namespace ImmaculateCovenant.Debug
             Player.Inventory.ReceiveItemReward(5100510, 1, false);
         }
 
-        static void BookAndOath()
-        {
-            var menu = CampMenu("Enmerkar");
-            var gift = menu.availableChoices.First(delegate(MultipleChoiceNodeExt.Choice c) { return c.condition is ConditionList; });
-            var proof = (MultipleChoiceNodeExt)Target(menu, "Covenant proof available");
-
-            Log("carried lexicons: " + string.Join(", ", Lexicons.Carried(Player).Where(Lexicons.IsLexicon).Select(x => x.Name + "=" + Lexicons.KindOf(x))));
-            Expect(Check(proof.availableChoices[2]) && Check(proof.availableChoices[4]) && !Check(proof.availableChoices[3]),
-                "plain and Light Mender book proofs offered, no Forbidden Knowledge one");
-
-            // Choice 4 is the Light Mender book proof.
-            Walk(menu, "Covenant proof available", 4);
-
-            Expect(RecruitmentQuest.Stage == 2 && CovenantEvents.Has("altalix.immcov.q0.task.book")
-                && CovenantEvents.Has("altalix.immcov.lexicon.lightmender"), "Light Mender's Lexicon given: book task done, stage 2, kept by the Immaculate");
-            Expect(!Lexicons.Has(Player, Lexicons.Kind.LightMender) && Lexicons.Has(Player, Lexicons.Kind.Plain),
-                "the Light Mender's Lexicon left the inventory, the plain one stayed");
-
-            ExpectVisible(menu, "Covenant oath available");
-            Walk(menu, "Covenant oath available", 0);
-
-            Expect(CovenantEvents.Has("bjVloYMQxk6KXx0gph2A1Q") && CovenantEvents.Has("altalix.immcov.faction"), "Faction_Chosen + Faction_Immaculate");
-            Expect(CovenantEvents.Has("P2rqNERqN0O1RhkD1ff7_w") && CovenantEvents.Has("bm3rB3abI0KFok2x5P0lrg"), "DoneQuest0 + Vendavel timer");
-            Expect(RecruitmentQuest.Journal.IsCompleted, "Q0 completed");
-            Expect(Player.Inventory.SkillKnowledge.IsItemLearned(8200190), "Possessed known after the oath");
-
-            // The trial quest may never have been learned. In that case the later check accepts
-            // null progress.
-            var trial = Player.Inventory.QuestKnowledge.IsItemLearned(7011002)
-                ? Player.Inventory.QuestKnowledge.GetItemFromItemID(7011002) as Quest
-                : null;
-            var progress = trial != null ? trial.GetComponent<QuestProgress>() : null;
-            Log($"'Looking to the Future' known: {progress != null}");
-            Expect(progress == null || progress.IsCompleted, "'Looking to the Future' completed by the oath");
-
-            Expect(!CheckAny(gift), "no more gifts for a member");
-            Expect(menu.availableChoices.Count(delegate(MultipleChoiceNodeExt.Choice c)
-                { return (c.condition as DelegateCondition)?.Label == "vanilla: not a member" && Check(c); }) == 0,
-                "'You're a monster...' and 'Who are you?' hidden for a member");
-
-            CovenantEvents.Add("Cm_v5-h2zUexTtxQUJNNFg", 1);
-            Expect(!CovenantEvents.Has("Cm_v5-h2zUexTtxQUJNNFg"), "the camp 'visited' flag is refused for a member");
-
-            // Q1 comes with the oath
-            Expect(TwoHeartsQuest.Journal.IsKnown && TwoHeartsQuest.Stage == 1, "Q1 received with the oath");
-            ExpectVisible(menu, "Q1 can depart");
-
-            // This is static, so it survives the scene loads until Companionship reads it.
-            timeBeforeTrip = EnvironmentConditions.GameTime;
-            Walk(menu, "Q1 can depart", 0);
-            Expect(TwoHeartsQuest.Stage == 2 && CovenantEvents.Has("altalix.immcov.q1.companion"), "Q1 stage 2, companionship on");
-        }
-
         static void Companionship()
         {
             // Game time is counted in hours here. Leaving at 100 and checking at 148 gives 48,
@@ -307,8 +244,6 @@ namespace ImmaculateCovenant.Debug
         }
 
         // ---- helpers ---------------------------------------------------------------
-
-        internal static bool CheckAny(MultipleChoiceNodeExt.Choice c) { return c.condition == null || c.condition.CheckCondition(Player.transform, null); }
 
         internal static void Log(string s)
         {
@@ -427,50 +362,6 @@ namespace ImmaculateCovenant.Debug
         internal static void Walk(MultipleChoiceNodeExt menu, string label, params int[] picks)
         {
             Walk((DialogueTree)menu.graph, Target(menu, label), menu, picks);
-        }
-
-        internal static void Walk(DialogueTree graph, Node start, Node stopAt, params int[] picks)
-        {
-            var queued = new Queue<int>(picks);
-            var log = new List<string>();
-            var node = start;
-            // The guard stops cycles after 64 nodes. Running out ends the walk without failing and
-            // logs "-> end".
-            for (var guard = 0; node != null && node != stopAt && guard < 64; guard++)
-            {
-                var branch = 0;
-                switch (node)
-                {
-                    // An action node whose action is not a DelegateAction matches no case. It is
-                    // skipped without running and followed on branch 0.
-                    case ActionNode action when action.action is DelegateAction d:
-                        log.Add("do " + d.Label);
-                        d.Run();
-                        break;
-                    case ConditionNode cn:
-                        // Only an explicit false takes branch 1. A condition that is not a
-                        // DelegateCondition counts as true.
-                        branch = (cn.condition as DelegateCondition)?.OnCheck() == false ? 1 : 0;
-                        log.Add($"if {(cn.condition as DelegateCondition)?.Label} -> {branch == 0}");
-                        break;
-                    case MultipleChoiceNodeExt mc:
-                        Expect(queued.Count > 0, "a scripted pick for menu " + string.Join("/", mc.availableChoices.Select(x => x.statement.text)));
-                        branch = queued.Dequeue();
-                        // The pick must also be within availableChoices, or indexing throws and
-                        // fails the step.
-                        Expect(Check(mc.availableChoices[branch]), $"pick {branch} '{mc.availableChoices[branch].statement.text}' is available");
-                        log.Add("pick " + branch);
-                        break;
-                    case StatementNodeExt _:
-                        log.Add("say");
-                        break;
-                }
-                // A pick or branch with no matching connection ends the walk, just as a node with
-                // no outputs does.
-                node = branch < node.outConnections.Count ? node.outConnections[branch].targetNode : null;
-            }
-
-            Log("walk: " + string.Join(", ", log) + (node == stopAt && stopAt != null ? " -> back to menu" : " -> end"));
         }
     }
 }

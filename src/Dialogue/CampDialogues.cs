@@ -21,12 +21,8 @@ namespace ImmaculateCovenant.Dialogue
     // Conditions and actions are DelegateCondition and DelegateAction: named C#
     // callbacks the vanilla graphs can call.
     // =================================================================================
-    internal static class CampDialogues
+    internal static partial class CampDialogues
     {
-        private const string Actor = "name_unpc_immaculate_01";
-        private const string WhoAreYouKey = "Neutral_SQ_Immaculate_07";
-        private const string MonsterKey = "Neutral_SQ_Immaculate_06";
-        private const string JourneyKey = "Neutral_SQ_Immaculate_27";
         /// <summary>
         /// This label also serves as Prepend's duplicate check, so a node already carrying this
         /// record gets no second one.
@@ -34,14 +30,6 @@ namespace ImmaculateCovenant.Dialogue
         public const string GiftLabel = "FI gift given";
         public const string RefusedLabel = "FI gift refused";
         private const string RefusedKey = "Neutral_SQ_Immaculate_17";
-
-        public static void Register()
-        {
-            foreach (var camp in Camps.All)
-            {
-                GraphPatcher.Inject(Camps.GraphOf(camp), Inject);
-            }
-        }
 
         // The root choice belongs to the game: our branches sit beside vanilla's.
         // A graph that lacks it is left untouched.
@@ -145,19 +133,6 @@ namespace ImmaculateCovenant.Dialogue
             combined.actions.Add(added);
             combined.actions.Add(node.action);
             node.action = combined;
-        }
-
-        // Identified by the statement, never by position. Requiring no condition
-        // of its own keeps this idempotent: a statement already gated is skipped,
-        // whatever list order it happens to sit in.
-        private static void HideStrangerQuestions(MultipleChoiceNodeExt menu)
-        {
-            foreach (var choice in menu.availableChoices.Where(c =>
-                c.statement != null && c.condition == null
-                && (c.statement.meta == MonsterKey || c.statement.meta == WhoAreYouKey)))
-            {
-                choice.condition = new DelegateCondition { Label = "vanilla: not a member", Check = () => !Membership.IsMember };
-            }
         }
 
         // The offer is made after his answer about the journey.
@@ -281,209 +256,6 @@ namespace ImmaculateCovenant.Dialogue
                 kit.Chain(kit.Act("Q1 finish (lost)", TwoHeartsQuest.Finish),
                     kit.Lines(menu, "I woke on the cold ground, alone. The Scourge closed my wounds, as it always does. It did not ask me first.",
                         "No matter. We will walk together again, I think. Our road is longer than this one.")));
-        }
-    }
-
-    // A named, labelled callback. Nodes display what they are, and a failing
-    // callback is logged instead of escaping into the dialogue.
-    internal class DelegateCondition : ConditionTask
-    {
-        public Func<bool> Check;
-        public string Label;
-
-        public override string info => Label ?? "C# condition";
-
-        public override bool OnCheck()
-        {
-            // A missing callback counts as false. A throwing one is logged and also reads as
-            // false, so the choice or branch it guards stays closed.
-            try { return Check != null && Check(); }
-            catch (Exception e)
-            {
-                Plugin.Log.LogError($"Condition '{Label}' threw: {e}");
-                return false;
-            }
-        }
-    }
-
-    internal class DelegateAction : ActionTask
-    {
-        public Action Run;
-        public string Label;
-        /// <summary>
-        /// On by default; SayLater turns it off.
-        /// </summary>
-        public bool HostOnly = true;
-
-        public override string info => Label ?? "C# action";
-
-        // A HostOnly action is skipped on a non-master client in an online room;
-        // the action always ends successfully.
-        public override void OnExecute()
-        {
-            try
-            {
-                if (!HostOnly || !PhotonNetwork.isNonMasterClientInRoom)
-                {
-                    Run?.Invoke();
-                }
-            }
-            catch (Exception e) { Plugin.Log.LogError($"Action '{Label}' threw: {e}"); }
-            // Reached whether the callback ran, was skipped or threw, so the dialogue always moves
-            // on.
-            EndAction(true);
-        }
-    }
-
-    // =================================================================================
-    // Node construction helpers for a dialogue tree.
-    // =================================================================================
-    internal sealed class DialogueKit
-    {
-        public readonly DialogueTree Graph;
-        public readonly string Actor;
-
-        public DialogueKit(DialogueTree graph, string fallbackActor)
-        {
-            Graph = graph;
-            // The speaker is the first non-empty _actorName on a statement node that is not
-            // "Instigator". Lines with an empty actor are passed over, and without any match the
-            // fallback actor is used.
-            Actor = graph.allNodes.OfType<StatementNodeExt>()
-                .Select(n => Traverse.Create(n).Field<string>("_actorName").Value)
-                .FirstOrDefault(a => !string.IsNullOrEmpty(a) && a != "Instigator")
-                ?? fallbackActor;
-        }
-
-        public static DialogueKit NewTree(string name, string actor)
-        {
-            var tree = ScriptableObject.CreateInstance<DialogueTreeExt>();
-            tree.name = name;
-            return new DialogueKit(tree, actor);
-        }
-
-        public DialogueKit Start(Node first)
-        {
-            // The prime node is where the new tree starts.
-            Graph.primeNode = first;
-            return this;
-        }
-
-        public StatementNodeExt SayAs(string actor, string text)
-        {
-            var node = Graph.AddNode<StatementNodeExt>();
-            node.statement = new Statement(text);
-            node.SetActorName(actor);
-            return node;
-        }
-
-        // A line whose text is read when it is spoken.
-        public Node SayLater(Func<string> text, Node then, string actor = null)
-        {
-            // The "..." text is only a placeholder until the fill action runs. Callers must
-            // connect to the returned fill node, not the line, or the placeholder is what gets
-            // spoken.
-            var line = actor == null ? Say("...") : SayAs(actor, "...");
-            var fill = Act("text", () => line.statement = new Statement(text()));
-            ((DelegateAction)fill.action).HostOnly = false; // each client sets its own line
-            Graph.ConnectNodes(fill, line);
-            if (then != null) Graph.ConnectNodes(line, then);
-            return fill;
-        }
-
-        // A branch whose paths can merge later without leaving an orphan node behind.
-        public Node Branch(string label, Func<bool> check, Node yes, Node no)
-        {
-            // A ConditionNode takes its first connection when true and its second when false, so
-            // yes must be connected before no.
-            var node = If(label, check);
-            Graph.ConnectNodes(node, yes);
-            Graph.ConnectNodes(node, no);
-            return node;
-        }
-
-        public FinishNode End()
-        {
-            return Graph.AddNode<FinishNode>();
-        }
-
-        public StatementNodeExt Say(string text)
-        {
-            var node = Graph.AddNode<StatementNodeExt>();
-            node.statement = new Statement(text);
-            node.SetActorName(Actor);
-            return node;
-        }
-
-        public StatementNodeExt Think(string text)
-        {
-            var node = Graph.AddNode<StatementNodeExt>();
-            node.statement = new Statement(text);
-            // An empty actor name is never taken as the speaker by the constructor.
-            node.SetActorName("");
-            return node;
-        }
-
-        public MultipleChoiceNodeExt Choices(params string[] texts)
-        {
-            var node = Graph.AddNode<MultipleChoiceNodeExt>();
-            foreach (var text in texts)
-            {
-                node.availableChoices.Add(new MultipleChoiceNodeExt.Choice(new Statement(text)));
-            }
-            return node;
-        }
-
-        public ActionNode Act(string label, Action run)
-        {
-            var node = Graph.AddNode<ActionNode>();
-            node.action = new DelegateAction { Label = label, Run = run };
-            return node;
-        }
-
-        public ConditionNode If(string label, Func<bool> check)
-        {
-            var node = Graph.AddNode<ConditionNode>();
-            node.condition = new DelegateCondition { Label = label, Check = check };
-            return node;
-        }
-
-        public Node Chain(params Node[] nodes)
-        {
-            // Links each node to the next and returns the first. A single node is returned
-            // unlinked, and an empty array throws on nodes[0].
-            for (int i = 1; i < nodes.Length; i++)
-            {
-                Graph.ConnectNodes(nodes[i - 1], nodes[i]);
-            }
-            return nodes[0];
-        }
-
-        public Node Lines(Node then, params string[] texts)
-        {
-            var nodes = texts.Select(Say).ToList<Node>();
-            // The spoken lines come first and then lead on to then. With no texts the result is
-            // then itself; with neither texts nor then, the empty chain throws.
-            if (then != null) nodes.Add(then);
-            return Chain(nodes.ToArray());
-        }
-
-        public void AddChoice(MultipleChoiceNodeExt menu, string text, string label, Func<bool> condition, Node target)
-        {
-            // The port comes from the count before connecting, and the choice at that index
-            // receives the new text and condition, so the connection and the choice it labels
-            // share one slot: with four choices the port is 3. An empty menu gives port 0.
-            int port = Math.Max(0, menu.availableChoices.Count - 1);
-            Graph.ConnectNodes(menu, target, port);
-            var choice = menu.availableChoices[port];
-            choice.statement = new Statement(text);
-            choice.condition = new DelegateCondition { Label = label, Check = condition };
-        }
-
-        public MultipleChoiceNodeExt FindMenu(string metaKey, string text)
-        {
-            return Graph.allNodes.OfType<MultipleChoiceNodeExt>().FirstOrDefault(
-                n => n.availableChoices.Any(c => c.statement != null && (c.statement.meta == metaKey || c.statement.text == text)));
         }
     }
 }

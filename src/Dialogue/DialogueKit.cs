@@ -59,12 +59,12 @@ internal class DelegateCondition : ConditionTask
 
 internal sealed class DialogueKit
 {
-    public readonly DialogueTree Graph;
+    public readonly DialogueTreeExt Graph;
     public readonly string Actor;
 
     public DialogueKit(DialogueTree graph, string fallbackActor)
     {
-        Graph = graph;
+        Graph = (DialogueTreeExt)graph;
         // Take the actor from the nodes the game already authored in this
         // graph, so his lines stay exactly as they were written.
         Actor = graph.allNodes.OfType<StatementNodeExt>()
@@ -94,8 +94,8 @@ internal sealed class DialogueKit
     }
 
     /// A line whose text is decided when the player reaches it. The returned
-    /// action node sets the text, then leads to the line and on to 'then'.
-    public Node SayLater(Func<string> text, Node then, string actor = null)
+    /// action node sets the text, then leads to the line and on to 'back'.
+    public Node SayLater(Func<string> text, Node back = null, string actor = null)
     {
         var line = actor == null ? Say("...") : SayAs(actor, "...");
         // The lambda captures this line and builds its text anew each time the node runs, so the
@@ -104,7 +104,7 @@ internal sealed class DialogueKit
         // clients set the text too
         ((DelegateAction)b.action).HostOnly = false;
         Graph.ConnectNodes(b, line);
-        if (then != null) Graph.ConnectNodes(line, then);
+        if (back != null) Graph.ConnectNodes(line, back);
         return b;
     }
 

@@ -32,6 +32,28 @@ namespace ImmaculateCovenant.Quests
 
         public bool Built { get { return template != null; } }
 
+        // Once the packs are loaded: a copy of the template quest under QuestID, with one log signature per entry, in
+        // order. A later pack load leaves the built quest as it is.
+        public void Build()
+        {
+            if (Built) { return; }
+            SL_Quest quest = new SL_Quest
+            {
+                Target_ItemID = TemplateQuestID,
+                New_ItemID = QuestID,
+                Name = name,
+                Description = description,
+                ItemExtensions = new SL_ItemExtension[]
+                {
+                    new SL_QuestProgress { LogSignatures = entries.ConvertAll(e => new SL_QuestLogEntrySignature { UID = e.Key, Text = e.Value }).ToArray() }
+                }
+            };
+            // A quest loaded with the world gets its log rebuilt.
+            quest.OnQuestLoaded += OnQuestLoaded;
+            quest.ApplyTemplate();
+            template = quest;
+        }
+
         private static CharacterQuestKnowledge Knowledge { get { return CharacterManager.Instance?.GetWorldHostCharacter()?.Inventory?.QuestKnowledge; } }
 
         public bool IsKnown { get { return Knowledge != null && Knowledge.IsItemLearned(QuestID); } }

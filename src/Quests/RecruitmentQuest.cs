@@ -1,5 +1,3 @@
-using ImmaculateCovenant.Faction;
-
 namespace ImmaculateCovenant.Quests
 {
     // Q0: prove yourself to the Immaculate in one of three ways, then swear to join it.

@@ -1,3 +1,5 @@
+using SideLoader;
+
 namespace ImmaculateCovenant.Quests
 {
     // Q1's reward: a skill raising maximum Health, Stamina or Mana by 5, for each vital the player chose.
@@ -38,6 +40,26 @@ namespace ImmaculateCovenant.Quests
             (Vital.Stamina, -71107, 8205060, "MaxStamina", "Inside Wind", "Stamina is not how far you can run, but how often you choose to get up. Your maximum Stamina is increased by 5."),
             (Vital.Mana, -71108, 8205110, "MaxMana", "Given, Not Taken", "The same flow, a wound or a gift. Your maximum Mana is increased by 5."),
         };
+
+        private const float Bonus = 5f;
+
+        // Once the packs are loaded: each vital's passive skill, a copy of its icon item whose only effect raises the
+        // stat named by its key.
+        public static void Build()
+        {
+            foreach (var (_, skillID, iconItemID, key, name, description) in Skills)
+            {
+                new SL_Skill
+                {
+                    Target_ItemID = iconItemID,
+                    New_ItemID = skillID,
+                    Name = name,
+                    Description = description,
+                    EffectBehaviour = EditBehaviours.Destroy,
+                    EffectTransforms = new[] { new SL_EffectTransform { TransformName = "Effects", Effects = new SL_Effect[] { new SL_AffectStat { Stat_Tag = key, AffectQuantity = Bonus } } } },
+                }.ApplyTemplate();
+            }
+        }
 
         public static bool Acquired(Vital v) { return CovenantEvents.Has(EventOf(v)); }
 

@@ -1,6 +1,7 @@
 using System.Linq;
 using ImmaculateCovenant.Companion;
 using NodeCanvas.DialogueTrees;
+using SideLoader;
 using UnityEngine;
 
 namespace ImmaculateCovenant.Rally {
@@ -25,6 +26,21 @@ namespace ImmaculateCovenant.Rally {
         public const string NotInCoop = "The rune stays silent: the Covenant walks alone (solo mod).";
 
         private static void Log(string s) => RallyWorld.Log("[quiet] " + s);
+
+        /// Once the packs are loaded: the Quieted status, a copy of the Curse with no effects of its
+        /// own (the rune's patch and the keeper do the work), then the skill that lays it on its target.
+        public static void Build() {
+            new SL_StatusEffect {
+                TargetStatusIdentifier = "Curse", StatusIdentifier = Status, NewStatusID = Ids.Rally_Quieted, Name = Status,
+                EffectBehaviour = EditBehaviours.Destroy,
+            }.ApplyTemplate();
+            new SL_Skill {
+                Target_ItemID = CurseHex, New_ItemID = Ids.Rally_QuietingRune, Name = SkillName, ManaCost = ManaCost,
+                Description = "A rune that quiets the leash in a weakened Immaculate long enough for it to hear you.",
+                EffectBehaviour = EditBehaviours.Destroy,
+                EffectTransforms = new[] { new SL_EffectTransform { TransformName = "HitEffects", Effects = new SL_Effect[] { new SL_AddStatusEffect { StatusEffect = Status } } } },
+            }.ApplyTemplate();
+        }
 
         public static bool Known(Character c) => c != null && c.Inventory != null && c.Inventory.SkillKnowledge.IsItemLearned(-71114);
         public static void Teach(Character c) {

@@ -137,7 +137,7 @@ namespace ImmaculateCovenant.Rally
             var (where, heading) = Place(camp, index);
 
             Character ch = CharacterCloner.Clone(
-                body, ObjectPrefix + candidate.Id, where, heading, assignToPlayer: false);
+                body, ObjectPrefix + candidate.Id, where, heading, withAi: false);
             // He is recorded before the rest of the setup, so IsCampNpc already excludes him from
             // body sources and a second Spawn call returns early even if a later step throws.
             spawned[candidate.Id] = ch;
@@ -154,7 +154,7 @@ namespace ImmaculateCovenant.Rally
             ch.TargetingSystem.TargetableFactions = new Character.Factions[0];
 
             // The swordsman companion wears the runed look; everyone else has it taken off.
-            if (candidate.Kind == RallyKind.Companion && candidate.Build == "Sword") RunedLook.Apply(ch);
+            if (candidate.Kind == RallyKind.Willing && candidate.Build == "Sword") RunedLook.Apply(ch);
             else RunedLook.Remove(ch);
             DialogueTreeController tree = CompanionTalk.AttachTo(ch, Dialogue(candidate), candidate.Speaker);
             Camp.CampMerchants.Attach(ch, candidate);

@@ -1,0 +1,158 @@
+// Stand-in for UnityEngine: renderers, meshes, materials and textures; nothing is drawn, every value set is kept; not the real library.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum IndexFormat { UInt16, UInt32 }
+}
+
+namespace UnityEngine
+{
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
+
+    public class Renderer : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isVisible => false;
+        public Material sharedMaterial { get; set; }
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
+        internal virtual Mesh DrawnMesh => null;
+        public Bounds bounds
+        {
+            get { var m = DrawnMesh; var l = m ? m.bounds : default; return new Bounds(transform.TransformPoint(l.center), Vector3.Scale(l.size, transform.lossyScale)); }
+        }
+    }
+
+    public class MeshRenderer : Renderer { internal override Mesh DrawnMesh => GetComponent<MeshFilter>()?.sharedMesh; }
+
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public Transform[] bones { get; set; } = Array.Empty<Transform>();
+        public Transform rootBone { get; set; }
+        public Mesh sharedMesh { get; set; }
+        public bool updateWhenOffscreen { get; set; }
+        internal override Mesh DrawnMesh => sharedMesh;
+    }
+
+    public class MeshFilter : Component { public Mesh sharedMesh { get; set; } }
+
+    public class Mesh : Object
+    {
+        List<Vector3> verts = new(), normals = new();
+        List<Vector2> uv0 = new();
+        readonly Dictionary<int, List<int>> tris = new();
+        public Rendering.IndexFormat indexFormat { get; set; }
+        public Bounds bounds { get; set; }
+        public void SetVertices(List<Vector3> inVertices) => verts = inVertices.ToList();
+        public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToList();
+        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv0 = uvs.ToList(); }
+        public void SetTriangles(List<int> triangles, int submesh) => tris[submesh] = triangles.ToList();
+        public void RecalculateBounds()
+        {
+            if (verts.Count == 0) { bounds = default; return; }
+            var (min, max) = (verts.Aggregate(Vector3.Min), verts.Aggregate(Vector3.Max));
+            bounds = new Bounds((min + max) * 0.5f, max - min);
+        }
+        public void RecalculateNormals()
+        {
+            var n = new Vector3[verts.Count];
+            foreach (var list in tris.Values)
+                for (int i = 0; i + 2 < list.Count; i += 3)
+                {
+                    var (a, b, c) = (list[i], list[i + 1], list[i + 2]);
+                    var f = Vector3.Cross(verts[b] - verts[a], verts[c] - verts[a]);
+                    n[a] += f; n[b] += f; n[c] += f;
+                }
+            normals = n.Select(v => v.normalized).ToList();
+        }
+    }
+
+    public class Material : Object
+    {
+        readonly Dictionary<string, object> props = new();
+        public Material(Material source) { m_name = source.m_name; foreach (var kv in source.props) props[kv.Key] = kv.Value; }
+        public bool HasProperty(string name) => props.ContainsKey(name);
+        public void SetTexture(string name, Texture value) => props[name] = value;
+        public Texture GetTexture(string name) => props.TryGetValue(name, out var v) ? v as Texture : null;
+        public void SetColor(string name, Color value) => props[name] = value;
+        public Color GetColor(string name) => props.TryGetValue(name, out var v) && v is Color c ? c : default;
+    }
+
+    public class Texture : Object
+    {
+        public int width { get; internal set; }
+        public int height { get; internal set; }
+    }
+
+    public class Texture2D : Texture
+    {
+        internal Color[] pixels;
+        internal byte[] png;
+        readonly bool mipChain, linear;
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) { Resize(width, height); this.mipChain = mipChain; this.linear = linear; }
+        static Texture2D white;
+        public static Texture2D whiteTexture => white ??= new Texture2D(4, 4, TextureFormat.RGBA32, false, false) { name = "UnityWhite" };
+        public void SetPixels(Color[] colors)
+        {
+            if (colors.Length != width * height) throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than the size of data to be filled");
+            pixels = (Color[])colors.Clone(); png = null;
+        }
+        public void Apply() { }
+        internal void Resize(int w, int h) { width = w; height = h; pixels = Enumerable.Repeat(Color.white, w * h).ToArray(); png = null; }
+    }
+
+    public class Sprite : Object { public Texture2D texture { get; set; } }
+
+    public static class ImageConversion
+    {
+        public static bool LoadImage(Texture2D tex, byte[] data)
+        {
+            if (data is not { Length: >= 24 } || data[0] != 0x89 || data[1] != 'P' || data[2] != 'N' || data[3] != 'G') return false;
+            tex.Resize(data[16] << 24 | data[17] << 16 | data[18] << 8 | data[19], data[20] << 24 | data[21] << 16 | data[22] << 8 | data[23]);
+            tex.png = data;
+            return true;
+        }
+
+        public static byte[] EncodeToPNG(this Texture2D tex)
+        {
+            if (tex.png is not null) return tex.png;
+            var raw = new MemoryStream();
+            for (int y = tex.height - 1; y >= 0; y--)
+            {
+                raw.WriteByte(0);
+                for (int x = 0; x < tex.width; x++)
+                {
+                    var c = tex.pixels[y * tex.width + x];
+                    foreach (var f in new[] { c.r, c.g, c.b, c.a }) raw.WriteByte((byte)Math.Round(Mathf.Clamp01(f) * 255f));
+                }
+            }
+            var z = new MemoryStream();
+            using (var zs = new ZLibStream(z, CompressionLevel.Optimal, true)) raw.WriteTo(zs);
+            var o = new MemoryStream();
+            o.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A });
+            Chunk(o, "IHDR", BE(tex.width).Concat(BE(tex.height)).Concat(new byte[] { 8, 6, 0, 0, 0 }).ToArray());
+            Chunk(o, "IDAT", z.ToArray());
+            Chunk(o, "IEND", Array.Empty<byte>());
+            return o.ToArray();
+        }
+        static byte[] BE(int v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
+        static void Chunk(Stream o, string type, byte[] data)
+        {
+            var body = type.Select(ch => (byte)ch).Concat(data).ToArray();
+            o.Write(BE(data.Length)); o.Write(body); o.Write(BE((int)Crc32(body)));
+        }
+        internal static uint Crc32(byte[] data)
+        {
+            uint crc = 0xFFFFFFFF;
+            foreach (byte b in data) { crc ^= b; for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1; }
+            return ~crc;
+        }
+    }
+
+    public static class ScreenCapture { public static void CaptureScreenshot(string filename) { } }
+}
