@@ -4,10 +4,7 @@ using UnityEngine;
 using UnityEngine.AI;
 
 /// <summary>What drives a character: the player's input or an AI.</summary>
-public class CharacterControl : MonoBehaviour
-{
-    public Character Character => GetComponent<Character>();
-}
+public class CharacterControl : MonoBehaviour { }
 
 public class CharacterAI : CharacterControl
 {
