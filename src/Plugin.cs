@@ -76,6 +76,7 @@ namespace ImmaculateCovenant
             CampDialogues.Register();
             SelfTest.Init();
             CampTest.Init();
+            CampProbe.Init();
             // These config values are bound before Harmony patches, so a patched method never
             // reads an unbound entry.
             CompanionKeeper.HoldDistance = Config.Bind("Companion", "HoldDistance", 3f,
@@ -96,6 +97,7 @@ namespace ImmaculateCovenant
             SceneDump.Init();
             TemplateDump.Init();
             ItemDump.Init();
+            LootCensus.Init();
             Q1Test.Init();
             Q2Test.Init();
             RallyTest.Init();
