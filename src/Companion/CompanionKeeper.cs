@@ -26,7 +26,7 @@ namespace ImmaculateCovenant.Companion
         private const float RescueSeconds = 3f;
         private const float ReviveHealth = 0.5f;
         internal static float RescueWindow = 60f;
-        internal static readonly int[] RescueItems = { 1000000, 5510125 }; // Bandages, Life Potion
+        internal static readonly int[] RescueItems = { 4400010, 4300010 }; // Bandages, Life Potion
         private Transform anchor;
         private Vector3 lastOwnerPosition;
         private bool anchored;

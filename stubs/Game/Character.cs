@@ -105,8 +105,9 @@ public class Character : Photon.MonoBehaviour
         CancelClothMotion();
     }
 
+    /// <summary>Settles the cloth of the visuals after a jump in place; reaches the visuals unchecked.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CancelClothMotion() { }
+    public void CancelClothMotion() => Visuals.m_clothSettledAt = transform.position;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Die(Vector3 _hitVec, bool _loadedDead = false)

@@ -1,4 +1,4 @@
-// Stand-in for the game: character control and the NPC AI (states, squads); the AI keeps the state it is given; not the real library.
+// Stand-in for the game: character control and the NPC AI (states, squads); the current state acts: a follower heads for what it follows, a fighter walks up to its target and swings; not the real library.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.AI;
@@ -20,6 +20,13 @@ public class CharacterAI : CharacterControl
     public void SwitchAiState(int _index) => m_currentStateIndex = _index;
     public void SetNPCActive(bool _active) => m_npcActive = _active;
 
+    /// <summary>Each frame the current state acts, while the NPC is active and alive.</summary>
+    void Update()
+    {
+        var c = GetComponent<Character>();
+        if (m_npcActive && c && c.Alive && CurrentAiState is { } state) state.UpdateState(this, c);
+    }
+
     public void StopMovement()
     {
         var agent = GetComponent<NavMeshAgent>();
@@ -29,9 +36,46 @@ public class CharacterAI : CharacterControl
 
 /// <summary>Holds an AI's states.</summary>
 public class AIRoot : MonoBehaviour { }
-public class AIState : MonoBehaviour { }
+public class AIState : MonoBehaviour
+{
+    internal virtual void UpdateState(CharacterAI _ai, Character _character) { }
+}
 public class AICondition : MonoBehaviour { }
-public class AISCombat : AIState { }
+
+/// <summary>Fighting: walks up to the locked target and swings its weapon at it whenever the last swing is over; with no
+/// living target it goes back to wandering.</summary>
+public class AISCombat : AIState
+{
+    public float AttackInterval = 1.5f;
+    float m_nextSwing;
+    int m_swings;
+
+    internal override void UpdateState(CharacterAI _ai, Character _character)
+    {
+        var target = _ai.TargetingSystem ? _ai.TargetingSystem.LockedCharacter : null;
+        if (!target || target.IsDead)
+        {
+            if (_ai.TargetingSystem) _ai.TargetingSystem.ReleaseTarget();
+            int wander = System.Array.FindIndex(_ai.AiStates, s => s is AISWander);
+            if (wander >= 0) _ai.SwitchAiState(wander);
+            return;
+        }
+        var weapon = _character.CurrentWeapon;
+        float reach = weapon ? weapon.Reach : 1f;
+        var to = target.transform.position - _ai.transform.position;
+        to.y = 0f;
+        var agent = _ai.GetComponent<NavMeshAgent>();
+        if (to.magnitude > reach)
+        {
+            if (agent && agent.isOnNavMesh) agent.SetDestination(target.transform.position - to.normalized * (reach * 0.8f));
+            return;
+        }
+        if (to.magnitude > 0f) _ai.transform.rotation = Quaternion.LookRotation(to);
+        if (!weapon || Time.time < m_nextSwing) return;
+        m_nextSwing = Time.time + AttackInterval;
+        weapon.HitStarted(++m_swings);
+    }
+}
 
 public class AISWander : AIState
 {
@@ -43,6 +87,16 @@ public class AISWander : AIState
     public float RefreshTime = 1f;
     public Vector2[] SpeedAtRanges = new Vector2[0];
     public bool AutoFollowPlayer;
+    float m_nextRefresh;
+
+    /// <summary>Following: every RefreshTime seconds, heads for the followed transform (FollowOffset in its frame).</summary>
+    internal override void UpdateState(CharacterAI _ai, Character _character)
+    {
+        if (m_wanderType != WanderType.Follow || !FollowTransform || Time.time < m_nextRefresh) return;
+        m_nextRefresh = Time.time + RefreshTime;
+        var agent = _ai.GetComponent<NavMeshAgent>();
+        if (agent && agent.isOnNavMesh) agent.SetDestination(FollowTransform.position + FollowTransform.rotation * FollowOffset);
+    }
 }
 
 /// <summary>Switches an NPC's AI off at a distance from the players.</summary>

@@ -32,5 +32,8 @@ public class Hitbox : MonoBehaviour
     public Character OwnerChar => LockingPoint.OwnerOf(transform);
 }
 
-/// <summary>The body's look; rendering does nothing here.</summary>
-public class CharacterVisuals : MonoBehaviour { }
+/// <summary>The body's look; rendering does nothing here. Its cloth keeps where it was last settled.</summary>
+public class CharacterVisuals : MonoBehaviour
+{
+    public Vector3? m_clothSettledAt;
+}

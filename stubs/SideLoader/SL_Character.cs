@@ -48,7 +48,7 @@ namespace SideLoader
         {
             if (UID == null || !Templates.TryGetValue(UID, out var t) || t != this) { SL.Log.LogError($"SL_Character '{UID}': spawned before ApplyTemplate"); return null; }
             var c = CharacterManager.CreateCharacter(Name, position);
-            if (characterUID != null) c.SetUID(new UID(characterUID));
+            c.SetUID(new UID(characterUID ?? UID));
             c.transform.rotation = Quaternion.Euler(rotation);
             if (Faction is Character.Factions f) c.ChangeFaction(f, false);
             if (TargetableFactions != null) c.TargetingSystem.TargetableFactions = (Character.Factions[])TargetableFactions.Clone();
