@@ -75,6 +75,7 @@ namespace UnityEngine
     public class Material : Object
     {
         readonly Dictionary<string, object> props = new();
+        public Material(Shader shader) { }
         public Material(Material source) { m_name = source.m_name; foreach (var kv in source.props) props[kv.Key] = kv.Value; }
         public bool HasProperty(string name) => props.ContainsKey(name);
         public void SetTexture(string name, Texture value) => props[name] = value;
@@ -82,6 +83,9 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => props[name] = value;
         public Color GetColor(string name) => props.TryGetValue(name, out var v) && v is Color c ? c : default;
     }
+
+    /// Draws nothing here; found by name.
+    public class Shader : Object { public static Shader Find(string name) => new Shader { m_name = name }; }
 
     public class Texture : Object
     {
