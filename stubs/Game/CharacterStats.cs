@@ -28,8 +28,8 @@ public class StatStack
 public class CharacterStats : MonoBehaviour
 {
     public Stat m_maxHealthStat = new Stat(100f), m_maxStamina = new Stat(100f), m_maxManaStat = new Stat(0f), m_impactResistance = new Stat(0f);
-    /// <summary>Damage bonus per damage type, in DamageType.Types order (0 is physical).</summary>
-    public Stat[] m_damageTypesModifier = Enumerable.Range(0, 6).Select(_ => new Stat(0f)).ToArray();
+    /// <summary>Damage multiplier per damage type, in DamageType.Types order (0 is physical); 1 is no bonus, bonuses stack onto it.</summary>
+    public Stat[] m_damageTypesModifier = Enumerable.Range(0, 6).Select(_ => new Stat(1f)).ToArray();
     public float m_health = 100f, m_stamina = 100f, m_mana;
     public float m_burntHealth, m_burntStamina, m_burntMana;
     public float HealthRegen;
