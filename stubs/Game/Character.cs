@@ -12,7 +12,7 @@ public class Character : Photon.MonoBehaviour
     public enum SpellCastModifier { Immobilized }
 
     public string m_uid;
-    public string m_name;
+    public new string m_name;
     public string m_nameLocKey;
     public Factions m_faction;
     public bool m_isDead, m_isCasting, m_sheathed = true, m_characterActive = true, m_ragdollActive, m_equipmentInitDone;
