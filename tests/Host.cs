@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using NodeCanvas.DialogueTrees;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -25,6 +27,24 @@ namespace ImmaculateCovenant.Tests
         {
             _ = booted.Value;
             GameHost.StartSoloGame(scene);
+        }
+
+        public static Character Player => CharacterManager.Instance.GetFirstLocalCharacter();
+
+        /// The texts of the choices that the running dialogue's menu offers.
+        public static List<string> Offered()
+        {
+            var menu = Assert.IsType<MultipleChoiceNodeExt>(DialogueTree.currentDialogue?.currentNode);
+            return menu.offered.Select(i => menu.availableChoices[i].statement.text).ToList();
+        }
+
+        /// The player picks the offered choice with that text.
+        public static void Pick(string text)
+        {
+            var offered = Offered();
+            int i = offered.IndexOf(text);
+            Assert.True(i >= 0, $"'{text}' offered among [{string.Join(" | ", offered)}]");
+            Assert.True(DialogueTree.currentDialogue.SelectOption(((MultipleChoiceNodeExt)DialogueTree.currentDialogue.currentNode).offered[i]));
         }
     }
 }

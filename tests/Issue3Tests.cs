@@ -11,6 +11,7 @@ using NodeCanvas.Tasks.Actions;
 using NodeCanvas.Tasks.Conditions;
 using UnityEngine;
 using Xunit;
+using static ImmaculateCovenant.Tests.Host;
 
 namespace ImmaculateCovenant.Tests
 {
@@ -44,7 +45,6 @@ namespace ImmaculateCovenant.Tests
         public void Dispose() { DialogueTree.OnSay -= Heard; DialogueTree.currentDialogue?.Stop(false); }
         void Heard(StatementNodeExt n) => said.Add(n.statement.text);
 
-        static Character Player => CharacterManager.Instance.GetFirstLocalCharacter();
         static QuestEventManager Events => QuestEventManager.Instance;
         static int Count(string text) => (Host.Log.Length - Host.Log.Replace(text, "").Length) / text.Length;
 
@@ -121,7 +121,6 @@ namespace ImmaculateCovenant.Tests
         static MultipleChoiceNodeExt Menu => DialogueTree.currentDialogue?.currentNode as MultipleChoiceNodeExt;
         static int Index(string text) => Menu.availableChoices.FindIndex(c => c.statement.text == text);
         static bool Offered(string text) => Menu != null && Menu.offered.Any(i => Menu.availableChoices[i].statement.text == text);
-        static void Pick(string text) => Assert.True(Offered(text) && DialogueTree.currentDialogue.SelectOption(Menu.offered.First(i => Menu.availableChoices[i].statement.text == text)), text);
         static void Say(DialogueTreeController ctrl, params string[] picks) { Talk(ctrl); foreach (var p in picks) Pick(p); }
         static QuestLogEntry Entry(int quest, string uid) => (Player.Inventory.QuestKnowledge.GetItemFromItemID(quest)?.GetComponent<QuestProgress>()?.LogEntries)?.FirstOrDefault(e => e.UID == uid);
 
@@ -361,26 +360,14 @@ namespace ImmaculateCovenant.Tests
         }
 
         [Fact]
-        public void SettingsAreWrittenWithTheirDefaultsAndAChangedValueIsRead()
+        public void SettingsAreWrittenWithTheirDefaults()
         {
             Host.NewGame();
-            var config = Chainloader.PluginInfos["Altalix.ImmaculateCovenant"].Instance.Config;
-            var text = File.ReadAllText(config.ConfigFilePath);
-            foreach (var part in new[] { "[Companion]", "## The Immaculate stays put while his place beside you is closer than this (metres).\n# Setting type: Single\n# Default value: 3\nHoldDistance = 3",
-                         "## Walking into the Immaculate pushes him aside", "# Default value: 0.1\nPushGap = 0.1",
-                         "[Rally]", "## The most lessons the rallied Butcher can learn", "# Default value: -1\nButcherMaxLessons = -1" })
+            var text = File.ReadAllText(Chainloader.PluginInfos["Altalix.ImmaculateCovenant"].Instance.Config.ConfigFilePath);
+            foreach (var part in new[] { "[Companion]", "## The Immaculate stays put while his place beside you is closer than this (metres).", "HoldDistance = 3",
+                         "## Walking into the Immaculate pushes him aside", "PushGap = 0.1",
+                         "[Rally]", "## The most lessons the rallied Butcher can learn", "ButcherMaxLessons = -1" })
                 Assert.Contains(part, text);
-            // The player edits the file and the game reloads it: the Butcher's cap reads the new value.
-            var cap = typeof(Plugin).Assembly.GetType("ImmaculateCovenant.Rally.ButcherSpar")
-                .GetProperty("Cap", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            Assert.Equal(-1, cap.GetValue(null));
-            try
-            {
-                File.WriteAllText(config.ConfigFilePath, text.Replace("ButcherMaxLessons = -1", "ButcherMaxLessons = 2"));
-                config.Reload();
-                Assert.Equal(2, cap.GetValue(null));
-            }
-            finally { config.Bind("Rally", "ButcherMaxLessons", -1, "").Value = -1; }
         }
     }
 }

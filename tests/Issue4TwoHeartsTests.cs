@@ -11,6 +11,7 @@ using NodeCanvas.Tasks.Conditions;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static ImmaculateCovenant.Tests.Host;
 using AreaId = AreaManager.AreaEnum;
 
 namespace ImmaculateCovenant.Tests
@@ -136,7 +137,6 @@ namespace ImmaculateCovenant.Tests
 
         // ------------------------------------------------------------------ playing
 
-        static Character Player => CharacterManager.Instance.GetFirstLocalCharacter();
         static Character Fi => CharacterManager.Instance.Characters.Values.FirstOrDefault(c => c && c.name == "ImmCov_FriendlyImmaculate");
         static Character Named(string name) => CharacterManager.Instance.Characters.Values.FirstOrDefault(c => c && c.name == name && c.gameObject.scene.IsValid());
         static bool Has(string uid) => QuestEventManager.Instance.HasQuestEvent(uid);
@@ -156,17 +156,6 @@ namespace ImmaculateCovenant.Tests
             Player.OnInteractButtonUp();
         }
 
-        static MultipleChoiceNodeExt Menu => Assert.IsType<MultipleChoiceNodeExt>(DialogueTree.currentDialogue?.currentNode);
-        static List<string> Offered => Menu.offered.Select(i => Menu.availableChoices[i].statement.text).ToList();
-
-        static void Choose(string text)
-        {
-            var menu = Menu;
-            int i = menu.offered.FirstOrDefault(o => menu.availableChoices[o].statement.text == text, -1);
-            var among = $"'{text}' offered among [{string.Join(" | ", Offered)}]";
-            Assert.True(DialogueTree.currentDialogue.SelectOption(i), among);
-        }
-
         static void Through(AreaId area)
         {
             UnityEngine.Object.FindObjectsOfType<InteractionSwitchArea>().First(d => d.Area == area).Activate(Player);
@@ -179,15 +168,15 @@ namespace ImmaculateCovenant.Tests
             Host.NewGame(scene);
             Add("altalix.immcov.q0.stage", 2);
             TalkTo(Named("Immaculate"));
-            Choose("Do you need additional assistance?");
-            Choose("Yes, I have a good feeling about this.");
+            Pick("Do you need additional assistance?");
+            Pick("Yes, I have a good feeling about this.");
             Assert.Equal(1, Stage);
         }
 
         static void Depart()
         {
-            Choose("About the Chersonese...");
-            Choose("Let's go. I'll show you what a human sees there.");
+            Pick("About the Chersonese...");
+            Pick("Let's go. I'll show you what a human sees there.");
             Engine.Run(1f);
         }
 
@@ -209,7 +198,7 @@ namespace ImmaculateCovenant.Tests
         public void AboutTheChersoneseTakesThePlayerThereWithHim(string camp, int hours, int spawn)
         {
             SwornAt(camp);
-            Assert.Contains("About the Chersonese...", Offered);
+            Assert.Contains("About the Chersonese...", Offered());
             double before = EnvironmentConditions.GameTime;
             Depart();
             Assert.Equal("ChersoneseNewTerrain", Scene);
@@ -350,14 +339,14 @@ namespace ImmaculateCovenant.Tests
             Player.Inventory.ReceiveItemReward(5100510, 1);
             TalkTo(Fi);
             Assert.Contains("Your sun here is gentle. It warms the stones without trying to kill them.", said);
-            Assert.Equal(new[] { "Where should we go now?", "Remind me where we stand.", "(Give the Light Mender's Lexicon) Here. Something to read.", "Let's keep going." }, Offered);
-            Choose("Remind me where we stand.");
+            Assert.Equal(new[] { "Where should we go now?", "Remind me where we stand.", "(Give the Light Mender's Lexicon) Here. Something to read.", "Let's keep going." }, Offered());
+            Pick("Remind me where we stand.");
             Assert.Contains("We walk the Chersonese together, and you show me how your people live. We have only just begun.", said);
-            Choose("(Give the Light Mender's Lexicon) Here. Something to read.");
+            Pick("(Give the Light Mender's Lexicon) Here. Something to read.");
             Assert.Equal(0, Player.Inventory.ItemCount(5100510));
             Assert.True(Has("altalix.immcov.lexicon.lightmender"));
-            Assert.DoesNotContain("(Give the Light Mender's Lexicon) Here. Something to read.", Offered);
-            Choose("Let's keep going.");
+            Assert.DoesNotContain("(Give the Light Mender's Lexicon) Here. Something to read.", Offered());
+            Pick("Let's keep going.");
             Assert.False(Player.CharacterUI.IsDialogueInProgress);
 
             Foe(Player.transform.position + Vector3.back * 5f);
@@ -371,8 +360,8 @@ namespace ImmaculateCovenant.Tests
         void TalkAboutThisPlace(params string[] answers)
         {
             TalkTo(Fi);
-            Choose("About this place...");
-            foreach (var a in answers) Choose(a);
+            Pick("About this place...");
+            foreach (var a in answers) Pick(a);
             Engine.Run(0.2f);
         }
 
@@ -389,10 +378,10 @@ namespace ImmaculateCovenant.Tests
             Assert.True(Has("altalix.immcov.q1.place.wreck") && Has("altalix.immcov.q1.vital.health"));
             Assert.True(Player.Inventory.SkillKnowledge.IsItemLearned(-71106));
             Assert.Equal(health + 5f, Player.Stats.MaxHealth);
-            Assert.DoesNotContain("About this place...", Offered);
+            Assert.DoesNotContain("About this place...", Offered());
 
             // The hyena burrow, first of the small dungeons.
-            Choose("Let's keep going.");
+            Pick("Let's keep going.");
             Through(AreaId.ChersoneseDungeonsSmall);
             Engine.Run(2f);
             TalkAboutThisPlace();
@@ -480,8 +469,8 @@ namespace ImmaculateCovenant.Tests
             int silver = Player.Inventory.ContainedSilver;
             Player.CharacterUI.DialoguePanel.Hide();
             TalkTo(Named("Immaculate"));
-            Choose("You made it back.");
-            Assert.DoesNotContain("You made it back.", Offered);
+            Pick("You made it back.");
+            Assert.DoesNotContain("You made it back.", Offered());
             Assert.True(Has("HbTd6ustoU-VhQeidJcAEw"));
             Assert.Equal(lost ? 2 : 4, Stage);
             Assert.Equal(lost ? 0 : 50, Player.Inventory.ContainedSilver - silver);
@@ -502,7 +491,7 @@ namespace ImmaculateCovenant.Tests
             Through(AreaId.CierzoVillage);
             Assert.Equal("ChersoneseNewTerrain", Scene);
             Assert.Contains("Hold it. That's an Immaculate, [PlayerName]. It isn't crossing my gate.", said);
-            Choose("He's with me.");
+            Pick("He's with me.");
             Assert.Equal("And I'm with Cierzo. Move along.", said.Last());
 
             Through(AreaId.HallowedMarsh);

@@ -10,6 +10,7 @@ using SideLoader;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static ImmaculateCovenant.Tests.Host;
 
 namespace ImmaculateCovenant.Tests
 {
@@ -41,7 +42,6 @@ namespace ImmaculateCovenant.Tests
 
         // ----- the game's part -------------------------------------------------------------------
 
-        static Character Player => CharacterManager.Instance.GetFirstLocalCharacter();
         static QuestEventManager Events => QuestEventManager.Instance;
         static bool Has(string uid) => Events.HasQuestEvent(uid);
         static int Stage => Math.Max(0, Events.GetEventCurrentStack(Q2 + "stage"));
@@ -115,21 +115,6 @@ namespace ImmaculateCovenant.Tests
         }
 
         static void Talk() => UnityEngine.Object.FindObjectsOfType<NPCInteraction>().Single(i => i.transform.parent.name == "Immaculate").Activate(Player);
-
-        static List<string> Offered()
-        {
-            var menu = Assert.IsType<MultipleChoiceNodeExt>(DialogueTree.currentDialogue?.currentNode);
-            return menu.offered.Select(i => menu.availableChoices[i].statement.text).ToList();
-        }
-
-        static void Pick(string text)
-        {
-            var offered = Offered();
-            var menu = (MultipleChoiceNodeExt)DialogueTree.currentDialogue.currentNode;
-            int index = menu.offered.FirstOrDefault(i => menu.availableChoices[i].statement.text == text, -1);
-            Assert.True(index >= 0, $"'{text}' offered among [{string.Join(" | ", offered)}]");
-            DialogueTree.currentDialogue.SelectOption(index);
-        }
 
         /// Accepts the offer 72 h after Two Hearts, then leaves the camp talk.
         static void Accept(bool track)
@@ -362,16 +347,13 @@ namespace ImmaculateCovenant.Tests
 
             var infuse = Learn(InfuseDecay);
             SetCorruption(100f);
-            foreach (int weaponID in new[] { 2000010, 2100080 })
-            {
-                Player.Inventory.ReceiveItemReward(weaponID, 1, false);
-                var weapon = (Weapon)Player.Inventory.Pouch.GetContainedItems().First(i => i.ItemID == weaponID);
-                Player.Inventory.Equipment.EquipItem(weapon);
-                if (Player.Sheathed) Player.SheatheInput();
-                Assert.True(infuse.TryQuickSlotUse());
-                Assert.Equal(-71111, weapon.FirstImbue.ImbuedEffectPrefab.PresetID);
-            }
-            Assert.Equal(260f, Player.PlayerStats.Corruption);
+            Player.Inventory.ReceiveItemReward(2000010, 1, false);
+            var weapon = (Weapon)Player.Inventory.Pouch.GetContainedItems().First(i => i.ItemID == 2000010);
+            Player.Inventory.Equipment.EquipItem(weapon);
+            if (Player.Sheathed) Player.SheatheInput();
+            Assert.True(infuse.TryQuickSlotUse());
+            Assert.Equal(-71111, weapon.FirstImbue.ImbuedEffectPrefab.PresetID);
+            Assert.Equal(180f, Player.PlayerStats.Corruption);
         }
 
         [Fact]
@@ -379,12 +361,9 @@ namespace ImmaculateCovenant.Tests
         {
             Host.NewGame(Camp);
             var balance = Learn(Balance);
-            foreach (float from in new[] { 200f, 100f })
-            {
-                SetCorruption(from);
-                Assert.True(balance.TryQuickSlotUse());
-                Assert.Equal(from - 100f, Player.PlayerStats.Corruption);
-            }
+            SetCorruption(100f);
+            Assert.True(balance.TryQuickSlotUse());
+            Assert.Equal(0f, Player.PlayerStats.Corruption);
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using NodeCanvas.Tasks.Actions;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static ImmaculateCovenant.Tests.Host;
 
 namespace ImmaculateCovenant.Tests
 {
@@ -26,7 +27,6 @@ namespace ImmaculateCovenant.Tests
         const string Done = "We are done talking, human.", TooStrong = "The leash pulls too hard. Weaken it first.";
         static readonly Vector3 Lair = new Vector3(1199f, 0f, 51.7f);
 
-        static Character Player => CharacterManager.Instance.GetFirstLocalCharacter();
         static bool Has(string uid) => QuestEventManager.Instance.HasQuestEvent(uid);
         static int Stack(string uid) => QuestEventManager.Instance.GetEventCurrentStack(uid);
         static void Add(string uid) => QuestEventManager.Instance.AddEvent(uid);

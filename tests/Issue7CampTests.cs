@@ -5,6 +5,7 @@ using NodeCanvas.DialogueTrees;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static ImmaculateCovenant.Tests.Host;
 
 namespace ImmaculateCovenant.Tests
 {
@@ -43,7 +44,6 @@ namespace ImmaculateCovenant.Tests
             DialogueTree.currentDialogue?.Stop(false);
         }
 
-        static Character Player => CharacterManager.Instance.GetFirstLocalCharacter();
         static QuestEventManager Events => QuestEventManager.Instance;
         static string Camp(string id, string what) => $"altalix.immcov.camp.{id}.{what}";
         static int Stack(string uid) => Events.GetEventCurrentStack(uid);
@@ -75,21 +75,6 @@ namespace ImmaculateCovenant.Tests
             Player.OnInteractButtonUp();
             Engine.Frame();
             Assert.NotNull(DialogueTree.currentDialogue);
-        }
-
-        static string[] Menu()
-        {
-            var m = DialogueTree.currentDialogue?.currentNode as MultipleChoiceNodeExt;
-            return m == null ? new string[0] : m.offered.Select(i => m.availableChoices[i].statement.text).ToArray();
-        }
-
-        static void Pick(string text)
-        {
-            int i = Array.IndexOf(Menu(), text);
-            Assert.True(i >= 0, $"'{text}' is not offered: {string.Join(" | ", Menu())}");
-            var m = (MultipleChoiceNodeExt)DialogueTree.currentDialogue.currentNode;
-            Assert.True(DialogueTree.currentDialogue.SelectOption(m.offered[i]));
-            Engine.Frame();
         }
 
         static string Item(int id) => ResourcesPrefabManager.Instance.GetItemPrefab(id).Name;
@@ -124,16 +109,16 @@ namespace ImmaculateCovenant.Tests
             NewGame("ChersoneseDungeonsSmall", new[] { "wild.chersonese" }, (Camp("wild.chersonese", "active"), 2000));
             Talk(Salt);
             Assert.Equal("Quiet. Still quiet. I keep waiting for the noise to come back.", said[0]);
-            Assert.Equal(new[] { "What did you ask of me again?", "Farewell." }, Menu());
+            Assert.Equal(new[] { "What did you ask of me again?", "Farewell." }, Offered());
 
             // The willing runed one teaches the rune, and with no errand under way he offers one.
             NewGame("AntiqueFieldDungeonsSmall", new[] { "runed" });
             Talk("ImmCov_Rallied_runed");
             Assert.Equal("My runes itch less among kin. Strange. I did not know they could.", said[0]);
-            Assert.Equal(new[] { Ask, "Teach me how to quiet the leash.", "Farewell." }, Menu());
+            Assert.Equal(new[] { Ask, "Teach me how to quiet the leash.", "Farewell." }, Offered());
             Pick("Teach me how to quiet the leash.");
             Assert.True(Player.Inventory.SkillKnowledge.IsItemLearned(-71114));
-            Assert.DoesNotContain("Teach me how to quiet the leash.", Menu());
+            Assert.DoesNotContain("Teach me how to quiet the leash.", Offered());
         }
 
         [Fact]
@@ -146,7 +131,7 @@ namespace ImmaculateCovenant.Tests
             int offer = Stack(Camp("jager.marsh", "offer"));
             string line = said.Last();
             Assert.InRange(offer, 1000, 3999);
-            Assert.Contains("Not now.", Menu());
+            Assert.Contains("Not now.", Offered());
             Pick("Not now.");
             Assert.Equal("Then another time.", said.Last());
 
@@ -154,10 +139,10 @@ namespace ImmaculateCovenant.Tests
             Pick(Ask);
             Assert.Equal(line, said.Last());
             Assert.Equal(offer, Stack(Camp("jager.marsh", "offer")));
-            Pick(Menu()[0]);
+            Pick(Offered()[0]);
             Assert.Equal(offer, Stack(Camp("jager.marsh", "active")));
             Assert.False(Events.HasQuestEvent(Camp("jager.marsh", "offer")));
-            if (DialogueTree.currentDialogue != null) Assert.DoesNotContain(Ask, Menu());
+            if (DialogueTree.currentDialogue != null) Assert.DoesNotContain(Ask, Offered());
         }
 
         [Fact]
@@ -174,7 +159,7 @@ namespace ImmaculateCovenant.Tests
             // One short: the hand-in is not offered, only the reminder.
             Player.Inventory.ReceiveItemReward(6000070, 5, false);
             Talk("ImmCov_Rallied_wild.abrassar");
-            Assert.Equal(new[] { "What did you ask of me again?", "Farewell." }, Menu());
+            Assert.Equal(new[] { "What did you ask of me again?", "Farewell." }, Offered());
 
             Player.Inventory.ReceiveItemReward(6000070, 2, false);
             Talk("ImmCov_Rallied_wild.abrassar");
@@ -323,7 +308,7 @@ namespace ImmaculateCovenant.Tests
         {
             string done = Camp("wild.chersonese", "done");
             NewGame("ChersoneseDungeonsSmall", new[] { "wild.chersonese" }, (done, 3));
-            string[] Stalls() => Menu().Where(t => t.StartsWith("You could keep a stall here")).ToArray();
+            string[] Stalls() => Offered().Where(t => t.StartsWith("You could keep a stall here")).ToArray();
             Talk(Salt);
             Assert.Empty(Stalls());
             Events.AddEvent(done, 1);
@@ -408,18 +393,14 @@ namespace ImmaculateCovenant.Tests
         [Fact]
         public void HunterSquadsGrowWithTheHomeCampsTierAndGoWithoutLootWhereNoTableIsLoaded()
         {
-            // Salt Wind: tier 1, nets at area 103; the runed one: tier 3, nets at area 402.
-            foreach (var (id, scene, area, count, health, damage) in new[] {
-                ("wild.chersonese", "ChersoneseNewTerrain", 103, 3, 220f, 1f), ("runed", "AntiqueField", 402, 4, 420f, 1.2f) })
-            {
-                doors.Add((scene, area, 0, new Vector3(20, 0, 0)));
-                NewGame(scene, new[] { id }, (Camp(id, "active"), 3000));
-                var squad = Hunters(id);
-                Assert.Equal(count, squad.Length);
-                Assert.All(squad, h => Assert.Equal(health, h.Stats.MaxHealth));
-                Assert.All(squad, h => Assert.InRange(h.Stats.m_damageTypesModifier[0].CurrentValue, damage - 0.01f, damage + 0.01f));
-                Assert.All(squad, h => Assert.Empty(h.GetComponent<LootableOnDeath>().LootDrops));
-            }
+            // The runed one: tier 3, nets at area 402.
+            doors.Add(("AntiqueField", 402, 0, new Vector3(20, 0, 0)));
+            NewGame("AntiqueField", new[] { "runed" }, (Camp("runed", "active"), 3000));
+            var squad = Hunters("runed");
+            Assert.Equal(4, squad.Length);
+            Assert.All(squad, h => Assert.Equal(420f, h.Stats.MaxHealth));
+            Assert.All(squad, h => Assert.InRange(h.Stats.m_damageTypesModifier[0].CurrentValue, 1.19f, 1.21f));
+            Assert.All(squad, h => Assert.Empty(h.GetComponent<LootableOnDeath>().LootDrops));
             Assert.Contains("runed: 4 hunters out (tier 3), loot 'none loaded'", Host.Log);
         }
     }

@@ -9,9 +9,7 @@ namespace BepInEx.Logging
         public string SourceName { get; }
         void Log(string level, object data) { lock (Console.Out) Console.WriteLine($"[{level}:{SourceName}] {data}"); }
         public void LogMessage(object data) => Log("Message", data);
-        public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
-        public void LogDebug(object data) => Log("Debug", data);
     }
 }

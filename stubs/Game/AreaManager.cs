@@ -13,12 +13,7 @@ public class AreaManager
 {
     public enum AreaEnum
     {
-        CierzoVillage = 100, Chersonese = 101, ChersoneseDungeonsSmall = 150,
-        Monsoon = 200, HallowedMarsh = 201, HallowedDungeonsSmall = 250,
-        Levant = 300, Abrassar = 301, AbrassarDungeonsSmall = 350,
-        Harmattan = 400, AntiqueField = 401, AntiqueFieldDungeonsSmall = 450,
-        Berg = 500, Emercar = 501, EmercarDungeonsSmall = 550,
-        NewSirocco = 600, Caldera = 601, CalderaDungeonsSmall = 650,
+        CierzoVillage = 100, Chersonese = 101, ChersoneseDungeonsSmall = 150, HallowedMarsh = 201,
     }
 
     public static AreaManager Instance { get; } = new AreaManager();

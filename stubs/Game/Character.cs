@@ -15,9 +15,8 @@ public class Character : Photon.MonoBehaviour
     public new string m_name;
     public string m_nameLocKey;
     public Factions m_faction;
-    public bool m_isDead, m_isCasting, m_sheathed = true, m_characterActive = true, m_ragdollActive, m_equipmentInitDone;
+    public bool m_isDead, m_isCasting, m_sheathed = true;
     public bool m_isLocalPlayer;
-    public SpellCastType m_currentSpell;
     public Component m_dialogueInteraction;
     InteractionTriggerBase m_pressedInteraction;
 
@@ -146,7 +145,6 @@ public class Character : Photon.MonoBehaviour
     {
         if (m_isDead || m_isCasting) return false;
         m_isCasting = true;
-        m_currentSpell = _type;
         return true;
     }
 
@@ -156,19 +154,17 @@ public class Character : Photon.MonoBehaviour
 
     public void SetRagdollActive(bool _active)
     {
-        m_ragdollActive = _active;
         foreach (var rb in GetComponentsInChildren<Rigidbody>(true)) rb.isKinematic = !_active;
     }
 
     public void SetCharacterActive(bool _active)
     {
-        m_characterActive = _active;
         if (Animator) Animator.enabled = _active;
         if (CharacterController) CharacterController.enabled = _active;
         if (CharacterControl) CharacterControl.enabled = _active;
     }
 
-    public void EquipmentInitDone() => m_equipmentInitDone = true;
+    public void EquipmentInitDone() { }
 
     public void OnInteractButtonDown() => m_pressedInteraction = Interactable;
 

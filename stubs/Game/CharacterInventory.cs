@@ -75,7 +75,7 @@ public class CharacterInventory : MonoBehaviour
 
 public class EquipmentSlot : MonoBehaviour
 {
-    public enum EquipmentSlotIDs { Helmet, Chest, Legs, Foot, Hands, RightHand, LeftHand, Back, Quiver }
+    public enum EquipmentSlotIDs { Helmet, Chest, Foot, RightHand, LeftHand, Back, Quiver }
     public EquipmentSlotIDs SlotType;
     public Equipment EquippedItem;
 }

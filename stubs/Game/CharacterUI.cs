@@ -1,4 +1,4 @@
-// Stand-in for the game: a player's UI (notifications kept in a list, fade state, the dialogue panel); not the real library.
+// Stand-in for the game: a player's UI (notifications kept in a list, fades, the dialogue panel); not the real library.
 using System;
 using System.Collections.Generic;
 using NodeCanvas.DialogueTrees;
@@ -12,17 +12,13 @@ public class CharacterUI : MonoBehaviour
 
     /// Every info notification shown, oldest first.
     public List<string> Notifications => m_notifications ??= new List<string>();
-    public bool IsFadedOut { get; private set; }
     public DialoguePanel DialoguePanel => m_dialoguePanel ??= new DialoguePanel();
     public bool IsDialogueInProgress => DialoguePanel.IsDisplayed;
 
     public void ShowInfoNotification(string _text) => Notifications.Add(_text);
 
-    public void StartFade(bool _fadeOut, Action _onFadeDone)
-    {
-        IsFadedOut = _fadeOut;
-        _onFadeDone?.Invoke();
-    }
+    /// Nothing is drawn: the fade is done at once.
+    public void StartFade(bool _fadeOut, Action _onFadeDone) => _onFadeDone?.Invoke();
 }
 
 /// Shows the running dialogue, the one it was asked to start or any other.

@@ -31,7 +31,6 @@ public class Weapon : Equipment
     public float Impact { get; set; } = 10f;
     public float Reach { get; set; } = 2f;
     public List<ImbueStack> m_imbueStack = new List<ImbueStack>();
-    public int m_attackID = -1;
     public float m_hitWindow;
     public readonly List<Character> m_alreadyHit = new List<Character>();
 
@@ -50,7 +49,6 @@ public class Weapon : Equipment
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void HitStarted(int _attackID)
     {
-        m_attackID = _attackID;
         m_hitWindow = 0.5f;
         m_alreadyHit.Clear();
     }

@@ -24,8 +24,7 @@ public struct UID : IEquatable<UID>
 
 public struct Tag
 {
-    public Tag(string _uid, string _tagName) { UID = _uid; TagName = _tagName; }
-    public string UID { get; }
+    public Tag(string _tagName) { TagName = _tagName; }
     public string TagName { get; }
 }
 
@@ -38,7 +37,7 @@ public class TagSourceManager
     public Tag GetTag(string _tagName)
     {
         int i = DbTags.FindIndex(t => t.TagName == _tagName);
-        if (i < 0) { DbTags.Add(new Tag(UID.Generate().ToString(), _tagName)); i = DbTags.Count - 1; }
+        if (i < 0) { DbTags.Add(new Tag(_tagName)); i = DbTags.Count - 1; }
         return DbTags[i];
     }
 }

@@ -18,15 +18,12 @@ public class Item : MonoBehaviour
     public List<Tag> Tags { get; set; } = new List<Tag>();
     public Character OwnerCharacter { get; set; }
     public ItemContainer ParentContainer { get; set; }
-    public ItemStats Stats => GetComponent<ItemStats>();
     public virtual bool IsEquipped => false;
     public int QuantityInStack => IsStackable ? RemainingAmount : 1;
     public bool HasTag(Tag _tag) => Tags != null && Tags.Any(t => t.TagName == _tag.TagName);
 }
 
-public class ItemStats : MonoBehaviour { }
-
-public class EquipmentStats : ItemStats
+public class EquipmentStats : MonoBehaviour
 {
     public float[] m_damageAttack = new float[9];
     public float m_manaUseModifier;

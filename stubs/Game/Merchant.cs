@@ -11,7 +11,6 @@ public class Merchant : MonoBehaviour
     public float m_inventoryRefreshRate = 72f;
     public MerchantPouch m_merchantPouch;
     public UID m_holderUID;
-    public bool m_lastTransactionAccepted;
 
     public bool NonSavableInventory { get; set; }
     public Character Buyer { get; private set; }
@@ -71,5 +70,5 @@ public class Merchant : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnReceiveTransactionResult(bool _accepted) => m_lastTransactionAccepted = _accepted;
+    public void OnReceiveTransactionResult(bool _accepted) { }
 }

@@ -8,10 +8,7 @@ public class QuestEventSignature
     public QuestEventSignature(string _eventUID) { EventUID = _eventUID; }
     public string EventUID { get; }
     public string EventName { get; set; }
-    public string Description { get; set; }
-    public bool IsTimedEvent { get; set; }
     public bool IsStackable { get; set; }
-    public bool Savable { get; set; }
 }
 
 public class QuestEventFamily

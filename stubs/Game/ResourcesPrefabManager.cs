@@ -54,7 +54,7 @@ public class ResourcesPrefabManager
     };
 
     /// <summary>The enchantment that recipe 5800016 gives.</summary>
-    public const int ForbiddenKnowledgeEnchantment = 16;
+    const int ForbiddenKnowledgeEnchantment = 16;
 
     static GameObject NewPrefab(string _name)
     {
@@ -81,8 +81,7 @@ public class ResourcesPrefabManager
             preset.Name = NameOf(id, "Imbue");
             preset.ImbueStatusIcon = new Sprite { name = id == 211 ? "tex_men_imbueWeaponDecay" : "tex_men_imbue" + id };
             preset.ImbueFX = Child(preset.transform, "ImbueFX");
-            var damage = Child(preset.transform, "Effects").gameObject.AddComponent<WeaponDamage>();
-            if (id == 211) { damage.OverrideDType = DamageType.Types.Decay; damage.WeaponDamageMult = 1.25f; }
+            Child(preset.transform, "Effects").gameObject.AddComponent<WeaponDamage>();
             EFFECTPRESET_PREFABS[id] = preset;
         }
         foreach (var (kind, ids) in Vanilla)

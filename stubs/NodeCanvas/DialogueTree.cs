@@ -6,18 +6,17 @@ using UnityEngine;
 
 namespace NodeCanvas.DialogueTrees
 {
-    public interface IDialogueActor { string name { get; } Transform transform { get; } }
+    public interface IDialogueActor { Transform transform { get; } }
 
+    /// Keeps the name it is given; nothing shows it here.
     public class DialogueActor : MonoBehaviour, IDialogueActor
     {
         string _name;
-        public new string name => _name;
         public void SetName(string name) => _name = name;
     }
 
     public class Statement
     {
-        public Statement() { }
         public Statement(string text) { this.text = text; }
         public string text { get; set; }
         public string meta { get; set; }
@@ -27,7 +26,6 @@ namespace NodeCanvas.DialogueTrees
     /// for SelectOption; an action that is still running waits for its EndAction.
     public class DialogueTree : Graph
     {
-        public const string INSTIGATOR_NAME = "INSTIGATOR";
         public static DialogueTree currentDialogue { get; private set; }
         /// Raised for each line as it is said.
         public static event Action<StatementNodeExt> OnSay;
@@ -101,7 +99,5 @@ namespace NodeCanvas.DialogueTrees
             graph = (DialogueTree)GetInstance(graph);
             if (graph != null) graph.StartGraph(instigator as Component ?? (Component)instigator?.transform ?? this, blackboard, callback);
         }
-
-        public void StopDialogue() { if (graph != null) graph.Stop(false); }
     }
 }

@@ -9,8 +9,7 @@ namespace NodeCanvas.DialogueTrees
 {
     public abstract class DTNode : Node
     {
-        string _actorName = DialogueTree.INSTIGATOR_NAME;
-        public string actorName => _actorName;
+        string _actorName = "INSTIGATOR";
         public void SetActorName(string name) => _actorName = name;
         public override int maxOutConnections => 1;
         internal abstract void Run(DialogueTree tree);
@@ -27,7 +26,6 @@ namespace NodeCanvas.DialogueTrees
     {
         public class Choice
         {
-            public Choice() { }
             public Choice(Statement statement) { this.statement = statement; }
             public Statement statement;
             public ConditionTask condition;

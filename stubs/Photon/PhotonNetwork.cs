@@ -14,6 +14,6 @@ public class Room
     public int PlayerCount { get; set; } = 1;
 }
 
-public enum PhotonTargets { All, Others, MasterClient }
+public enum PhotonTargets { All, Others }
 
-public enum OwnershipOption { Fixed, Takeover, Request }
+public enum OwnershipOption { Fixed }

@@ -13,7 +13,7 @@ public class PhotonView : Photon.MonoBehaviour
     public OwnershipOption ownershipTransfer;
     public List<Component> ObservedComponents;
 
-    /// Solo play is the master client and the only player: All and MasterClient run the method here, Others nowhere.
+    /// Solo play is the only player: All runs the method here, Others nowhere.
     public void RPC(string methodName, PhotonTargets target, params object[] parameters)
     {
         if (target == PhotonTargets.Others) return;

@@ -10,7 +10,7 @@ namespace SideLoader.Managers
         /// Registers the event's signature under its family with the game's quest event dictionary.
         public static QuestEventSignature CreateQuestEvent(string UID, bool isTimedEvent, bool isStackable, bool savable, string familyName, string eventName, string description)
         {
-            var sig = new QuestEventSignature(UID) { EventName = eventName, Description = description, IsTimedEvent = isTimedEvent, IsStackable = isStackable, Savable = savable };
+            var sig = new QuestEventSignature(UID) { EventName = eventName, IsStackable = isStackable };
             QuestEventDictionary.RegisterEvent(familyName, sig);
             return sig;
         }

@@ -35,7 +35,7 @@ namespace SideLoader
                 var root = Path.Combine(Path.GetDirectoryName(plugin.Location) ?? "", "SideLoader");
                 if (!Directory.Exists(root)) continue;
                 foreach (var dir in Directory.GetDirectories(root).OrderBy(d => d, StringComparer.Ordinal))
-                    Packs[Path.GetFileName(dir)] = new SLPack { Name = Path.GetFileName(dir), FolderPath = dir };
+                    Packs[Path.GetFileName(dir)] = new SLPack { FolderPath = dir };
             }
             Log.LogMessage($"Loaded {Packs.Count} pack(s): {string.Join(", ", Packs.Keys)}");
             PacksLoaded = true;
@@ -83,7 +83,6 @@ namespace SideLoader
     /// A content pack: a folder whose Items/<SubfolderName>/Textures hold the icons of its item templates.
     public class SLPack
     {
-        public string Name { get; internal set; }
         public string FolderPath { get; internal set; }
     }
 }

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace SideLoader
 {
-    public enum CharSaveType { Temporary, Scene, Follower }
+    public enum CharSaveType { Temporary }
 
     /// The default AI of a spawned character: it wanders and fights. With no AI the character only stands.
     public abstract class SL_CharacterAI

@@ -6,7 +6,7 @@ using System.Text;
 
 namespace UnityEngine
 {
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum AnimatorCullingMode { AlwaysAnimate }
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4 }
     public enum HumanBodyBones { Hips = 0, RightUpperArm = 14 }
 
@@ -57,7 +57,6 @@ namespace UnityEngine
         public bool GetBool(string name) => Get(name) != 0f;
         public int GetInteger(string name) => (int)Get(name);
 
-        public void Play(string stateName, int layer = -1) => Play(StringToHash(stateName.Contains('.') ? stateName : "Base Layer." + stateName), layer);
         public void Play(int stateNameHash, int layer = -1) => states[Math.Max(layer, 0)] = stateNameHash;
         public bool HasState(int layerIndex, int stateID) => states.TryGetValue(layerIndex, out var s) && s == stateID;
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new() { m_FullPath = states.TryGetValue(layerIndex, out var s) ? s : 0 };
@@ -77,10 +76,10 @@ namespace UnityEngine
 
 namespace UnityEngine.Playables
 {
+    /// No animation plays here, so an animator's graph is the empty, invalid one.
     public struct PlayableGraph
     {
-        internal int m_Count;
-        public bool IsValid() => m_Count > 0;
-        public int GetPlayableCount() => m_Count;
+        public bool IsValid() => false;
+        public int GetPlayableCount() => 0;
     }
 }

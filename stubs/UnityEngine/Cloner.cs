@@ -13,7 +13,7 @@ namespace UnityEngine
         static readonly HashSet<Type> bases = new() { typeof(object), typeof(ValueType), typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour), typeof(ScriptableObject) };
         static readonly MethodInfo memberwise = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
 
-        internal static Object Clone(Object original, Transform parent, bool worldPositionStays, (Vector3 pos, Quaternion rot)? at)
+        internal static Object Clone(Object original, Transform parent, bool worldPositionStays)
         {
             if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
@@ -33,8 +33,7 @@ namespace UnityEngine
             foreach (var (s, d) in pairs) CopyFields(s, d, map);
             var (st, rt) = (srcGo.transform, root.transform);
             if (parent is not null) { rt.m_parent = parent; parent.children.Add(rt); }
-            if (at is { } a) { rt.position = a.pos; rt.rotation = a.rot; }
-            else if (parent is null || worldPositionStays) { rt.position = st.position; rt.rotation = st.rotation; }
+            if (parent is null || worldPositionStays) { rt.position = st.position; rt.rotation = st.rotation; }
             root.m_name += "(Clone)";
             root.m_active = srcGo.m_active;
             foreach (var (_, d) in pairs) if (!d.m_destroyed) Engine.Added(d);

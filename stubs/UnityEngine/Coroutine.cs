@@ -11,7 +11,6 @@ namespace UnityEngine
     {
         static readonly List<Coroutine> running = new();
         internal MonoBehaviour owner;
-        internal IEnumerator root;
         readonly Stack<IEnumerator> stack = new();
         object wait;
         double until;
@@ -20,7 +19,7 @@ namespace UnityEngine
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
-            var c = new Coroutine { owner = owner, root = routine };
+            var c = new Coroutine { owner = owner };
             c.stack.Push(routine);
             running.Add(c);
             c.Step();

@@ -6,7 +6,6 @@ namespace UnityEngine
     public static class Debug
     {
         static void Write(string type, object message) => Console.WriteLine(type + (message?.ToString() ?? "Null"));
-        public static void Log(object message) => Write("", message);
         public static void LogWarning(object message) => Write("[Warning] ", message);
         public static void LogError(object message) => Write("[Error] ", message);
         public static void LogException(Exception exception) => Write("[Exception] ", exception);
@@ -20,7 +19,6 @@ namespace UnityEngine
         public static float time => (float)timeD;
         public static float deltaTime => FrameDelta * timeScale;
         public static float unscaledDeltaTime => FrameDelta;
-        public static float realtimeSinceStartup => (float)unscaledD;
         internal static int frameCount;
         internal static void Advance() { frameCount++; timeD += deltaTime; unscaledD += FrameDelta; }
     }

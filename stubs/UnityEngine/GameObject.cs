@@ -22,7 +22,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public bool activeSelf => m_active;
         public bool activeInHierarchy => m_active && (m_transform.m_parent is null ? m_scene != 0 : m_transform.m_parent.m_go.activeInHierarchy);
         public int layer { get; set; }
@@ -58,7 +57,6 @@ namespace UnityEngine
         public T GetComponent<T>() => Alive().OfType<T>().FirstOrDefault();
         public T[] GetComponents<T>() => Alive().OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive) => Tree(includeInactive).SelectMany(g => g.Alive()).OfType<T>().FirstOrDefault();
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Tree(includeInactive).SelectMany(g => g.Alive()).OfType<T>().ToArray();
         public T GetComponentInParent<T>()
         {

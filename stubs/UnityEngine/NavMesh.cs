@@ -7,10 +7,6 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-        public int mask { get; set; }
-        public bool hit { get; set; }
     }
 
     public static class NavMesh
@@ -19,8 +15,8 @@ namespace UnityEngine.AI
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
             float d = Math.Abs(sourcePosition.y);
-            if (d > maxDistance || (areaMask & 1) == 0) { hit = new NavMeshHit { position = Vector3.one * float.PositiveInfinity, distance = float.PositiveInfinity }; return false; }
-            hit = new NavMeshHit { position = new Vector3(sourcePosition.x, 0f, sourcePosition.z), normal = Vector3.up, distance = d, mask = 1, hit = true };
+            if (d > maxDistance || (areaMask & 1) == 0) { hit = new NavMeshHit { position = Vector3.one * float.PositiveInfinity }; return false; }
+            hit = new NavMeshHit { position = new Vector3(sourcePosition.x, 0f, sourcePosition.z) };
             return true;
         }
     }
@@ -35,8 +31,6 @@ namespace UnityEngine.AI
         public Vector3 velocity { get; set; }
         public bool hasPath { get; private set; }
         public bool isOnNavMesh => isActiveAndEnabled && Math.Abs(transform.position.y) <= height;
-        public float remainingDistance => hasPath ? Flat(m_destination - transform.position).magnitude : 0f;
-        public Vector3 destination { get => hasPath ? m_destination : transform.position; set => SetDestination(value); }
 
         static Vector3 Flat(Vector3 v) => new(v.x, 0f, v.z);
 

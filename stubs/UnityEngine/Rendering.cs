@@ -7,13 +7,13 @@ using System.Linq;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
     public enum IndexFormat { UInt16, UInt32 }
 }
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
+    public enum TextureFormat { RGBA32 = 4 }
 
     public class Renderer : Component
     {
@@ -43,33 +43,21 @@ namespace UnityEngine
 
     public class Mesh : Object
     {
-        List<Vector3> verts = new(), normals = new();
-        List<Vector2> uv0 = new();
-        readonly Dictionary<int, List<int>> tris = new();
+        List<Vector3> verts = new();
         public Rendering.IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
         public void SetVertices(List<Vector3> inVertices) => verts = inVertices.ToList();
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToList();
-        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv0 = uvs.ToList(); }
-        public void SetTriangles(List<int> triangles, int submesh) => tris[submesh] = triangles.ToList();
         public void RecalculateBounds()
         {
             if (verts.Count == 0) { bounds = default; return; }
             var (min, max) = (verts.Aggregate(Vector3.Min), verts.Aggregate(Vector3.Max));
             bounds = new Bounds((min + max) * 0.5f, max - min);
         }
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[verts.Count];
-            foreach (var list in tris.Values)
-                for (int i = 0; i + 2 < list.Count; i += 3)
-                {
-                    var (a, b, c) = (list[i], list[i + 1], list[i + 2]);
-                    var f = Vector3.Cross(verts[b] - verts[a], verts[c] - verts[a]);
-                    n[a] += f; n[b] += f; n[c] += f;
-                }
-            normals = n.Select(v => v.normalized).ToList();
-        }
+        // Only the bounds are read back from a mesh; what only the drawing would use is not kept.
+        public void SetNormals(List<Vector3> inNormals) { }
+        public void SetUVs(int channel, List<Vector2> uvs) { }
+        public void SetTriangles(List<int> triangles, int submesh) { }
+        public void RecalculateNormals() { }
     }
 
     public class Material : Object
@@ -97,8 +85,7 @@ namespace UnityEngine
     {
         internal Color[] pixels;
         internal byte[] png;
-        readonly bool mipChain, linear;
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) { Resize(width, height); this.mipChain = mipChain; this.linear = linear; }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) => Resize(width, height);
         static Texture2D white;
         public static Texture2D whiteTexture => white ??= new Texture2D(4, 4, TextureFormat.RGBA32, false, false) { name = "UnityWhite" };
         public void SetPixels(Color[] colors)

@@ -12,7 +12,6 @@ namespace UnityEngine
         public static void Register(string path, Object obj) { registry[path] = obj; Engine.MarkAsset(obj); }
         public static Object Load(string path) => registry.TryGetValue(path, out var o) && o ? o : null;
         public static T Load<T>(string path) where T : Object => Load(path) switch { T t => t, GameObject go when typeof(Component).IsAssignableFrom(typeof(T)) => go.GetComponent<T>(), _ => null };
-        public static T[] LoadAll<T>(string path) where T : Object => registry.Where(kv => kv.Key.StartsWith(path, StringComparison.OrdinalIgnoreCase)).Select(kv => kv.Value).OfType<T>().Where(o => o).ToArray();
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Alive<T>().ToArray();
     }
 }
