@@ -391,6 +391,19 @@ namespace ImmaculateCovenant.Tests
             Assert.False(Player.Inventory.SkillKnowledge.IsItemLearned(-71108));
         }
 
+        [Fact]
+        public void APlaceReachedDuringAFightSignalsOnceTheFightIsOver()
+        {
+            Travelling();
+            Player.Teleport(new Vector3(1470f, 0f, 533f), Player.transform.rotation);
+            var foe = Foe(Player.transform.position + Vector3.back * 5f);
+            Engine.Run(2f);
+            Assert.DoesNotContain("The Immaculate has something to say.", Notes);
+            foe.Stats.ReceiveDamage(1000f);
+            Engine.Run(2f);
+            Assert.Contains("The Immaculate has something to say.", Notes);
+        }
+
         // ------------------------------------------------------------------ 6. Zephyrien
 
         [Fact]

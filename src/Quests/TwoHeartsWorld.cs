@@ -226,9 +226,11 @@ namespace ImmaculateCovenant.Quests
                     Global.AudioManager.PlaySoundAtPosition(SignalSound, fi.transform, 0f, 1f, 1f, 1f, 1f);
                     player.CharacterUI?.ShowInfoNotification("The Immaculate has something to say.");
                     Log("signal at " + p.Id);
+                    signalled = p;
                 }
-                // Assigned on every tick, so a place that clears and returns later signals again.
-                signalled = p;
+                // Cleared when no place is pending, so a place that clears and returns later
+                // signals again.
+                if (p == null) signalled = null;
             }
         }
 
