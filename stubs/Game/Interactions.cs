@@ -50,7 +50,7 @@ public class InteractionSwitchArea : InteractionBase
     protected override void OnActivate()
     {
         var area = AreaManager.Instance.GetArea(Area);
-        if (area != null) NetworkLevelLoader.Instance.RequestSwitchArea(FastTravelTime, area.SceneName, SpawnPoint, 1.5f, true);
+        if (area != null && LastCharacter) NetworkLevelLoader.Instance.RequestSwitchArea(FastTravelTime, area.SceneName, SpawnPoint, 1.5f, true);
     }
 }
 
