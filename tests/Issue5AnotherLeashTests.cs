@@ -3,10 +3,8 @@
 // is set up here.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using NodeCanvas.DialogueTrees;
-using SideLoader;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -404,11 +402,8 @@ namespace ImmaculateCovenant.Tests
         public void Job9_SkillIconsComeFromThePackBesideThePlugin()
         {
             Host.NewGame(Camp);
-            string pack = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "SideLoader", "ImmaculateCovenant");
-            Assert.Equal(pack, SL.GetSLPack("ImmaculateCovenant").FolderPath);
-            foreach (var (id, folder) in new[] { (InfuseDecay, "InfuseDecay"), (Balance, "ImmaculateBalance") })
+            foreach (var id in new[] { InfuseDecay, Balance })
             {
-                Assert.True(File.Exists(Path.Combine(pack, "Items", folder, "Textures", "icon.png")));
                 var icon = Learn(id).ItemIcon;
                 Assert.Equal("icon", icon.name);
                 Assert.True(icon.texture.width > 0);

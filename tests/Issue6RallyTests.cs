@@ -65,7 +65,7 @@ namespace ImmaculateCovenant.Tests
             body.transform.SetParent(c.transform, false);
             var skin = body.AddComponent<SkinnedMeshRenderer>();
             skin.sharedMesh = new Mesh { name = "mdl_cha_Immaculate" };
-            skin.sharedMaterial = new Material(Shader.Find("Custom/Main Set/Std Char")) { name = "mat_cha_immaculate" };
+            skin.sharedMaterial = new Material(new Shader()) { name = "mat_cha_immaculate" };
             var torso = new GameObject("Torso").transform;
             torso.SetParent(c.transform, false);
             new GameObject("head").transform.SetParent(torso, false);

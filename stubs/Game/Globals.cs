@@ -61,7 +61,7 @@ public class DialogueActorLocalize : MonoBehaviour
 
 public class GlobalAudioManager
 {
-    public enum Sounds { None = 0, HappyDosojinDance = 45 }
+    public enum Sounds { None = 0, HappyDosojinDance }
 
     /// Sounds make no noise here; the last ones asked for are kept.
     public readonly List<(Sounds Sound, Transform At)> Played = new List<(Sounds, Transform)>();

@@ -1,8 +1,6 @@
 // Stand-in for UnityEngine: renderers, meshes, materials and textures; nothing is drawn, every value set is kept; not the real library.
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.IO.Compression;
 using System.Linq;
 
 namespace UnityEngine.Rendering
@@ -72,8 +70,8 @@ namespace UnityEngine
         public Color GetColor(string name) => props.TryGetValue(name, out var v) && v is Color c ? c : default;
     }
 
-    /// Draws nothing here; found by name.
-    public class Shader : Object { public static Shader Find(string name) => new Shader { m_name = name }; }
+    /// Draws nothing here.
+    public class Shader : Object { }
 
     public class Texture : Object
     {
@@ -109,34 +107,8 @@ namespace UnityEngine
             return true;
         }
 
-        public static byte[] EncodeToPNG(this Texture2D tex)
-        {
-            if (tex.png is not null) return tex.png;
-            var raw = new MemoryStream();
-            for (int y = tex.height - 1; y >= 0; y--)
-            {
-                raw.WriteByte(0);
-                for (int x = 0; x < tex.width; x++)
-                {
-                    var c = tex.pixels[y * tex.width + x];
-                    foreach (var f in new[] { c.r, c.g, c.b, c.a }) raw.WriteByte((byte)Math.Round(Mathf.Clamp01(f) * 255f));
-                }
-            }
-            var z = new MemoryStream();
-            using (var zs = new ZLibStream(z, CompressionLevel.Optimal, true)) raw.WriteTo(zs);
-            var o = new MemoryStream();
-            o.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A });
-            Chunk(o, "IHDR", BE(tex.width).Concat(BE(tex.height)).Concat(new byte[] { 8, 6, 0, 0, 0 }).ToArray());
-            Chunk(o, "IDAT", z.ToArray());
-            Chunk(o, "IEND", Array.Empty<byte>());
-            return o.ToArray();
-        }
-        static byte[] BE(int v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
-        static void Chunk(Stream o, string type, byte[] data)
-        {
-            var body = type.Select(ch => (byte)ch).Concat(data).ToArray();
-            o.Write(BE(data.Length)); o.Write(body); o.Write(BE((int)Crc32(body)));
-        }
+        public static byte[] EncodeToPNG(this Texture2D tex) => tex.png;
+
         internal static uint Crc32(byte[] data)
         {
             uint crc = 0xFFFFFFFF;
