@@ -81,7 +81,6 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        internal Color[] pixels;
         internal byte[] png;
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) => Resize(width, height);
         static Texture2D white;
@@ -89,10 +88,10 @@ namespace UnityEngine
         public void SetPixels(Color[] colors)
         {
             if (colors.Length != width * height) throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than the size of data to be filled");
-            pixels = (Color[])colors.Clone(); png = null;
+            png = null;
         }
         public void Apply() { }
-        internal void Resize(int w, int h) { width = w; height = h; pixels = Enumerable.Repeat(Color.white, w * h).ToArray(); png = null; }
+        internal void Resize(int w, int h) { width = w; height = h; png = null; }
     }
 
     public class Sprite : Object { public Texture2D texture { get; set; } }
