@@ -455,6 +455,25 @@ namespace ImmaculateCovenant.Tests
             Assert.False(butcher.gameObject.activeSelf);
         }
 
+        [Fact]
+        public void Job8_AButcherWhoRefusesTargetsAsHeDidBeforeTheTrial()
+        {
+            MemberGame(rune: true);
+            var butcher = ButcherLair(out _);
+            var own = new[] { Character.Factions.Player, Character.Factions.Animals };
+            butcher.TargetingSystem.TargetableFactions = own;
+            Engine.Run(2.5f);
+            Assert.Equal(new[] { Character.Factions.Player }, butcher.TargetingSystem.TargetableFactions);
+
+            Trial(butcher);
+            Assert.True(Pick(Kin));
+            Close();
+            Engine.Run(4.5f);
+            Assert.True(Has("altalix.immcov.rally.butcher.refused"));
+            Assert.False(Comp(butcher, "ButcherTrial"));
+            Assert.Equal(own, butcher.TargetingSystem.TargetableFactions);
+        }
+
         // -- 9. the Butcher's spar
 
         [Fact]

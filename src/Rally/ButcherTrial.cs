@@ -47,6 +47,8 @@ namespace ImmaculateCovenant.Rally
             Candidate = candidate;
             Npc = npc;
             lastHealth = npc.Stats.CurrentHealth;
+            // Kept so Finish can put them back if he is not rallied.
+            targets = Npc.TargetingSystem.TargetableFactions;
             // He only targets the player during the trial.
             npc.TargetingSystem.TargetableFactions = new[] { Character.Factions.Player };
             Log($"trial ready at {npc.transform.position}");
@@ -108,8 +110,6 @@ namespace ImmaculateCovenant.Rally
             Talking = true;
             talkStarted = Time.time;
             Npc.Invincible = true;
-            // Kept so Finish can put them back if he is not rallied.
-            targets = Npc.TargetingSystem.TargetableFactions;
             Npc.TargetingSystem.TargetableFactions = new Character.Factions[0];
             Npc.TargetingSystem.ReleaseTarget();
             if (Npc.CharacterControl is CharacterAI intr)
