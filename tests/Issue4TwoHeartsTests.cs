@@ -271,6 +271,8 @@ namespace ImmaculateCovenant.Tests
             near.Stats.ReceiveDamage(1000f);
             Engine.Run(4f);
             Assert.Equal(0.5f, Fi.Stats.CurrentHealth / Fi.Stats.ActiveMaxHealth, 3);
+            // Less than one regen step lost in the calm, as to a lingering effect, is no hit.
+            Fi.Stats.ReceiveDamage(Fi.Stats.ActiveMaxHealth * 0.005f);
             Engine.Run(4f);
             Assert.True(Fi.Stats.CurrentHealth / Fi.Stats.ActiveMaxHealth > 0.52f, "he regains health after a calm");
             Assert.Contains("[Companion] assists the player against 'Bandit'", Host.Log);

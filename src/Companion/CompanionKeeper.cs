@@ -156,7 +156,7 @@ namespace ImmaculateCovenant.Companion
             {
                 // Any loss larger than one regen step counts as a hit. For example, at 100 max
                 // health, dropping from 80 to 78.5 exceeds 1 and restarts the 5 s calm.
-                if (lastHealth >= 0 && stats.CurrentHealth < lastHealth - RegenPerTick) lastFight = Time.time;
+                if (lastHealth >= 0 && stats.CurrentHealth < lastHealth - stats.ActiveMaxHealth * RegenPerTick) lastFight = Time.time;
                 lastHealth = stats.CurrentHealth;
             }
             if (Fighting || owner.InCombat) lastFight = Time.time;
