@@ -353,8 +353,8 @@ internal static class RallyTest
                     Expect(queue.Count > 0, "a scripted pick for " +
                         string.Join(" / ", mc.availableChoices.Select(x => x.statement.text)));
                     var want = queue.Dequeue();
-                    // The choice index is used as the connection index; an unknown text gives -1
-                    // and the walk stops at the bounds check below.
+                    // The choice index is used as the connection index; an unknown text gives -1,
+                    // which the Expect below fails before it is used.
                     next = mc.availableChoices.FindIndex(x => x.statement.text == want);
                     Expect(next >= 0, $"choice '{want}' offered");
                     break;
