@@ -279,6 +279,30 @@ namespace ImmaculateCovenant.Tests
             finally { PhotonNetwork.isNonMasterClientInRoom = false; }
         }
 
+        [Fact]
+        public void Job4_AWildOneEnragedOnceCanBeQuietedAndHeardAgain()
+        {
+            MemberGame(rune: true);
+            Character cabal = null;
+            Travel(Emercar, () => cabal = Immaculate(CabalUid, new Vector3(10f, 0f, 10f)));
+            Engine.Run(2.5f);
+            cabal.Stats.SetHealth(40f);
+            Assert.Null(Cast(cabal));
+            Talk(cabal);
+            Assert.True(Pick(Opening));
+            Assert.True(Pick(Elatt));
+            Close();
+            Engine.Run(0.5f);
+            Assert.True(Has("altalix.immcov.rally.wild.cabal.hostile"));
+            Assert.False(Quieted(cabal));
+
+            Assert.Null(Cast(cabal));
+            Engine.Run(0.5f);
+            Assert.True(Quieted(cabal) && cabal.Invincible);
+            Assert.Equal("...It is quiet. Why is it quiet?", Talk(cabal).First());
+            Close();
+        }
+
         // -- 5. rallied
 
         static string[] Journal() =>
@@ -327,6 +351,14 @@ namespace ImmaculateCovenant.Tests
             Assert.DoesNotContain(squad, AISquadManager.Instance.m_specialSquadInPlay);
             Assert.Contains("Enmerkar Forest camp: 1 Immaculate", Journal());
             Assert.Contains("Hallowed Marsh camp: 1 Immaculate", Journal());
+
+            // The game sends his squad out again: quieted once more, he is let go when the rune wears off.
+            AISquadManager.Instance.TryActivateCampingSquad(squad, Player);
+            Engine.Run(2.5f);
+            roamer.Stats.SetHealth(30f);
+            Assert.Null(Cast(roamer));
+            Engine.Run(91f);
+            Assert.False(Quieted(roamer) || roamer.Invincible);
         }
 
         // -- 6. killed

@@ -33,6 +33,11 @@ namespace ImmaculateCovenant.Rally
         /// keeper is attached.
         /// </summary>
         private bool ralliedBefore;
+        /// <summary>
+        /// Taken before any talk too, so a refusal or an enraging from an earlier talk does not end
+        /// a new quiet at once.
+        /// </summary>
+        private bool refusedBefore, hostileBefore;
         private float quietUntil;
 
         public bool Peaceful { get; private set; }
@@ -75,6 +80,8 @@ namespace ImmaculateCovenant.Rally
         public void Init(RallyCandidate candidate, Character npc)
         {
             ralliedBefore = candidate.Rallied;
+            refusedBefore = candidate.Refused;
+            hostileBefore = candidate.Hostile;
             Candidate = candidate;
             Npc       = npc;
             // Copied with ToArray so the later Where filter in Disarm never touches the saved
@@ -131,13 +138,14 @@ namespace ImmaculateCovenant.Rally
             bool talking = talk != null && talk.graph != null && talk.graph.isRunning
                            && player != null && player.CharacterUI != null && player.CharacterUI.IsDialogueInProgress;
             // the quiet ends when he refused, was enraged or simply ran out of time
-            if (Quieted && !talking && !Candidate.Rallied)
+            if (Quieted && !talking && (!Candidate.Rallied || ralliedBefore))
             {
-                // Refused and Hostile end the quiet at once; time only ends it when neither is
-                // set.
-                if (Candidate.Refused || Candidate.Hostile || Time.time > quietUntil)
+                bool refused = Candidate.Refused && !refusedBefore, enraged = Candidate.Hostile && !hostileBefore;
+                // Refused and Hostile, in this quiet, end it at once; time only ends it when
+                // neither is set.
+                if (refused || enraged || Time.time > quietUntil)
                 {
-                    EndQuiet(Candidate.Refused ? "refused" : Candidate.Hostile ? "enraged" : "the rune wore off");
+                    EndQuiet(refused ? "refused" : enraged ? "enraged" : "the rune wore off");
                     return;
                 }
             }
