@@ -317,16 +317,18 @@ namespace ImmaculateCovenant.Debug
             Expect(!ButcherSpar.Active && ButcherSpar.Lessons == 1, "he won: no lesson");
             Expect(Mathf.Abs(Player.Stats.CurrentHealth - healthBefore) < 1, $"no loss for the player ({Player.Stats.CurrentHealth:0})");
             Player.CharacterUI.DialoguePanel.Hide();
-            // The cap: at one maximum, a second loss is not a lesson.
+            // The cap: at one maximum, a second loss is not a lesson. The player's own cap is put
+            // back before the check.
+            int cap = ButcherSpar.MaxLessons.Value;
             ButcherSpar.MaxLessons.Value = 1;
             yield return new WaitForSecondsRealtime(1);
             Talk(tree, "I have never been more ready.");
             yield return new WaitForSecondsRealtime(3);
             ButcherSpar.Fighter.Stats.SetHealth(ButcherSpar.Fighter.Stats.ActiveMaxHealth * 0.05f);
             yield return new WaitForSecondsRealtime(4f);
+            ButcherSpar.MaxLessons.Value = cap;
             Expect(!ButcherSpar.Active && ButcherSpar.Lessons == 1 && CovenantEvents.Stack("altalix.immcov.rally.butcher.lessons") == 1,
                    "config ButcherMaxLessons = 1: no second lesson");
-            ButcherSpar.MaxLessons.Value = -1;
             Player.CharacterUI.DialoguePanel.Hide();
             Expect(!GuardsBack(), "his lair stays empty after the matches");
 

@@ -62,12 +62,12 @@ internal static class RallyTest
         foreach (var c in RallyRegistry.All)
         {
             foreach (var id in new[] { c.RalliedEvent, c.HostileEvent, c.RefusedEvent,
-                    c.KeyEvent, c.DeathEvent })
+                    c.KeyEvent, c.KilledEvent, c.DeathEvent })
             { events.RemoveEvent(id, true); }
         }
         foreach (var id in new[] {
                 "nllwi4FnR0qN7968EsJ07A", "SV3XUncnQU60ozhj9xTRpg",
-                "1tkTEWMPbEGKmWItwxy4kQ", "TSqqSaAA-kekbG6ml8yQ6Q" })
+                "1tkTEWMPbEGKmWItwxy4kQ", "TSqqSaAA-kekbG6ml8yQ6Q", "altalix.immcov.rallied" })
         { events.RemoveEvent(id, true); }
         // These events are added only when missing, each with a stack of 1, so running twice never
         // stacks them higher.

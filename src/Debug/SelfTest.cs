@@ -146,11 +146,11 @@ namespace ImmaculateCovenant.Debug
             var gift = menu.availableChoices.FirstOrDefault(delegate(MultipleChoiceNodeExt.Choice c)
             { return c.condition is ConditionList; });
             Expect(gift != null, "gift choice wrapped with the membership lock");
-            Expect(CheckAny(gift), "gifts offered before the oath");
             // The gift and refusal flags are cleared before their own checks. Each check must
             // start from neither being set.
             events.RemoveEvent("altalix.immcov.fi.gift", true);
             events.RemoveEvent("altalix.immcov.fi.refused", true);
+            Expect(CheckAny(gift), "gifts offered before the oath");
 
             // The add is expected to be refused, so Has must still be false straight after it.
             CovenantEvents.Add("Cm_v5-h2zUexTtxQUJNNFg", 1);
