@@ -71,7 +71,7 @@ namespace ImmaculateCovenant
             Create("altalix.immcov.fi.gift", "IC_General", "FI_Gift", "The Immaculate's gift was given");
             Create("altalix.immcov.fi.refused", "IC_General", "FI_Gift_Refused", "The Immaculate's gift was refused");
 
-            // Quest Day 0
+            // Let Me Dream
             Create(Q0Stage, "IC_Q0_Recruitment", "Q0_Stage", "1 offered, 2 task done, 3 sworn", stackable: true);
             Create(Q0TaskCartilage, "IC_Q0_Recruitment", "Q0_Task_Cartilage", "Gave 3 Thorny Cartilage");
             Create(Q0TaskMark, "IC_Q0_Recruitment", "Q0_Task_Mark", "Showed the Scourge's mark (Corruption)");
@@ -79,7 +79,7 @@ namespace ImmaculateCovenant
             Create(LightMenderGiven, "IC_Books", nameof(LightMenderGiven), "The Immaculate keeps the Light Mender's Lexicon");
             Create(ForbiddenGiven, "IC_Books", nameof(ForbiddenGiven), "The Immaculate keeps a Forbidden Knowledge lexicon");
 
-            // Quest Day 1
+            // Two Hearts
             Create(Q1Stage, "IC_Q1_TwoHearts", "Q1_Stage", "1 offered, 2 together, 3 sailed, 4 done", stackable: true);
             Create(Q1Companion, "IC_Q1_TwoHearts", "Q1_Companion", "The Immaculate travels with the player");
             Create(Q1Failed, "IC_Q1_TwoHearts", "Q1_Failed", "The Immaculate was lost during the companionship");
@@ -90,7 +90,7 @@ namespace ImmaculateCovenant
             Create(CorruptedLexiconGiven, "IC_Books", nameof(CorruptedLexiconGiven), "The Corrupted Lexicon was handed back");
             TwoHeartsPlaces.Register();
 
-            // Quests Day 2
+            // Another Leash
             Create(Q2Stage, "IC_Q2_AnotherLeash", "Q2_Stage", "1 offered, 2 done", stackable: true);
             Create(Q2Tracked, "IC_Q2_AnotherLeash", "Q2_Tracked", "Went after the jar-carriers (Dead Roots)");
             Create(Q2KevinMet, "IC_Q2_AnotherLeash", "Q2_KevinMet", "Met Kevin leaving Dead Roots");

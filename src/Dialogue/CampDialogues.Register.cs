@@ -34,8 +34,8 @@ internal static partial class CampDialogues
     /// </summary>
     public static void Register()
     {
-        foreach (var graph in Camps.All)
-            GraphPatcher.Inject(Camps.GraphOf(graph), Inject);
+        foreach (var camp in Camps.All)
+            GraphPatcher.Inject(Camps.GraphOf(camp), Inject);
     }
 
     /// <summary>

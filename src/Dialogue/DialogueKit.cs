@@ -100,12 +100,12 @@ internal sealed class DialogueKit
         var line = actor == null ? Say("...") : SayAs(actor, "...");
         // The lambda captures this line and builds its text anew each time the node runs, so the
         // text reflects the state at that moment.
-        var b = Act("text", () => line.statement = new Statement(text()));
+        var fill = Act("text", () => line.statement = new Statement(text()));
         // clients set the text too
-        ((DelegateAction)b.action).HostOnly = false;
-        Graph.ConnectNodes(b, line);
+        ((DelegateAction)fill.action).HostOnly = false;
+        Graph.ConnectNodes(fill, line);
         if (back != null) Graph.ConnectNodes(line, back);
-        return b;
+        return fill;
     }
 
     /// Route by a predicate after a preceding node: branch(label, check, yes, no).
@@ -122,7 +122,7 @@ internal sealed class DialogueKit
     /// A bare node that ends the dialogue when reached.
     public FinishNode End() => Graph.AddNode<FinishNode>();
 
-    /// A spoken line at the mage's own actor.
+    /// A spoken line by the graph's own actor.
     public StatementNodeExt Say(string text)
     {
         var n = Graph.AddNode<StatementNodeExt>();

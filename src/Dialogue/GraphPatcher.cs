@@ -88,8 +88,8 @@ internal static class GraphPatcher
         InferenceLog.Add($"{orig} ({instance.GetType().Name})");
         Plugin.Log.LogMessage($"[Graph] {orig}: {inferred} faction inference(s) now include the Covenant.");
       }
-      var q1 = ImmaculateCovenant.Quests.TwoHeartsWorld.PatchZephyrienTree(instance);
-      if (q1 > 0) Plugin.Log.LogMessage($"[Graph] {orig}: {q1} Zephyrien selector(s) open to the Q1 encounter.");
+      var zephyrienSelectors = ImmaculateCovenant.Quests.TwoHeartsWorld.PatchZephyrienTree(instance);
+      if (zephyrienSelectors > 0) Plugin.Log.LogMessage($"[Graph] {orig}: {zephyrienSelectors} Zephyrien selector(s) open to the Q1 encounter.");
 
       // Injection keys are asset names; "Foo (Clone)" is matched under "Foo".
       if (instance is DialogueTree d && Plugin.Solo && injections.TryGetValue(StripClone(orig), out var inject))
