@@ -12,7 +12,7 @@ namespace ImmaculateCovenant.Rally
     /// </summary>
     class ButcherTrial : MonoBehaviour
     {
-        public const float Needed = 60f;
+        public const float CombatTimeNeeded = 60f;
         public const int CastsNeeded = 3;
         public const string TooThick = "The leash is too thick on this one.";
 
@@ -99,7 +99,7 @@ namespace ImmaculateCovenant.Rally
             // are reached opens the talk.
             Casts++;
             Log($"rune {Casts}, {CombatTime:0.0} s without blood");
-            if (Casts >= CastsNeeded && CombatTime >= Needed) { StartCoroutine(Talk()); return null; }
+            if (Casts >= CastsNeeded && CombatTime >= CombatTimeNeeded) { StartCoroutine(Talk()); return null; }
             return TooThick;
         }
 
@@ -112,11 +112,11 @@ namespace ImmaculateCovenant.Rally
             Npc.Invincible = true;
             Npc.TargetingSystem.TargetableFactions = new Character.Factions[0];
             Npc.TargetingSystem.ReleaseTarget();
-            if (Npc.CharacterControl is CharacterAI intr)
+            if (Npc.CharacterControl is CharacterAI brain)
             {
-                intr.SetNPCActive(false);
-                intr.StopMovement();
-                intr.enabled = false;
+                brain.SetNPCActive(false);
+                brain.StopMovement();
+                brain.enabled = false;
             }
             // Cancels whatever action he was in, so he stands still for the talk.
             Npc.ForceCancel(true, true);
@@ -166,7 +166,7 @@ namespace ImmaculateCovenant.Rally
             Npc.TargetingSystem.TargetableFactions = targets;
             if (Npc.GetComponent<UnityEngine.AI.NavMeshAgent>() is { enabled: true, isOnNavMesh: true } agent)
                 agent.isStopped = false;
-            if (Npc.CharacterControl is CharacterAI back) { back.enabled = true; back.SetNPCActive(true); }
+            if (Npc.CharacterControl is CharacterAI brain) { brain.enabled = true; brain.SetNPCActive(true); }
             Log($"no rally: the fight goes on");
             // A failed talk ends the trial for good on this body.
             Destroy(this);

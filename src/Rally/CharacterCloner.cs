@@ -36,10 +36,10 @@ namespace ImmaculateCovenant.Rally
 
             FiCompanion.Strip(clone);
             // DestroyImmediate removes these components before the clone is first activated.
-            foreach (var db in clone.GetComponentsInChildren<ButcherTrial>(true))
-                Object.DestroyImmediate(db);
-            foreach (var k in clone.GetComponentsInChildren<RallyKeeper>(true))
-                Object.DestroyImmediate(k);
+            foreach (var trial in clone.GetComponentsInChildren<ButcherTrial>(true))
+                Object.DestroyImmediate(trial);
+            foreach (var keeper in clone.GetComponentsInChildren<RallyKeeper>(true))
+                Object.DestroyImmediate(keeper);
             // The source's talk rig may not ride along.
             var rig = clone.transform.Find("ImmCov_TalkRig");
             if (rig != null) Object.DestroyImmediate(rig.gameObject);
@@ -78,8 +78,8 @@ namespace ImmaculateCovenant.Rally
             {
                 // Without AI he stays where he is put.
                 if (ch.CharacterControl is CharacterAI ai) { ai.SetNPCActive(false); ai.enabled = false; }
-                var ag = clone.GetComponent<UnityEngine.AI.NavMeshAgent>();
-                if (ag != null) ag.enabled = false;
+                var agent = clone.GetComponent<UnityEngine.AI.NavMeshAgent>();
+                if (agent != null) agent.enabled = false;
             }
             return ch;
         }

@@ -304,14 +304,14 @@ namespace ImmaculateCovenant.Rally
                     // as it is.
                     if (bones == null || bones.Length == 0 || bones.Contains(hips)) continue;
                     Transform[] rebound = bones.Select(b => b != null && byName.TryGetValue(b.name, out Transform t) ? t : b).ToArray();
-                    int still = rebound.Where((b, i) => b != bones[i]).Count();
+                    int repointed = rebound.Where((b, i) => b != bones[i]).Count();
                     // The new binding is applied only when at least half the bones were
                     // re-pointed. For 60 bones, 30 or more must change; for 61, integer division
                     // still asks for only 30.
-                    if (still < bones.Length / 2) continue;
+                    if (repointed < bones.Length / 2) continue;
                     r.bones = rebound;
                     if (r.rootBone != null && byName.TryGetValue(r.rootBone.name, out Transform rt)) r.rootBone = rt;
-                    RallyCamp.Log($"{name}: mesh '{r.name}' was skinned to an unanimated skeleton: {still}/{bones.Length} bones bound to the animated one");
+                    RallyCamp.Log($"{name}: mesh '{r.name}' was skinned to an unanimated skeleton: {repointed}/{bones.Length} bones bound to the animated one");
                 }
             }
 

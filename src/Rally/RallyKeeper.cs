@@ -97,13 +97,13 @@ namespace ImmaculateCovenant.Rally
         // The player is no longer a target: drop him from the factions and let go of a lock on him
         private void Disarm()
         {
-            var t = Npc.TargetingSystem;
-            if (t.TargetableFactions != null && t.TargetableFactions.Contains(Character.Factions.Player))
-                t.TargetableFactions = t.TargetableFactions.Where(f => f != Character.Factions.Player).ToArray();
-            var locked = t.LockedCharacter;
+            var targeting = Npc.TargetingSystem;
+            if (targeting.TargetableFactions != null && targeting.TargetableFactions.Contains(Character.Factions.Player))
+                targeting.TargetableFactions = targeting.TargetableFactions.Where(f => f != Character.Factions.Player).ToArray();
+            var locked = targeting.LockedCharacter;
             if (locked != null && locked.Faction == Character.Factions.Player)
             {
-                t.ReleaseTarget();
+                targeting.ReleaseTarget();
                 // Only a combat state is swapped out; a wander state makes him drop the fight
                 // right away instead of waiting for combat to time out.
                 if (Npc.CharacterControl is CharacterAI ai && ai.CurrentAiState is AISCombat)
@@ -152,7 +152,7 @@ namespace ImmaculateCovenant.Rally
             bool near = player != null && !player.InCombat && !Npc.InCombat
                         && Vector3.Distance(player.transform.position, Npc.transform.position) < ApproachRange;
             // A quieted NPC stays frozen even with the player far off or in combat.
-            bool should = talking || near || Quieted;
+            bool shouldFreeze = talking || near || Quieted;
 
             // won over: he leaves for his home camp
             if (!talking && Candidate.Rallied && !ralliedBefore && (Peaceful || Quieted))
@@ -175,8 +175,8 @@ namespace ImmaculateCovenant.Rally
                 return;
             }
 
-            if (should && !Frozen) Freeze(player);
-            else if (!should && Frozen) Unfreeze();
+            if (shouldFreeze && !Frozen) Freeze(player);
+            else if (!shouldFreeze && Frozen) Unfreeze();
             if (Frozen)
             {
                 // Repeated every tick because the agent or animator can start moving him again

@@ -99,10 +99,10 @@ internal static class RallyWorld
 		foreach (var ch in Resources.FindObjectsOfTypeAll<Character>())
 			if (ch != null && ch.gameObject.scene == scene && here.Contains((string)ch.UID)
 				&& !RallyCamp.IsCampNpc(ch) && !ButcherSpar.IsFighter(ch))
-				foreach (var of in RallyRegistry.InScene(SceneManagerHelper.ActiveSceneName).Where(x => (UID)x.Uid == ch.UID))
-					found[of.Id] = ch;
-		found.TryGetValue(c.Id, out var ch2);
-		return ch2;
+				foreach (var candidate in RallyRegistry.InScene(SceneManagerHelper.ActiveSceneName).Where(x => (UID)x.Uid == ch.UID))
+					found[candidate.Id] = ch;
+		found.TryGetValue(c.Id, out var match);
+		return match;
 	}
 
 	private static void Killed(Character ch)
