@@ -15,7 +15,7 @@ namespace ImmaculateCovenant.Rally
         static JournalQuest Build()
         {
             var q = new JournalQuest(
-                -71113,
+                Ids.Rally_TheGathering,
                 "The Gathering",
                 "Immaculates who chose the Covenant are gathering in the camps " +
                 "of the one who reads.",

@@ -42,10 +42,10 @@ namespace ImmaculateCovenant.Rally {
             }.ApplyTemplate();
         }
 
-        public static bool Known(Character c) => c != null && c.Inventory != null && c.Inventory.SkillKnowledge.IsItemLearned(-71114);
+        public static bool Known(Character c) => c != null && c.Inventory != null && c.Inventory.SkillKnowledge.IsItemLearned(Ids.Rally_QuietingRune);
         public static void Teach(Character c) {
             if (c == null || Known(c)) return;
-            c.Inventory.ReceiveSkillReward(-71114);
+            c.Inventory.ReceiveSkillReward(Ids.Rally_QuietingRune);
             Log("taught to " + c.Name);
         }
         public static bool IsImmaculate(Character c) => c != null && c.m_nameLocKey != null && c.m_nameLocKey.Contains("Immaculate");
