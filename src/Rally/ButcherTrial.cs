@@ -168,7 +168,7 @@ namespace ImmaculateCovenant.Rally
                 agent.isStopped = false;
             if (Npc.CharacterControl is CharacterAI brain) { brain.enabled = true; brain.SetNPCActive(true); }
             Log($"no rally: the fight goes on");
-            // A failed talk ends the trial for good on this body.
+            // This trial ends: for good after a refusal; a talk left without an answer gets a fresh one.
             Destroy(this);
         }
 

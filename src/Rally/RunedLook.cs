@@ -180,7 +180,7 @@ namespace ImmaculateCovenant.Rally
             // The 2x2 size is a placeholder; LoadImage resizes it to the PNG.
             t = new Texture2D(2, 2, TextureFormat.RGBA32, true, linear) { name = name };
             ImageConversion.LoadImage(t, File.ReadAllBytes(path));
-            // Failed loads are not cached, so a missing file is checked again and logged each
+            // Only a missing file stays out of the cache, so it is checked again and logged each
             // time.
             textures[name] = t;
             return t;
