@@ -205,11 +205,11 @@ namespace ImmaculateCovenant.Companion
 
             var idealPoint = ownerPosition + owner.transform.TransformVector(FollowOffset);
             var hold = HoldDistance != null ? Mathf.Max(0.5f, HoldDistance.Value) : 3f;
-            var player = owner.CharacterController != null ? owner.CharacterController.radius : 0.4f;
-            var body = Npc.CharacterController != null ? Npc.CharacterController.radius : 0.7f;
+            var ownerRadius = owner.CharacterController != null ? owner.CharacterController.radius : 0.4f;
+            var npcRadius = Npc.CharacterController != null ? Npc.CharacterController.radius : 0.7f;
             // Gap between the two capsule edges. With radii 0.4 and 0.7 and a 1.2 m distance, the
             // gap is 0.1.
-            var gap = fromOwner.magnitude - player - body;
+            var gap = fromOwner.magnitude - ownerRadius - npcRadius;
             var push = PushGap != null ? PushGap.Value : 0.1f;
             // Counts as an approach when the player moves faster than 0.5 m/s and heads within
             // about 60° of him.

@@ -150,47 +150,47 @@ namespace ImmaculateCovenant.Companion {
                 Log($"cannot spawn: template={template != null}, player={player != null}");
                 return null;
             }
-            var host = UnityEngine.Object.Instantiate(template, Holder());
+            var copy = UnityEngine.Object.Instantiate(template, Holder());
             // Inactive until UIDs, views, position and AI are set, so nothing starts with the
             // template's identity.
-            host.SetActive(false); // in the template's state; the spawn brings him to life
+            copy.SetActive(false); // in the template's state; the spawn brings him to life
 
-            host.name = ObjectName;
-            var c = host.GetComponent<Character>();
+            copy.name = ObjectName;
+            var c = copy.GetComponent<Character>();
 
             // New save UIDs, since this is a living entity. The original keeps its own.
             var uid = UID.Generate().ToString();
             // Views are bound before the UID is set and before activation, so no scene view ID is
             // shared with the source.
-            BindViews(host);
+            BindViews(copy);
             c.SetUID(new UID(uid));
-            int item = 0;
+            int index = 0;
             // Each carried item gets a distinct UID from the character's, e.g. uid_e0, uid_e1, so
             // no item collides with the source's.
-            foreach (var it in host.GetComponentsInChildren<Item>(true)) it.UID = uid + "_e" + (item++);
+            foreach (var it in copy.GetComponentsInChildren<Item>(true)) it.UID = uid + "_e" + (index++);
 
             var at = SpawnPoint(c, player);
             // Out of the holder, into the active scene.
-            host.transform.SetParent(null, true);
+            copy.transform.SetParent(null, true);
             // Detached with world position kept, then moved to the active scene so it unloads with
             // that scene.
-            UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(host, UnityEngine.SceneManagement.SceneManager.GetActiveScene());
-            host.transform.position = at;
-            host.transform.rotation = player.transform.rotation;
+            UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(copy, UnityEngine.SceneManagement.SceneManager.GetActiveScene());
+            copy.transform.position = at;
+            copy.transform.rotation = player.transform.rotation;
 
-            WakeAi(host);
-            var aiBeh = host.GetComponent<CharacterAI>();
+            WakeAi(copy);
+            var ai = copy.GetComponent<CharacterAI>();
             // If the copied AI lost its states reference, it is pointed at the AIRoot found in the
             // copy.
-            if (aiBeh != null && aiBeh.AIStatesPrefab == null) aiBeh.AIStatesPrefab = host.GetComponentInChildren<AIRoot>(true);
+            if (ai != null && ai.AIStatesPrefab == null) ai.AIStatesPrefab = copy.GetComponentInChildren<AIRoot>(true);
 
-            host.SetActive(true);
+            copy.SetActive(true);
             // Equipment init runs only after activation.
             c.EquipmentInitDone();
 
             // The chosen one, spoken to. Plugged into him before the keeper runs.
             CompanionTalk.Attach(c, ImmaculateCovenant.Quests.TwoHeartsDialogue.Menu());
-            host.AddComponent<CompanionKeeper>().Npc = c;
+            copy.AddComponent<CompanionKeeper>().Npc = c;
             Current = c;
             // Stored in the player's frame: a point 1 unit ahead maps to about (0, y, 1).
             LastSpawnLocal = player.transform.InverseTransformPoint(at);
