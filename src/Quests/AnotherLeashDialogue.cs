@@ -14,7 +14,7 @@ namespace ImmaculateCovenant.Quests
         /// Same text as AnotherLeashWorld.KevinName, which the encounter passes when playing this
         /// tree.
         /// </summary>
-        private const string Kevin_ = "Nervous Man";
+        private const string KevinName = "Nervous Man";
 
         // ----- The Immaculate's, from the camp -------------------------------
 
@@ -167,7 +167,7 @@ namespace ImmaculateCovenant.Quests
             // Static state, reset for each new tree, so each encounter starts with both questions
             // open.
             askedJar = askedWhere = false;
-            DialogueKit tree = DialogueKit.NewTree("ImmCov_AnotherLeash_Kevin", Kevin_);
+            DialogueKit tree = DialogueKit.NewTree("ImmCov_AnotherLeash_Kevin", KevinName);
 
             NodeCanvas.DialogueTrees.MultipleChoiceNodeExt ask = tree.Choices(
                 "What's in the jar?",

@@ -112,13 +112,13 @@ namespace ImmaculateCovenant.Quests
         // True if a book was taken.
         public static bool Take(Character player, Kind kind)
         {
-            var hit = Find(player, kind);
-            if (hit == null) { return false; }
+            var book = Find(player, kind);
+            if (book == null) { return false; }
 
             // An equipped book is unequipped before it is destroyed.
-            if (hit.IsEquipped && hit is Equipment eq) { player.Inventory.UnequipItem(eq, false); }
-            ItemManager.Instance.DestroyItem(hit.UID);
-            Plugin.Log.LogMessage(string.Format("[Lexicons] took '{0}' ({1}) from {2}", hit.Name, kind, player.Name));
+            if (book.IsEquipped && book is Equipment eq) { player.Inventory.UnequipItem(eq, false); }
+            ItemManager.Instance.DestroyItem(book.UID);
+            Plugin.Log.LogMessage(string.Format("[Lexicons] took '{0}' ({1}) from {2}", book.Name, kind, player.Name));
             return true;
         }
     }

@@ -218,13 +218,13 @@ namespace ImmaculateCovenant.Quests
         public static DialogueTreeExt BuracAtTheGate()
         {
             DialogueKit k = DialogueKit.NewTree("ImmCov_TwoHearts_Burac", Fi);
-            MultipleChoiceNodeExt c = k.Choices("Then we'll go elsewhere.", "He's with me.");
-            k.Graph.ConnectNodes(c, k.SayLater(WhereNext), 0);
-            k.Graph.ConnectNodes(c, k.SayAs(Burac, "And I'm with Cierzo. Move along."), 1);
+            MultipleChoiceNodeExt choices = k.Choices("Then we'll go elsewhere.", "He's with me.");
+            k.Graph.ConnectNodes(choices, k.SayLater(WhereNext), 0);
+            k.Graph.ConnectNodes(choices, k.SayAs(Burac, "And I'm with Cierzo. Move along."), 1);
             k.Start(k.Chain(
                 k.SayAs(Burac, "Hold it. That's an Immaculate, [PlayerName]. It isn't crossing my gate."),
                 k.Say("He is right to be afraid. Walls are what your people have instead of claws."),
-                c));
+                choices));
             return k.Graph;
         }
 
@@ -520,10 +520,10 @@ namespace ImmaculateCovenant.Quests
             // Only a Hallowed origin uses the marsh spawn point. Emercar and Berg get the shorter
             // 48-hour trip but still use the Enmerkar spawn. Any other scene costs 120 hours.
             bool neighbour = from.StartsWith("Hallowed", StringComparison.Ordinal);
-            float distance = neighbour || from.StartsWith("Emercar", StringComparison.Ordinal) || from == "Berg"
+            float hours = neighbour || from.StartsWith("Emercar", StringComparison.Ordinal) || from == "Berg"
                 ? NeighbourHours : FarHours;
-            Plugin.Log.LogMessage("[Q1] travelling from " + from + " to " + Chersonese + ", " + distance + " h");
-            NetworkLevelLoader.Instance.RequestSwitchArea(distance, Chersonese, neighbour ? SpawnFromMarsh : SpawnFromEnmerkar, 1.5f, false);
+            Plugin.Log.LogMessage("[Q1] travelling from " + from + " to " + Chersonese + ", " + hours + " h");
+            NetworkLevelLoader.Instance.RequestSwitchArea(hours, Chersonese, neighbour ? SpawnFromMarsh : SpawnFromEnmerkar, 1.5f, false);
         }
 
         /// <summary>The transition into the Chersonese open world nearest the player.</summary>
@@ -535,12 +535,12 @@ namespace ImmaculateCovenant.Quests
             float bestDistance = float.MaxValue;
             // The search keeps only transitions whose target area's scene is the open world; with
             // none found it returns null, and the caller falls back to spawning in place.
-            foreach (InteractionSwitchArea s in UnityEngine.Object.FindObjectsOfType<InteractionSwitchArea>())
+            foreach (InteractionSwitchArea transition in UnityEngine.Object.FindObjectsOfType<InteractionSwitchArea>())
             {
-                Area a = AreaManager.Instance.GetArea(s.Area);
-                if (a == null || a.SceneName != Chersonese) continue;
-                float d = Vector3.Distance(s.transform.position, c.transform.position);
-                if (d < bestDistance) { bestDistance = d; best = s; }
+                Area area = AreaManager.Instance.GetArea(transition.Area);
+                if (area == null || area.SceneName != Chersonese) continue;
+                float distance = Vector3.Distance(transition.transform.position, c.transform.position);
+                if (distance < bestDistance) { bestDistance = distance; best = transition; }
             }
             return best;
         }

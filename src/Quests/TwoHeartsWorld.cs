@@ -218,19 +218,19 @@ namespace ImmaculateCovenant.Quests
                 if (zephyrien != null && !zephyrienBeaten && zephyrien.Stats.CurrentHealth <= zephyrien.Stats.ActiveMaxHealth * 0.2f)
                     ZephyrienFalls();
 
-                var p = TwoHeartsPlaces.Pending();
+                var place = TwoHeartsPlaces.Pending();
                 // The signal sounds once per pending place and waits until neither Fi nor the
                 // player is fighting. It fires again only after Pending changes.
-                if (p != null && p != signalled && !(CompanionKeeper.Of(fi)?.Fighting ?? false) && !player.InCombat)
+                if (place != null && place != signalled && !(CompanionKeeper.Of(fi)?.Fighting ?? false) && !player.InCombat)
                 {
                     Global.AudioManager.PlaySoundAtPosition(SignalSound, fi.transform, 0f, 1f, 1f, 1f, 1f);
                     player.CharacterUI?.ShowInfoNotification("The Immaculate has something to say.");
-                    Log("signal at " + p.Id);
-                    signalled = p;
+                    Log("signal at " + place.Id);
+                    signalled = place;
                 }
                 // Cleared when no place is pending, so a place that clears and returns later
                 // signals again.
-                if (p == null) signalled = null;
+                if (place == null) signalled = null;
             }
         }
 
@@ -251,7 +251,7 @@ namespace ImmaculateCovenant.Quests
                 // Only selectors whose first branch is an action task are considered; the second
                 // branch is the fallback.
                 if (select.outConnections.Count < 2) continue;
-                if (!(select.outConnections[0].targetNode is ITaskAssignable iTa) || !(iTa.task is ActionTask actions)) continue;
+                if (!(select.outConnections[0].targetNode is ITaskAssignable assignable) || !(assignable.task is ActionTask actions)) continue;
 
                 bool fights = Activates(actions, "FightZephy");
                 if (!fights && !Activates(actions, "Zephyrien_D")) continue;
