@@ -183,7 +183,7 @@ namespace ImmaculateCovenant.Quests
             }
         }
 
-        /// <summary>Step 3: ready to sort out the jar-carriers.</summary>
+        /// <summary>Ready to sort out the jar-carriers.</summary>
         public static bool CanFinish
         {
             // Either the Purifier is over, or all five clues are found and Kevin was met.
