@@ -187,7 +187,7 @@ namespace ImmaculateCovenant.Quests
         public static bool CanFinish
         {
             // Either the Purifier is over, or all five clues are found and Kevin was met.
-            get { return Active && (PurifierOver || (Clues >= 5 && KevinMet)); }
+            get { return Active && (PurifierOver || (Clues >= AllClues && KevinMet)); }
         }
 
         /// <summary>
