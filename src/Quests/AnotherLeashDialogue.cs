@@ -79,12 +79,12 @@ namespace ImmaculateCovenant.Quests
             // Finish runs before the lines. -71112 is the balance skill that AnotherLeashSkills
             // gates on Corruption.
             kit.Graph.ConnectNodes(finish, kit.Chain(
-                kit.Act("Q2 finish (infuse decay)", () => AnotherLeashQuest.Finish(-71110)),
+                kit.Act("Q2 finish (infuse decay)", () => AnotherLeashQuest.Finish(Ids.Q2_InfuseDecay)),
                 kit.Lines(menu,
                     "Hold out your blade. ...There. It will drink a little of what is in you, and give it back to whatever you strike.",
                     "Do not feed it too often. The Scourge is generous the way a flood is generous.")), 0);
             kit.Graph.ConnectNodes(finish, kit.Chain(
-                kit.Act("Q2 finish (balance)", () => AnotherLeashQuest.Finish(-71112)),
+                kit.Act("Q2 finish (balance)", () => AnotherLeashQuest.Finish(Ids.Q2_ImmaculateBalance)),
                 kit.Lines(menu,
                     "Breathe out, slowly, as if you were cooling soup. ...Yes. That is the rot leaving. What it burnt will grow back.",
                     "My kind do it without thinking. You will have to think. That is not a weakness.")), 1);

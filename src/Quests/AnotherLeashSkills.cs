@@ -82,7 +82,7 @@ namespace ImmaculateCovenant.Quests
             {
                 // Only narrows an allowed result, and only for the balance skill from the report.
                 if (!__result ||
-                    __instance.ItemID != -71112)
+                    __instance.ItemID != Ids.Q2_ImmaculateBalance)
                 {
                     return;
                 }
