@@ -90,11 +90,11 @@ namespace ImmaculateCovenant.Quests
         {
             // Copies the Light Mender's Lexicon under a new id, with two nonzero damage bonuses
             // and mana use lowered by 5.
-            new SL_Item { Target_ItemID = LightMendersLexicon, New_ItemID = -71105, Name = "Corrupted Lexicon", Description = "A Light Mender's Lexicon that spent too long in an Immaculate's hands. The storm in its pages has curdled into something slower, and hungrier.",
+            new SL_Item { Target_ItemID = LightMendersLexicon, New_ItemID = Ids.CorruptedLexicon, Name = "Corrupted Lexicon", Description = "A Light Mender's Lexicon that spent too long in an Immaculate's hands. The storm in its pages has curdled into something slower, and hungrier.",
                 StatsHolder = new SL_EquipmentStats { Damage_Bonus = new[] { 0f, 5f, 5f, 0f, 0f, 0f, 0f, 0f, 0f }, Mana_Use_Modifier = -5f },
             }.ApplyTemplate();
 
-            Plugin.Log.LogMessage(string.Format("[Lexicons] Corrupted Lexicon {0}: {1}", -71105, ResourcesPrefabManager.Instance.GetItemPrefab(-71105) != null ? "built" : "MISSING"));
+            Plugin.Log.LogMessage(string.Format("[Lexicons] Corrupted Lexicon {0}: {1}", Ids.CorruptedLexicon, ResourcesPrefabManager.Instance.GetItemPrefab(Ids.CorruptedLexicon) != null ? "built" : "MISSING"));
         }
 
         // Once the Light Mender's Lexicon was handed over, gives the corrupted one back, a single time.
@@ -105,7 +105,7 @@ namespace ImmaculateCovenant.Quests
             if (!CovenantEvents.Has("altalix.immcov.lexicon.lightmender") || CovenantEvents.Has("altalix.immcov.lexicon.corrupted")) { return; }
             // The event is set before the item is given.
             CovenantEvents.Add("altalix.immcov.lexicon.corrupted", 1);
-            player.Inventory.ReceiveItemReward(-71105, 1, false);
+            player.Inventory.ReceiveItemReward(Ids.CorruptedLexicon, 1, false);
         }
 
         // Removes one lexicon of the asked-for kind from the player, unequipping it first if needed.
