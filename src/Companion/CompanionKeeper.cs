@@ -65,8 +65,8 @@ namespace ImmaculateCovenant.Companion
                 if (Npc == null) return false;
                 var ai = Ai;
                 if (ai != null && ai.CurrentAiState is AISCombat) return true;
-                var t = Npc.TargetingSystem?.LockedCharacter;
-                return t != null && t.Alive;
+                var target = Npc.TargetingSystem?.LockedCharacter;
+                return target != null && target.Alive;
             }
         }
 
