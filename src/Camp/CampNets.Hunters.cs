@@ -40,9 +40,9 @@ namespace ImmaculateCovenant.Camp
             {
                 // A copy with no valid scene is a loaded resource prefab, which is not tied to a
                 // scene that can unload. A scene copy is only the fallback.
-                var t = all.FirstOrDefault(d => d != null && d.name == name && !d.gameObject.scene.IsValid())
+                var table = all.FirstOrDefault(d => d != null && d.name == name && !d.gameObject.scene.IsValid())
                      ?? all.FirstOrDefault(d => d != null && d.name == name);
-                if (t != null) return t;
+                if (table != null) return table;
             }
             return null;
         }
