@@ -57,31 +57,31 @@ internal static class CampTalk
         DialogueKit kit = DialogueKit.NewTree($"ImmCov_Rallied_{c.Id}", c.Speaker);
 
         FinishNode farewell = kit.End();
-        MultipleChoiceNodeExt reminder = kit.Choices("Farewell.");
+        MultipleChoiceNodeExt hub = kit.Choices("Farewell.");
         // Entry 0 of the hub is always the farewell; the other choices are added later and each
         // depends on its condition.
-        kit.Graph.ConnectNodes(reminder, farewell, 0);
+        kit.Graph.ConnectNodes(hub, farewell, 0);
 
         MultipleChoiceNodeExt offeringWalk = kit.Choices(GoWalk, NotNow);
         // Accepting a walk ends the talk, since CampWalk begins at once.
         kit.Graph.ConnectNodes(offeringWalk, kit.Lines(kit.Chain(
             kit.Act($"{c.Id}: walk accepted", () => CampQuests.Accept(c)),
             farewell), LeadOn), 0);
-        kit.Graph.ConnectNodes(offeringWalk, kit.Lines(reminder, Later), 1);
+        kit.Graph.ConnectNodes(offeringWalk, kit.Lines(hub, Later), 1);
 
         MultipleChoiceNodeExt offeringFetch = kit.Choices(WillBring, NotNow);
         // A fetch or nets accept loops back to the hub, so the player can still use the stalls or
         // the shop.
         kit.Graph.ConnectNodes(offeringFetch, kit.Lines(kit.Chain(
             kit.Act($"{c.Id}: fetch accepted", () => CampQuests.Accept(c)),
-            reminder), WillWait), 0);
-        kit.Graph.ConnectNodes(offeringFetch, kit.Lines(reminder, Later), 1);
+            hub), WillWait), 0);
+        kit.Graph.ConnectNodes(offeringFetch, kit.Lines(hub, Later), 1);
 
         MultipleChoiceNodeExt offeringNets = kit.Choices(WillDeal, NotNow);
         kit.Graph.ConnectNodes(offeringNets, kit.Lines(kit.Chain(
             kit.Act($"{c.Id}: nets accepted", () => CampQuests.Accept(c)),
-            reminder), WillWait), 0);
-        kit.Graph.ConnectNodes(offeringNets, kit.Lines(reminder, Later), 1);
+            hub), WillWait), 0);
+        kit.Graph.ConnectNodes(offeringNets, kit.Lines(hub, Later), 1);
 
         // The offer reads out the drawn errand.
         Node offerNets = kit.SayLater(() => NetsOffer(CampQuests.DungeonOf(c, CampQuests.Offer(c))?.Name), offeringNets);
@@ -99,48 +99,48 @@ internal static class CampTalk
             kit.Branch($"{c.Id}: the nets", () => CampQuests.Offer(c).Kind == ErrandKind.Nets, offerNets, offerFetch)));
         // The same player line leads to a draw or to the rest reply, by condition; CanOffer is
         // false while resting, so both never show.
-        kit.AddChoice(reminder, Ask, "errand", () => CampQuests.CanOffer(c), draw);
-        kit.AddChoice(reminder, Ask, "resting", () => CampQuests.Gives(c) && CampQuests.Active(c).IsNone && CampQuests.Resting(c),
-            kit.Lines(reminder, Resting));
+        kit.AddChoice(hub, Ask, "errand", () => CampQuests.CanOffer(c), draw);
+        kit.AddChoice(hub, Ask, "resting", () => CampQuests.Gives(c) && CampQuests.Active(c).IsNone && CampQuests.Resting(c),
+            kit.Lines(hub, Resting));
 
         // The turn-in and reminder choices have opposite CanTurnIn conditions, so only one of each
         // pair shows.
-        kit.AddChoice(reminder, HuntersGone, "nets done", () =>
+        kit.AddChoice(hub, HuntersGone, "nets done", () =>
             CampQuests.Active(c).Kind == ErrandKind.Nets && CampQuests.CanTurnIn(c),
-            kit.Chain(kit.Act($"{c.Id}: nets done", () => CampQuests.TurnIn(c)), kit.Lines(reminder, NetsThanks)));
-        kit.AddChoice(reminder, NetsReminder, "nets reminder",
+            kit.Chain(kit.Act($"{c.Id}: nets done", () => CampQuests.TurnIn(c)), kit.Lines(hub, NetsThanks)));
+        kit.AddChoice(hub, NetsReminder, "nets reminder",
             () => CampQuests.Active(c).Kind == ErrandKind.Nets && !CampQuests.CanTurnIn(c),
-            kit.SayLater(() => NetsOffer(CampQuests.DungeonOf(c, CampQuests.Active(c))?.Name), reminder));
+            kit.SayLater(() => NetsOffer(CampQuests.DungeonOf(c, CampQuests.Active(c))?.Name), hub));
 
-        kit.AddChoice(reminder, TurnIn, "turn in", () =>
+        kit.AddChoice(hub, TurnIn, "turn in", () =>
             CampQuests.Active(c).Kind == ErrandKind.Fetch && CampQuests.CanTurnIn(c),
-            kit.Chain(kit.Act($"{c.Id}: turn in", () => CampQuests.TurnIn(c)), kit.Lines(reminder, Thanks)));
-        kit.AddChoice(reminder, Reminder, "reminder", () =>
+            kit.Chain(kit.Act($"{c.Id}: turn in", () => CampQuests.TurnIn(c)), kit.Lines(hub, Thanks)));
+        kit.AddChoice(hub, Reminder, "reminder", () =>
             CampQuests.Active(c).Kind == ErrandKind.Fetch && !CampQuests.CanTurnIn(c),
-            kit.SayLater(() => FetchOffer(CampQuests.WantedOf(c, CampQuests.Active(c))?.Text), reminder));
+            kit.SayLater(() => FetchOffer(CampQuests.WantedOf(c, CampQuests.Active(c))?.Text), hub));
 
         // The willing camp teaches the quieting rune.
         if (c.Kind == RallyKind.Willing)
         {
-            kit.AddChoice(reminder, "Teach me how to quiet the leash.", "teach",
-                () => !QuietingRune.Known(CharacterManager.Instance.GetFirstLocalCharacter()), RallyDialogue.Teach(kit, reminder));
+            kit.AddChoice(hub, "Teach me how to quiet the leash.", "teach",
+                () => !QuietingRune.Known(CharacterManager.Instance.GetFirstLocalCharacter()), RallyDialogue.Teach(kit, hub));
         }
 
         // The stalls this camp offers.
         foreach (MerchantKind kind in CampMerchants.Kinds)
         {
             // Each stall choice is built once and shown only if this camp offers that kind now.
-            kit.AddChoice(reminder, CampMerchants.Choice(kind), $"stall {kind}",
+            kit.AddChoice(hub, CampMerchants.Choice(kind), $"stall {kind}",
                 () => Array.IndexOf(CampMerchants.Offered(c), kind) >= 0,
                 kit.Chain(kit.Act($"{c.Id}: stall {kind}", () => CampMerchants.Choose(c, kind)),
-                          kit.Lines(reminder, CampMerchants.Accepted(kind))));
+                          kit.Lines(hub, CampMerchants.Accepted(kind))));
         }
 
         // The shop needs a chosen stall; Npc looks the character up only when the choice is taken.
-        kit.AddChoice(reminder, "Show me your wares.", "shop", () => CampMerchants.Kind(c) != null,
+        kit.AddChoice(hub, "Show me your wares.", "shop", () => CampMerchants.Kind(c) != null,
             kit.Chain(kit.Act($"{c.Id}: shop", () => CampMerchants.Open(Npc(c))), farewell));
 
-        kit.Start(kit.Lines(reminder, CampLine(c)));
+        kit.Start(kit.Lines(hub, CampLine(c)));
         return kit.Graph;
     }
 }
