@@ -125,9 +125,9 @@ namespace ImmaculateCovenant.Camp
 
         public static MerchantKind? Kind(RallyCandidate c)
         {
-            int s = CovenantEvents.Stack(KindEvent(c));
+            int stack = CovenantEvents.Stack(KindEvent(c));
             // The event holds kind + 1 so that a stack of 0 can mean no stall chosen.
-            return s > 0 ? (MerchantKind?)((MerchantKind)(s - 1)) : null;
+            return stack > 0 ? (MerchantKind?)((MerchantKind)(stack - 1)) : null;
         }
 
         // The order in which the stall kinds are offered - drawn once at
@@ -188,10 +188,10 @@ namespace ImmaculateCovenant.Camp
                 holder.SetActive(false);
                 UnityEngine.Object.DontDestroyOnLoad(holder);
             }
-            var log = new GameObject("ImmCov_Stall_" + k);
-            log.transform.SetParent(holder.transform, false);
-            log.AddComponent<Dropable>();
-            var drop = log.AddComponent<GuaranteedDrop>();
+            var stallTable = new GameObject("ImmCov_Stall_" + k);
+            stallTable.transform.SetParent(holder.transform, false);
+            stallTable.AddComponent<Dropable>();
+            var drop = stallTable.AddComponent<GuaranteedDrop>();
             drop.m_silverDrop = new Vector2(200f, 400f);
             // Min counts of 0 let an item be absent from a given restock.
             foreach (var item in Stock[k])
@@ -210,8 +210,8 @@ namespace ImmaculateCovenant.Camp
                     MinDropCount = item.min, MaxDropCount = item.max
                 });
             }
-            tables[k] = log.transform;
-            return log.transform;
+            tables[k] = stallTable.transform;
+            return stallTable.transform;
         }
 
         public static Merchant Of(Character npc)
@@ -313,9 +313,9 @@ namespace ImmaculateCovenant.Camp
         private static void Restore(Merchant merchant,
             (List<(int id, int count)> stock, int silver) kept)
         {
-            var log = new GameObject("ImmCov_StallRestore");
-            log.SetActive(false);
-            var drop = log.AddComponent<GuaranteedDrop>();
+            var restoreTable = new GameObject("ImmCov_StallRestore");
+            restoreTable.SetActive(false);
+            var drop = restoreTable.AddComponent<GuaranteedDrop>();
             foreach (var it in kept.stock)
             {
                 Item prefab = ResourcesPrefabManager.Instance.GetItemPrefab(it.id);
@@ -332,7 +332,7 @@ namespace ImmaculateCovenant.Camp
             // amount would be added on top.
             merchant.MerchantPouch.RemoveAllSilver();
             drop.GenerateDrop(merchant.MerchantPouch);
-            UnityEngine.Object.Destroy(log);
+            UnityEngine.Object.Destroy(restoreTable);
             ((MerchantPouch)merchant.MerchantPouch).m_nextRefreshTime =
                 EnvironmentConditions.GameTime + RestockHours;
         }
