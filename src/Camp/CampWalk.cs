@@ -249,31 +249,31 @@ namespace ImmaculateCovenant.Camp
             // point at y 12, y becomes 10.
             if (Mathf.Abs(pos.y - player.transform.position.y) > 1.5f) pos.y = player.transform.position.y;
 
-            var w = CharacterCloner.Clone(template.GetComponent<Character>(), ObjectName + c.Id, pos, player.transform.rotation, true);
+            var walker = CharacterCloner.Clone(template.GetComponent<Character>(), ObjectName + c.Id, pos, player.transform.rotation, true);
             // Mortal, so he can be downed and the walk lost.
-            w.Invincible = false;
+            walker.Invincible = false;
 
             // Keep his own agent running, as a companion's is. Handing that to a stock CompanionAI
             // instead left him standing: the stock one follows through PathFollower, the agent
             // refused a path that partial, and the feet never moved at all.
-            var ai = w.CharacterControl as CharacterAI;
+            var ai = walker.CharacterControl as CharacterAI;
             if (ai != null)
             {
                 ai.enabled = true;
                 ai.SetNPCActive(true);
             }
-            var agent = w.GetComponent<NavMeshAgent>();
+            var agent = walker.GetComponent<NavMeshAgent>();
             if (agent != null) agent.enabled = true;
 
-            var k = ((Component)w).gameObject.AddComponent<CompanionKeeper>();
-            k.Npc = w;
+            var k = ((Component)walker).gameObject.AddComponent<CompanionKeeper>();
+            k.Npc = walker;
             k.State = State;
             k.Kneels = true;
 
-            CompanionTalk.AttachTo(w, Talk(c), c.Speaker);
-            Current = w;
-            Log(string.Format("{0} walks with the player in {1} at {2} (AI states {3})", c.Id, SceneManagerHelper.ActiveSceneName, pos, (w.CharacterControl as CharacterAI)?.AiStates?.Length ?? -1));
-            return w;
+            CompanionTalk.AttachTo(walker, Talk(c), c.Speaker);
+            Current = walker;
+            Log(string.Format("{0} walks with the player in {1} at {2} (AI states {3})", c.Id, SceneManagerHelper.ActiveSceneName, pos, (walker.CharacterControl as CharacterAI)?.AiStates?.Length ?? -1));
+            return walker;
         }
 
         static IEnumerator Arrive(RallyCandidate c, Dungeon goal)
