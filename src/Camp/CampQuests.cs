@@ -324,7 +324,7 @@ internal static class CampQuests
         {
             // The number is the quest's id; changing it would split it from saves that already
             // know the quest.
-            JournalQuest q = new JournalQuest(-71116, "Kin's Errands",
+            JournalQuest q = new JournalQuest(Ids.Camp_KinErrands, "Kin's Errands",
                 "The Immaculates of the Covenant's camps ask small things of you, now and then.", Update);
             foreach (RallyCandidate c in RallyRegistry.All.Where(CampQuests.Gives))
             {
