@@ -272,7 +272,7 @@ namespace ImmaculateCovenant.Camp
             }
             if (merchant == null || merchant.MerchantPouch == null) yield break;
             // The stall's pouch is never saved.
-            ((Item)merchant.MerchantPouch).ForceNonSavable = true;
+            merchant.MerchantPouch.ForceNonSavable = true;
             // Within a session the recorded stock is put back unless 72 hours have passed since
             // the last restock; after a new session there is no record, so a fresh fill happens.
             if (!RestockDue(c) && sessionStock.TryGetValue(c.Id, out var kept))
