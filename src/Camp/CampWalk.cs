@@ -134,7 +134,7 @@ namespace ImmaculateCovenant.Camp
             for (float t = 0f; ui != null && ui.IsDialogueInProgress && t < 30f; t += 0.1f)
                 yield return new WaitForSeconds(0.1f);
 
-            if ((object)CampQuests.Walking != (object)c) yield break;   // walk called off or re-asked
+            if (CampQuests.Walking != c) yield break;   // walk called off or re-asked
             // Taken off the fire only after the check above, so a called-off walk leaves him where
             // he was.
             RallyCamp.Remove(c);
@@ -265,7 +265,7 @@ namespace ImmaculateCovenant.Camp
             var agent = walker.GetComponent<NavMeshAgent>();
             if (agent != null) agent.enabled = true;
 
-            var k = ((Component)walker).gameObject.AddComponent<CompanionKeeper>();
+            var k = walker.gameObject.AddComponent<CompanionKeeper>();
             k.Npc = walker;
             k.State = State;
             k.Kneels = true;
