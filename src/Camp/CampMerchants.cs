@@ -296,9 +296,8 @@ namespace ImmaculateCovenant.Camp
 
         private static void Restock(RallyCandidate c, Merchant merchant)
         {
-            var pouch = merchant.MerchantPouch;
-            var stamp = (MerchantPouch)pouch;
-            stamp.m_nextRefreshTime = -1;             // lets the refresh through
+            var pouch = (MerchantPouch)merchant.MerchantPouch;
+            pouch.m_nextRefreshTime = -1;             // lets the refresh through
             merchant.RefreshInventory();
             // Remove then Add restarts the elapsed clock from now rather than stacking onto the
             // old stamp.
