@@ -104,7 +104,7 @@ namespace ImmaculateCovenant.Camp
         }
 
         /// <summary>A spot around the door for hunter <paramref name="i"/>, snapped to the navmesh and the ground.</summary>
-        private static Vector3 Camp(Vector3 door, int i)
+        private static Vector3 Spot(Vector3 door, int i)
         {
             // Hunters stand 9 units out at 30, 120, 210 and 300 degrees around the door. The
             // navmesh is searched within 8 units of each spot, and the spot is kept unsnapped if
@@ -158,7 +158,7 @@ namespace ImmaculateCovenant.Camp
                     {
                         // The UID is per candidate and per slot, so two camps' squads get
                         // different IDs.
-                        var h = templates[(tier, i % Weapons.Length)].Spawn(Camp(door, i), new Vector3(0, 90 * i, 0),
+                        var h = templates[(tier, i % Weapons.Length)].Spawn(Spot(door, i), new Vector3(0, 90 * i, 0),
                             string.Format("altalix.immcov.hunter.{0}.{1}", candidate.Id, i));
                         if (h != null) hunters.Add(h);
                     }
