@@ -137,7 +137,7 @@ internal static class CampTalk
         }
 
         // The shop needs a chosen stall; Npc looks the character up only when the choice is taken.
-        kit.AddChoice(hub, "Show me your wares.", "shop", () => CampMerchants.Kind(c) != null,
+        kit.AddChoice(hub, CampMerchants.ShowWares, "shop", () => CampMerchants.Kind(c) != null,
             kit.Chain(kit.Act($"{c.Id}: shop", () => CampMerchants.Open(Npc(c))), farewell));
 
         kit.Start(kit.Lines(hub, CampLine(c)));
