@@ -5,7 +5,6 @@ using BepInEx.Logging;
 using ImmaculateCovenant.Companion;
 using ImmaculateCovenant.Rally;
 using SideLoader;
-using Sm = SideLoader.Model;
 using UnityEngine;
 using UnityEngine.AI;
 
