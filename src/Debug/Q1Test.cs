@@ -25,7 +25,7 @@ namespace ImmaculateCovenant.Debug
         /// </summary>
         private static bool started;
         private static int step;
-        private static double clock;
+        private static double departedAt;
         private static float silver;
 
         public static void Init()
@@ -125,12 +125,12 @@ namespace ImmaculateCovenant.Debug
 
         private static void MovePlayer(Vector3 to)
         {
-            var c = Player;
+            var player = Player;
             // The companion lands two metres to the player's right, both snapped to foot level, so
             // he arrives alongside rather than inside the player.
-            c.Teleport(FiCompanion.FootLevel(c, to), c.transform.rotation);
+            player.Teleport(FiCompanion.FootLevel(player, to), player.transform.rotation);
             if (FiCompanion.Current != null)
-                FiCompanion.Current.Teleport(FiCompanion.FootLevel(FiCompanion.Current, to + Vector3.right * 2f), c.transform.rotation);
+                FiCompanion.Current.Teleport(FiCompanion.FootLevel(FiCompanion.Current, to + Vector3.right * 2f), player.transform.rotation);
         }
 
         private static MultipleChoiceNodeExt CompanionMenu()
@@ -158,7 +158,7 @@ namespace ImmaculateCovenant.Debug
         private static IEnumerator Departure()
         {
             // Start from a clean slate: clear every event the quest reads or writes.
-            var e = QuestEventManager.Instance;
+            var manager = QuestEventManager.Instance;
             // Clears every event the quest reads or writes, including the places' events and the
             // locked membership ones, so a save from an earlier run cannot pass a check early.
             foreach (var id in new[] { "altalix.immcov.q1.stage", "altalix.immcov.q1.companion", "altalix.immcov.q1.failed",
@@ -167,7 +167,7 @@ namespace ImmaculateCovenant.Debug
                 "MTRMDD0o0UGhfrQ4-pRNYw", "nllwi4FnR0qN7968EsJ07A", "SV3XUncnQU60ozhj9xTRpg", "1tkTEWMPbEGKmWItwxy4kQ",
                 "TSqqSaAA-kekbG6ml8yQ6Q" }
                 .Concat(TwoHeartsPlaces.All.Select(p => p.Event)).Concat(Membership.Locked))
-                e.RemoveEvent(id, true);
+                manager.RemoveEvent(id, true);
             // The events the quest needs before it can start.
             foreach (var id in new[] { "ZYzrMi1skUiJ4BgXXQ3sfw", "P2rqNERqN0O1RhkD1ff7_w", "bjVloYMQxk6KXx0gph2A1Q", "altalix.immcov.faction", "altalix.immcov.lexicon.lightmender" })
                 if (!CovenantEvents.Has(id)) CovenantEvents.Add(id, 1);
@@ -186,14 +186,14 @@ namespace ImmaculateCovenant.Debug
             SelfTest.ExpectVisible(menu, "Q1 can depart");
             // The game time is taken just before departing; Outside checks that under half an hour
             // passed on the way.
-            clock = EnvironmentConditions.GameTime;
+            departedAt = EnvironmentConditions.GameTime;
             SelfTest.Walk(menu, "Q1 can depart", 0);
             Expect(TwoHeartsQuest.Travelling, "Q1 stage 2, together");
         }
 
         private static IEnumerator Outside()
         {
-            var quick = EnvironmentConditions.GameTime - clock;
+            var quick = EnvironmentConditions.GameTime - departedAt;
             // GameTime counts in hours, so multiplying by 60 gives minutes. For example 0.25 logs
             // as 15 min.
             Expect(quick < 0.5, $"no time spent leaving the camp ({quick * 60:0} min)");
@@ -255,17 +255,17 @@ namespace ImmaculateCovenant.Debug
         private static IEnumerator HolyMissionPath()
         {
             // Zephyrien, static, in the entrance hall.
-            GameObject passive = null;
+            GameObject staticBody = null;
             // Polls for up to 10 s, 20 tries of 0.5 s, because the static body may appear or turn
             // active only after the scene loads. The scene filter leaves out prefab assets that
             // FindObjectsOfTypeAll also returns.
-            for (int i = 0; i < 20 && (passive == null || !passive.activeInHierarchy); i++)
+            for (int i = 0; i < 20 && (staticBody == null || !staticBody.activeInHierarchy); i++)
             {
-                passive = Resources.FindObjectsOfTypeAll<Transform>()
+                staticBody = Resources.FindObjectsOfTypeAll<Transform>()
                     .FirstOrDefault(t => t.name == "UNPC_ZephyrienA" && t.gameObject.scene.name == SceneManagerHelper.ActiveSceneName)?.gameObject;
                 yield return new WaitForSecondsRealtime(0.5f);
             }
-            Expect(passive != null && passive.activeInHierarchy, "Zephyrien waits, static, in the entrance hall");
+            Expect(staticBody != null && staticBody.activeInHierarchy, "Zephyrien waits, static, in the entrance hall");
             var zeph = CharacterManager.Instance.GetCharacter("XVuyIaCAVkatv89kId9Uqw");
             Expect(zeph == null || !zeph.gameObject.activeInHierarchy, "his fighting body is not out before the challenge");
             // Checked again after a wait, so a scene script that spawns the fighting body late
@@ -277,7 +277,7 @@ namespace ImmaculateCovenant.Debug
                 "no recreated Zephyrien");
 
             // Walk up to him and his challenge starts.
-            var at = passive.transform.position;
+            var at = staticBody.transform.position;
             // Six metres in front of him should be close enough to set off his challenge.
             MovePlayer(at + Vector3.forward * 6f);
             yield return new WaitForSecondsRealtime(3f);
@@ -289,10 +289,10 @@ namespace ImmaculateCovenant.Debug
             zeph = CharacterManager.Instance.GetCharacter("XVuyIaCAVkatv89kId9Uqw");
             Expect(zeph != null && zeph.gameObject.activeInHierarchy && zeph.Faction == Character.Factions.Bandits,
                 "Zephyrien turns hostile");
-            Expect(!passive.activeInHierarchy && Vector3.Distance(zeph.transform.position, at) < 2f,
+            Expect(!staticBody.activeInHierarchy && Vector3.Distance(zeph.transform.position, at) < 2f,
                 $"his fighting body took the static one's place ({Vector3.Distance(zeph.transform.position, at):0.0} m)");
             yield return new WaitForSecondsRealtime(4f);
-            Expect(zeph.gameObject.activeInHierarchy && !passive.activeInHierarchy,
+            Expect(zeph.gameObject.activeInHierarchy && !staticBody.activeInHierarchy,
                 "the scene tree keeps the fighting body out");
             Log($"Zephyrien fights: player health {before:0} -> {Player.Stats.CurrentHealth:0}, " +
                 $"his target '{zeph.TargetingSystem.LockedCharacter?.Name ?? "none"}'");
