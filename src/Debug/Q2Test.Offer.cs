@@ -38,7 +38,7 @@ internal static partial class Q2Test
     {
         var events = QuestEventManager.Instance;
         // clear Q2's flags and the locked ones
-        string[] wanted =
+        string[] flags =
         {
             "altalix.immcov.q2.stage", "altalix.immcov.q2.tracked", "altalix.immcov.q2.kevin",
             "altalix.immcov.q2.fact.blood", "altalix.immcov.q2.fact.levant", "altalix.immcov.q2.failed",
@@ -49,20 +49,20 @@ internal static partial class Q2Test
         };
         // Both Q2's own flags and every locked membership flag are removed, so the run starts from
         // a fresh state on any save.
-        foreach (var g in wanted.Concat(Membership.Locked)) events.RemoveEvent(g, true);
+        foreach (var flag in flags.Concat(Membership.Locked)) events.RemoveEvent(flag, true);
         // These prerequisites are only added when missing, so an existing value is never
         // overwritten.
-        foreach (var f in new[] { "ZYzrMi1skUiJ4BgXXQ3sfw", "P2rqNERqN0O1RhkD1ff7_w", "bjVloYMQxk6KXx0gph2A1Q",
+        foreach (var flag in new[] { "ZYzrMi1skUiJ4BgXXQ3sfw", "P2rqNERqN0O1RhkD1ff7_w", "bjVloYMQxk6KXx0gph2A1Q",
                      "altalix.immcov.faction", "altalix.immcov.lexicon.lightmender" })
-            if (!CovenantEvents.Has(f)) CovenantEvents.Add(f, 1);
+            if (!CovenantEvents.Has(flag)) CovenantEvents.Add(flag, 1);
         // Q0 and Q1 already handed in
         CovenantEvents.RaiseTo("altalix.immcov.q0.stage", 3);
         CovenantEvents.RaiseTo("altalix.immcov.q1.stage", 4);
 
         // the quest journal entry has to go before the quest is offered again
-        var dirty = Player.Inventory.QuestKnowledge;
+        var quests = Player.Inventory.QuestKnowledge;
         // The quest item must be gone, or the offer would find the journal entry already known.
-        if (dirty.IsItemLearned(7011003)) dirty.RemoveItem(dirty.GetItemFromItemID(7011003));
+        if (quests.IsItemLearned(7011003)) quests.RemoveItem(quests.GetItemFromItemID(7011003));
 
         // the two skills must be built, and not yet learned
         foreach (var skillId in new[] { -71110, -71112 })
