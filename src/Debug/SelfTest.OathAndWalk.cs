@@ -38,7 +38,7 @@ namespace ImmaculateCovenant.Debug
         private static void BookAndOath()
         {
             var camp = CampMenu("Enmerkar");
-            var wrapped = camp.availableChoices.First(c => c.condition is ConditionList);
+            var gift = camp.availableChoices.First(c => c.condition is ConditionList);
             var covenant = (MultipleChoiceNodeExt)Target(camp, "Covenant proof available");
             Log("carried lexicons: " + string.Join(", ", Lexicons.Carried(Player).Where(Lexicons.IsLexicon)
                 .Select(x => $"{x.Name}={Lexicons.KindOf(x)}")));
@@ -65,7 +65,7 @@ namespace ImmaculateCovenant.Debug
             Log($"'Looking to the Future' known: {oldFriend != null}");
             Expect(oldFriend == null || oldFriend.IsCompleted, "'Looking to the Future' completed by the oath");
 
-            Expect(!CheckAny(wrapped), "no more gifts for a member");
+            Expect(!CheckAny(gift), "no more gifts for a member");
             Expect(camp.availableChoices.Count(c => c.condition is DelegateCondition d
                 && d.Label == "vanilla: not a member" && Check(c)) == 0, "'You're a monster...' and 'Who are you?' hidden for a member");
             // Tries to set the flag and then checks that it is absent, which shows that adding it
