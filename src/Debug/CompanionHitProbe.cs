@@ -38,10 +38,10 @@ internal static class CompanionHitProbe
 		if (!Mine(__instance))
 			return;
 		Contacts++;
-		var hit = _hit.collider != null ? _hit.collider.GetComponent<Hitbox>() : null;
+		var hitbox = _hit.collider != null ? _hit.collider.GetComponent<Hitbox>() : null;
 		// Only hitboxes whose owner is someone other than the weapon's owner count, so touching
 		// his own body adds nothing.
-		if (hit != null && hit.OwnerChar != null && hit.OwnerChar != __instance.OwnerCharacter)
+		if (hitbox != null && hitbox.OwnerChar != null && hitbox.OwnerChar != __instance.OwnerCharacter)
 			Hits++;
 	}
 }
