@@ -129,8 +129,7 @@ namespace ImmaculateCovenant.Debug
                 }
                 // Out-connection 0 is taken unless a condition failed (1) or a menu pick chose
                 // another index. An index past the node's connections ends the walk.
-                Node next = take < node.outConnections.Count ? node.outConnections[take].targetNode : null;
-                node = next;
+                node = take < node.outConnections.Count ? node.outConnections[take].targetNode : null;
             }
             Log("walk: " + string.Join(", ", log) + (node == stopAt && stopAt != null ? " -> back to menu" : " -> end"));
         }
