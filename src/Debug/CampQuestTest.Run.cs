@@ -116,7 +116,7 @@ internal static partial class CampQuestTest
     }
 
     /// <summary>
-    /// Written in step 1 and read in step 4; static fields keep them across the scene load in
+    /// Written in step 1 and read in step 3; static fields keep them across the scene load in
     /// between.
     /// </summary>
     private static int soldId, soldLeft;
