@@ -95,7 +95,7 @@ internal static partial class CampQuestTest
         }
     }
 
-    // ------------- 1. Monsoon: Elatt's temple door ---------------------------------
+    // ------------- Monsoon: Elatt's temple door ---------------------------------
 
     private static IEnumerator Temple()
     {
@@ -121,7 +121,7 @@ internal static partial class CampQuestTest
     /// </summary>
     private static int soldId, soldLeft;
 
-    // ------------- 8. co-op ------------------------------------------------------------
+    // ------------- co-op ------------------------------------------------------------
 
     private static IEnumerator Coop()
     {
