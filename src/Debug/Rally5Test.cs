@@ -345,8 +345,8 @@ namespace ImmaculateCovenant.Debug
         /// </summary>
         private static IEnumerator WindTemple()
         {
-            var butcher = C("wild.cabal");
-            var wild = RallyWorld.Find(butcher);
+            var cabal = C("wild.cabal");
+            var wild = RallyWorld.Find(cabal);
             Expect(wild != null, "the Wind Temple's Immaculate is there");
             StandBefore(wild, 4);
             yield return new WaitForSecondsRealtime(3);
@@ -369,16 +369,16 @@ namespace ImmaculateCovenant.Debug
             Expect(keeper.Frozen, "he stands still");
             var tree = (DialogueTree)wild.transform.Find("ImmCov_TalkRig")
                 .GetComponentInChildren<DialogueTreeController>(true).graph;
-            var winner = RallyDialogue.Winner(butcher);
+            var winner = RallyDialogue.Winner(cabal);
             Log($"drawn: {winner}");
             var joined = Talk(tree,
                 "Some of your kind are gathering. Immaculates who want to be free of the leash — together.",
                 RallyDialogue.Arguments.First(a => a.Item1 == winner).Item2);
-            Expect(joined.First() == "...It is quiet. Why is it quiet?" && butcher.Rallied, $"{winner}: he joins");
+            Expect(joined.First() == "...It is quiet. Why is it quiet?" && cabal.Rallied, $"{winner}: he joins");
             yield return new WaitForSecondsRealtime(2);
             Expect(!wild.gameObject.activeInHierarchy, "he leaves for the Enmerkar camp");
-            var campId = C("wild.enmerkar");
-            var enmerkar = RallyWorld.Find(campId);
+            var wanderer = C("wild.enmerkar");
+            var enmerkar = RallyWorld.Find(wanderer);
             var squad = enmerkar?.GetComponent<AISquadMember>()?.AISquad;
             Expect(squad != null, "the wandering Immaculate's squad is found");
             // The squad is switched on the way the game activates camping squads, so the wanderer
@@ -389,12 +389,12 @@ namespace ImmaculateCovenant.Debug
             StandBefore(enmerkar, 4);
             enmerkar.Stats.SetHealth(enmerkar.Stats.ActiveMaxHealth * 0.30f);
             Expect(Quiet(enmerkar) == null, "Quiet: quieted");
-            var roamWinner = RallyDialogue.Winner(campId);
+            var roamWinner = RallyDialogue.Winner(wanderer);
             var later = Talk((DialogueTree)enmerkar.transform.Find("ImmCov_TalkRig")
                 .GetComponentInChildren<DialogueTreeController>(true).graph,
                 "Some of your kind are gathering. Immaculates who want to be free of the leash — together.",
                 RallyDialogue.Arguments.First(a => a.Item1 == roamWinner).Item2);
-            Expect(campId.Rallied, $"{roamWinner}: the wanderer joins");
+            Expect(wanderer.Rallied, $"{roamWinner}: the wanderer joins");
             yield return new WaitForSecondsRealtime(2.5f);
             // Retiring means the squad is switched off and dropped from the special squads in
             // play, while the wanderer himself is not killed.
