@@ -64,19 +64,19 @@ namespace ImmaculateCovenant.Debug
 
         private static void Setup()
         {
-            var q = QuestEventManager.Instance;
+            var manager = QuestEventManager.Instance;
             // Every rally candidate's events are removed, so each candidate starts neither
             // rallied, hostile, refused nor dead, whatever the save held before.
             foreach (var c in RallyRegistry.All)
                 foreach (var e in new[] { c.RalliedEvent, c.HostileEvent, c.RefusedEvent,
                                           c.KeyEvent, c.KilledEvent, c.DeathEvent })
-                    if (e != null) q.RemoveEvent(e, true);
+                    if (e != null) manager.RemoveEvent(e, true);
             // The lesson counter is cleared so the sparring checks can count lessons from zero.
-            q.RemoveEvent("altalix.immcov.rally.butcher.lessons", true);
-            q.RemoveEvent("altalix.immcov.rallied", true);
+            manager.RemoveEvent("altalix.immcov.rally.butcher.lessons", true);
+            manager.RemoveEvent("altalix.immcov.rallied", true);
             foreach (var dead in new[] { "nllwi4FnR0qN7968EsJ07A", "SV3XUncnQU60ozhj9xTRpg",
                                          "1tkTEWMPbEGKmWItwxy4kQ", "TSqqSaAA-kekbG6ml8yQ6Q" })
-                q.RemoveEvent(dead, true);
+                manager.RemoveEvent(dead, true);
             // These events are only added when missing, with a stack of 1, so a save that already
             // holds them keeps its own count.
             foreach (var met in new[] { "ZYzrMi1skUiJ4BgXXQ3sfw", "P2rqNERqN0O1RhkD1ff7_w",
@@ -180,8 +180,8 @@ namespace ImmaculateCovenant.Debug
             var taught = ResourcesPrefabManager.Instance.GetItemPrefab(-71114) as Skill;
             Expect(taught != null && taught.Name == "Quiet" && Mathf.Approximately(taught.ManaCost, 40),
                 $"Quiet: a Curse Hex for 40 mana ({taught?.Name}, {taught?.ManaCost} mana, cooldown {taught?.Cooldown} s)");
-            var seNow = ResourcesPrefabManager.Instance.GetStatusEffectPrefab("Quieted");
-            Expect(seNow?.StatusIcon != null, "the Quieted status exists, with its icon");
+            var quieted = ResourcesPrefabManager.Instance.GetStatusEffectPrefab("Quieted");
+            Expect(quieted?.StatusIcon != null, "the Quieted status exists, with its icon");
             var joined = Talk(tree, "Some of your kind are gathering. Immaculates who want to be free of the leash — together.");
             Expect(C("runed").Rallied &&
                    joined.Contains("I have carried runes so that my kin might choose. If others choose with me, I will not stand apart. Tell the reader in the caves to expect me."),
@@ -207,10 +207,10 @@ namespace ImmaculateCovenant.Debug
             // CombatTime is set to 30 first, so the next check can only pass if drawing blood
             // actually resets it to under 1 s.
             trial.CombatTime = 30;
-            var hit = (butcher.transform.position - Player.transform.position).normalized;
+            var hitDir = (butcher.transform.position - Player.transform.position).normalized;
             // Both the hit and the raw damage are applied, so the trial sees a hit by the player
             // and a real loss of health.
-            butcher.ReceiveHit(null, 10f, hit, butcher.transform.position + Vector3.up, 0, 0, Player, 0);
+            butcher.ReceiveHit(null, 10f, hitDir, butcher.transform.position + Vector3.up, 0, 0, Player, 0);
             butcher.Stats.ReceiveDamage(10);
             yield return new WaitForSecondsRealtime(0.5f);
             Expect(trial.CombatTime < 1, $"blood drawn by the player: the count starts again ({trial.CombatTime:0.0} s)");

@@ -217,9 +217,9 @@ internal static class RallyTest
 
         StandBefore(npc, 1.6f);
         yield return new WaitForSecondsRealtime(1f);
-        var hit = (npc.transform.position - Player.transform.position).normalized;
+        var hitDir = (npc.transform.position - Player.transform.position).normalized;
         // A single hit of 1 damage from the player is enough to mark the creature hostile.
-        npc.ReceiveHit(null, 1f, hit, npc.transform.position + Vector3.up, 0f, 0f, Player, 0f);
+        npc.ReceiveHit(null, 1f, hitDir, npc.transform.position + Vector3.up, 0f, 0f, Player, 0f);
         yield return new WaitForSecondsRealtime(1f);
         Expect(!keeper.Peaceful && Marsh.Hostile, "one blow from the player: hostile, recorded");
         Expect(Enumerable.Contains(npc.TargetingSystem.TargetableFactions, Character.Factions.Player),

@@ -60,7 +60,7 @@ namespace ImmaculateCovenant.Debug
 
         private static void Setup()
         {
-            var quest = QuestEventManager.Instance;
+            var manager = QuestEventManager.Instance;
 
             foreach (var def in RallyRegistry.All)
             {
@@ -68,11 +68,11 @@ namespace ImmaculateCovenant.Debug
                 // already held. Null ids are skipped because a definition need not use every
                 // event.
                 foreach (var id in new[] { def.RalliedEvent, def.HostileEvent, def.RefusedEvent, def.KeyEvent, def.KilledEvent, def.DeathEvent })
-                    if (id != null) quest.RemoveEvent(id, true);
+                    if (id != null) manager.RemoveEvent(id, true);
             }
-            quest.RemoveEvent("altalix.immcov.rallied", true);
+            manager.RemoveEvent("altalix.immcov.rallied", true);
             foreach (var legacy in new[] { "nllwi4FnR0qN7968EsJ07A", "SV3XUncnQU60ozhj9xTRpg", "1tkTEWMPbEGKmWItwxy4kQ", "TSqqSaAA-kekbG6ml8yQ6Q" })
-                quest.RemoveEvent(legacy, true);
+                manager.RemoveEvent(legacy, true);
 
             foreach (var id in new[] { "ZYzrMi1skUiJ4BgXXQ3sfw",
                                        "P2rqNERqN0O1RhkD1ff7_w",
