@@ -246,7 +246,7 @@ namespace ImmaculateCovenant.Debug
             Expect(trial.Talking && Player.CharacterUI.IsDialogueInProgress,
                 "'What sort of game is this, human?' opens a conversation");
             // Through the argument: "Training" — he joins.
-            var said = Talk(trial.Tree, RallyDialogue.Arguments.First(a => a.Item1 == RallyArgument.Training).Item2);
+            var said = Talk(trial.Tree, RallyDialogue.Arguments.First(a => a.Id == RallyArgument.Training).Text);
             Expect(said.First() == "What sort of game is this, human?" &&
                    said.Contains("Hah. You held me off without drawing blood. Fine. Come and teach me that trick, little one.") && C("butcher").Rallied,
                    "Training: the Butcher joins");
@@ -271,8 +271,8 @@ namespace ImmaculateCovenant.Debug
             Log($"camp: runed at {runed.transform.position}, butcher at {butcher.transform.position}");
             // Each camp NPC must stand within 0.5 m of its own spot: index 0 is the runed one and
             // index 1 is the Butcher.
-            Expect(Vector3.Distance(runed.transform.position, RallyCamp.Place("AntiqueField", 0).Item1) < 0.5f &&
-                   Vector3.Distance(butcher.transform.position, RallyCamp.Place("AntiqueField", 1).Item1) < 0.5f,
+            Expect(Vector3.Distance(runed.transform.position, RallyCamp.Place("AntiqueField", 0).position) < 0.5f &&
+                   Vector3.Distance(butcher.transform.position, RallyCamp.Place("AntiqueField", 1).position) < 0.5f,
                    "both stay on their spots");
             ExpectJournal("Antique Plateau camp: 2 Immaculates");
             Probe("AntiqueField");           // Rally 5's own camp
@@ -373,7 +373,7 @@ namespace ImmaculateCovenant.Debug
             Log($"drawn: {winner}");
             var joined = Talk(tree,
                 "Some of your kind are gathering. Immaculates who want to be free of the leash — together.",
-                RallyDialogue.Arguments.First(a => a.Item1 == winner).Item2);
+                RallyDialogue.Arguments.First(a => a.Id == winner).Text);
             Expect(joined.First() == "...It is quiet. Why is it quiet?" && cabal.Rallied, $"{winner}: he joins");
             yield return new WaitForSecondsRealtime(2);
             Expect(!wild.gameObject.activeInHierarchy, "he leaves for the Enmerkar camp");
@@ -393,7 +393,7 @@ namespace ImmaculateCovenant.Debug
             var later = Talk((DialogueTree)enmerkar.transform.Find("ImmCov_TalkRig")
                 .GetComponentInChildren<DialogueTreeController>(true).graph,
                 "Some of your kind are gathering. Immaculates who want to be free of the leash — together.",
-                RallyDialogue.Arguments.First(a => a.Item1 == roamWinner).Item2);
+                RallyDialogue.Arguments.First(a => a.Id == roamWinner).Text);
             Expect(wanderer.Rallied, $"{roamWinner}: the wanderer joins");
             yield return new WaitForSecondsRealtime(2.5f);
             // Retiring means the squad is switched off and dropped from the special squads in
