@@ -84,7 +84,7 @@ namespace ImmaculateCovenant.Debug
 
             // Matches names by substring, ignoring case, so "curse" and "Cursed" both hit; a null
             // name counts as empty.
-            foreach (var item in Traverse.ItemPrefabs().Where(it =>
+            foreach (var item in PrefabTables.ItemPrefabs().Where(it =>
                 it != null && Names.Any(n => (it.Name ?? "").IndexOf(n, StringComparison.OrdinalIgnoreCase) >= 0)))
             {
                 Log($"match {item.ItemID} '{item.Name}' ({item.GetType().Name})");
@@ -108,7 +108,7 @@ namespace ImmaculateCovenant.Debug
             Log("done");
         }
 
-        private static class Traverse
+        private static class PrefabTables
         {
             public static IEnumerable<Item> ItemPrefabs()
             {
