@@ -31,15 +31,15 @@ internal static class ItemDump
 		// Read by reflection from a non-public static field, as an untyped dictionary.
 		var prefabs = Traverse.Create(typeof(ResourcesPrefabManager))
 			.Field("ITEM_PREFABS").GetValue() as System.Collections.IDictionary;
-		using (var w = new StreamWriter(file))
+		using (var writer = new StreamWriter(file))
 		{
-			w.WriteLine("id\tname\tclass\tvalue\tweight\ttags");
+			writer.WriteLine("id\tname\tclass\tvalue\tweight\ttags");
 			// Sorted by id so the table keeps the same order from one run to the next.
 			foreach (Item it in prefabs.Values.OfType<Item>().OrderBy(it => it.ItemID))
 			{
 				// Items with no tags get an empty column.
 				string tags = string.Join(",", it.Tags?.Select(t => t.TagName) ?? Enumerable.Empty<string>());
-				w.WriteLine($"{it.ItemID}\t{it.Name}\t{it.GetType().Name}\t{it.Value}\t{it.RawWeight}\t{tags}");
+				writer.WriteLine($"{it.ItemID}\t{it.Name}\t{it.GetType().Name}\t{it.Value}\t{it.RawWeight}\t{tags}");
 			}
 		}
 		// The count is of every prefab entry, including any that are not items and so are not

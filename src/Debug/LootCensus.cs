@@ -88,8 +88,8 @@ namespace ImmaculateCovenant.Debug
                     .Select(d => d.Dropper.name));
                 // A name key with the same tables is logged once per region, since seen is rebuilt
                 // for each Dump. The same key with other tables gets its own line.
-                string name = c.m_nameLocKey + "|" + tables;
-                if (!seen.Add(name))
+                string key = c.m_nameLocKey + "|" + tables;
+                if (!seen.Add(key))
                 {
                     continue;
                 }

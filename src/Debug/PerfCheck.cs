@@ -23,11 +23,11 @@ namespace ImmaculateCovenant.Debug
 
         public static void Init()
         {
-            string[] a = Environment.GetCommandLineArgs();
-            int i = Array.IndexOf(a, "--immcov-perfcheck");
+            string[] commandLine = Environment.GetCommandLineArgs();
+            int i = Array.IndexOf(commandLine, "--immcov-perfcheck");
             // The flag with no scene name after it does nothing.
-            if (i < 0 || i + 1 >= a.Length) { return; }
-            target = a[i + 1];
+            if (i < 0 || i + 1 >= commandLine.Length) { return; }
+            target = commandLine[i + 1];
             SL.OnGameplayResumedAfterLoading += OnLoaded;
         }
 

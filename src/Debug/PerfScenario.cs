@@ -54,7 +54,7 @@ namespace ImmaculateCovenant.Debug
 
         static void Instrument()
         {
-            var h = new Harmony("Altalix.ImmaculateCovenant.perfscenario");
+            var harmony = new Harmony("Altalix.ImmaculateCovenant.perfscenario");
             var pre = new HarmonyMethod(typeof(PerfScenario).GetMethod(nameof(Begin), BindingFlags.NonPublic | BindingFlags.Static));
             var post = new HarmonyMethod(typeof(PerfScenario).GetMethod(nameof(End), BindingFlags.NonPublic | BindingFlags.Static));
             int n = 0;
@@ -84,7 +84,7 @@ namespace ImmaculateCovenant.Debug
                     }
                     // A failed patch is logged and the rest still go ahead. n counts only the
                     // patched ones.
-                    try { h.Patch(m, pre, post); n++; } catch (Exception e)
+                    try { harmony.Patch(m, pre, post); n++; } catch (Exception e)
                     {
                         Log("cannot time " + t.Name + "." + m.Name + ": " + e.Message);
                     }
