@@ -177,7 +177,7 @@ namespace ImmaculateCovenant.Debug
                 .GetComponentInChildren<DialogueTreeController>(true).graph;
             Talk(tree, "Teach me how to quiet the leash.", "Farewell.");
             Expect(QuietingRune.Known(Player), "he teaches Quiet");
-            var taught = ResourcesPrefabManager.Instance.GetItemPrefab(-71114) as Skill;
+            var taught = ResourcesPrefabManager.Instance.GetItemPrefab(Ids.Rally_QuietingRune) as Skill;
             Expect(taught != null && taught.Name == "Quiet" && Mathf.Approximately(taught.ManaCost, 40),
                 $"Quiet: a Curse Hex for 40 mana ({taught?.Name}, {taught?.ManaCost} mana, cooldown {taught?.Cooldown} s)");
             var quieted = ResourcesPrefabManager.Instance.GetStatusEffectPrefab("Quieted");
@@ -196,7 +196,7 @@ namespace ImmaculateCovenant.Debug
             var trial = butcher.GetComponent<ButcherTrial>();
             Expect(trial != null, "his trial is ready");
             var pets = UnityEngine.Object.FindObjectsOfType<Character>()
-                .Where(ch => ch != butcher && ch.IsAI && Vector3.Distance(ch.transform.position, ButcherSpar.ButcherSpot) < 80)
+                .Where(ch => ch != butcher && ch.IsAI && Vector3.Distance(ch.transform.position, ButcherSpar.ButcherSpot) < ButcherSpar.LairRadius)
                 .Select(ch => ch.name).ToList();
             // The 80 m radius around ButcherSpot is the lair zone. The same radius is used by
             // GuardsBack after the matches.
@@ -221,7 +221,7 @@ namespace ImmaculateCovenant.Debug
             float waited = 0;
             // The loop polls every 5 s for at most 100 s, which is 20 polls. The player is pulled
             // back into reach whenever the Butcher is more than 10 m away.
-            while (trial.CombatTime < 60f && waited < 100)
+            while (trial.CombatTime < ButcherTrial.CombatTimeNeeded && waited < 100)
             {
                 if (Vector3.Distance(Player.transform.position, butcher.transform.position) > 10)
                     StandBefore(butcher, 4);
@@ -236,7 +236,7 @@ namespace ImmaculateCovenant.Debug
                     $"player health {Player.Stats.CurrentHealth:0}, {Vector3.Distance(Player.transform.position, butcher.transform.position):0.0} m)");
             }
             // 60 s of combat: a second Quiet — same response.
-            Expect(trial.CombatTime >= 60f, "60 s of combat without drawing blood");
+            Expect(trial.CombatTime >= ButcherTrial.CombatTimeNeeded, "60 s of combat without drawing blood");
             Expect(Quiet(butcher) == "The leash is too thick on this one." && trial.Casts == 2, "second Quiet: still too thick");
             // And a third one — the Butcher stops, and speaks by himself.
             Expect(Quiet(butcher) == null, "third Quiet after 60 s: he stops");
@@ -496,7 +496,7 @@ namespace ImmaculateCovenant.Debug
         {
             return UnityEngine.Object.FindObjectsOfType<Character>()
                 .Any(ch => ch.IsAI && !RallyCamp.IsCampNpc(ch) && !ButcherSpar.IsFighter(ch) &&
-                           Vector3.Distance(ch.transform.position, ButcherSpar.ButcherSpot) < 80);
+                           Vector3.Distance(ch.transform.position, ButcherSpar.ButcherSpot) < ButcherSpar.LairRadius);
         }
 
         /// <summary>A journal line, exactly as the game wrote it.</summary>
