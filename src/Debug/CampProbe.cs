@@ -46,16 +46,16 @@ namespace ImmaculateCovenant.Debug
         {
             int pass = ++passes;
             yield return new WaitForSeconds(3f);
-            var at = CharacterManager.Instance.GetFirstLocalCharacter();
+            var localPlayer = CharacterManager.Instance.GetFirstLocalCharacter();
             var camp = RallyRegistry.All.Where(c => c.Rallied).Select(RallyCamp.Find)
                                      .FirstOrDefault(n => n != null);
             // The player is moved only when more than 30 m from the first rallied body found. The
             // offset places the player beside it rather than on it.
-            if (at != null && camp != null
-                && Vector3.Distance(at.transform.position, camp.transform.position) > 30f)
+            if (localPlayer != null && camp != null
+                && Vector3.Distance(localPlayer.transform.position, camp.transform.position) > 30f)
             {
-                Log($"pass {pass}: far from the camp ({Vector3.Distance(at.transform.position, camp.transform.position):0} m), animator {Describe(camp.Animator)}");
-                at.Teleport(camp.transform.position + new Vector3(4f, 0.2f, 6f), at.transform.rotation);
+                Log($"pass {pass}: far from the camp ({Vector3.Distance(localPlayer.transform.position, camp.transform.position):0} m), animator {Describe(camp.Animator)}");
+                localPlayer.Teleport(camp.transform.position + new Vector3(4f, 0.2f, 6f), localPlayer.transform.rotation);
                 yield return new WaitForSeconds(3f);
             }
             Log($"scene {SceneManagerHelper.ActiveSceneName}, camp {Camps.CampOfScene(SceneManagerHelper.ActiveSceneName)}, " +

@@ -109,12 +109,12 @@ namespace ImmaculateCovenant.Debug
         /// Gives the total over all timed methods, then the four costliest. With a frequency of
         /// 10,000,000 ticks per second, 25,000 ticks show as 2.5 ms.
         /// </summary>
-        static string Spent() => string.Format("mod time {0:0.0} ms [{1}]", ie(spent.Values.Sum()),
+        static string Spent() => string.Format("mod time {0:0.0} ms [{1}]", Milliseconds(spent.Values.Sum()),
             string.Join("; ", spent.OrderByDescending(kv => kv.Value).Take(4).Select(kv =>
-                $"{kv.Key.DeclaringType?.FullName?.Replace("ImmaculateCovenant.", "")}.{kv.Key.Name} {ie(kv.Value):0.0}")));
+                $"{kv.Key.DeclaringType?.FullName?.Replace("ImmaculateCovenant.", "")}.{kv.Key.Name} {Milliseconds(kv.Value):0.0}")));
 
         // Double precision, or the quotient truncates to whole milliseconds.
-        internal static double ie(long ticks) => ticks * 1000.0 / Stopwatch.Frequency;
+        internal static double Milliseconds(long ticks) => ticks * 1000.0 / Stopwatch.Frequency;
 
         static void Log(string s) { Plugin.Log.LogMessage("immcov-perfscenario: " + s); }
 
