@@ -390,7 +390,7 @@ namespace ImmaculateCovenant.Debug
             enmerkar.Stats.SetHealth(enmerkar.Stats.ActiveMaxHealth * 0.30f);
             Expect(Quiet(enmerkar) == null, "Quiet: quieted");
             var roamWinner = RallyDialogue.Winner(wanderer);
-            var later = Talk((DialogueTree)enmerkar.transform.Find("ImmCov_TalkRig")
+            Talk((DialogueTree)enmerkar.transform.Find("ImmCov_TalkRig")
                 .GetComponentInChildren<DialogueTreeController>(true).graph,
                 "Some of your kind are gathering. Immaculates who want to be free of the leash — together.",
                 RallyDialogue.Arguments.First(a => a.Id == roamWinner).Text);
