@@ -73,7 +73,7 @@ namespace ImmaculateCovenant.Quests
         /// Update recomputes every entry from the events, so entries are never stored separately
         /// from them.
         /// </summary>
-        public static readonly JournalQuest Journal = new JournalQuest(-71102,
+        public static readonly JournalQuest Journal = new JournalQuest(Ids.Q2_AnotherLeash,
             "Another Leash",
             "Humans with nets hunted the Immaculate in the Hallowed Marsh.",
             Update)

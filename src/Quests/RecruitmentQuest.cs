@@ -19,7 +19,7 @@ namespace ImmaculateCovenant.Quests
         // 0 nothing, 1 offered, 2 proven, 3 sworn.
         public static int Stage { get { return CovenantEvents.Stack("altalix.immcov.q0.stage"); } }
 
-        public static readonly JournalQuest Journal = new JournalQuest(-71100, "Let Me Dream", "An Immaculate who refuses to be a beast asks for help.", Update)
+        public static readonly JournalQuest Journal = new JournalQuest(Ids.Q0_Recruitment, "Let Me Dream", "An Immaculate who refuses to be a beast asks for help.", Update)
             .Entry(LogOffered, "An Immaculate wishes to be free of the instincts the Scourge gave it. You offered your help.")
             .Entry(LogTasks, "Prove yourself to the Immaculate, in one of three ways: bring it 3 Thorny Cartilage, carry the Scourge's mark (at least a quarter of your maximum Corruption), or bring it a book made for mages: a Lexicon.")
             .Entry(LogTaskDone, "The Immaculate accepted your proof. Ask it whether it needs more of your help.")

@@ -462,7 +462,7 @@ namespace ImmaculateCovenant.Quests
             }
         }
         public static readonly JournalQuest Journal = new JournalQuest(
-            -71101,
+            Ids.Q1_TwoHearts,
             "Two Hearts",
             "The Immaculate wants to see the Chersonese beside you.",
             Update)
